@@ -1,0 +1,446 @@
+using System;
+using System.IO;
+using System.IO.Ports;
+using System.Text;
+using System.Threading;
+public partial class ModemSession
+{
+    public delegate void CompletedHandler();
+
+    public enum ModemEventKind
+    {
+        Info = 0,
+        Progress = 1,
+        Warning = 2,
+        Error = 3,
+        Done = 4
+    }
+
+    public delegate void StatusChangedHandler(ModemSession.ModemEventKind A_0, string A_1, string A_2);
+    private delegate void ActionHandler();
+    private delegate void ReceiveEvents(int A_0);
+    private delegate void SendCommandHandler(string A_0);
+    private delegate bool CheckHandler();
+    private delegate bool StringPredicate(string A_0);
+    private delegate void FileStreamHandler(FileStream[] A_0, DateTime[] A_1);
+
+    public sealed class ModemNotifications
+    {
+    }
+
+
+    public enum OperationResult
+    {
+        Cancelled = 3,
+        Success = 0,
+        Timeout = 2,
+        Failed = 1,
+        None = -1
+    }
+
+    public enum ConnectionState
+    {
+        Rs232 = 0,
+        Bfb = 1,
+        Closed = 2,
+        Obex = 3,
+        Unknown = 5
+    }
+
+    public enum MessageSizeClass
+    {
+        Series45 = 45,
+        Series55 = 55,
+        Series65 = 65
+    }
+    private ModemSession.ReceiveEvents progressHandler;
+    private ModemSession.ActionHandler beginHandler;
+    private ModemSession.ActionHandler checkHandler;
+    private ModemSession.FileStreamHandler sendFilesHandler;
+    private ModemSession.ActionHandler spareHandler;
+    private ModemSession.ActionHandler pauseHandler;
+    private ModemSession.SendCommandHandler commandHandler;
+    private ModemSession.CheckHandler resumeHandler;
+    private ModemSession.StringPredicate openHandler;
+    private ModemSession.ActionHandler cancelHandler;
+    private FrameCodec codec;
+    private AtCommandSender atSender;
+    private ModemController controller;
+    private IAsyncResult pending;
+    private ConnectionState state;
+    private bool connected;
+    private MessageListReader listReader;
+    private string sender;
+    private string sizeText;
+    private ModemSession.MessageSizeClass sizeClass;
+    private ModemSession.OperationResult result;
+    private string identity;
+    /// <summary>
+    /// Takes the first digit run in sizeText. One digit is read as a series, e.g. "6" becomes 65; a
+    /// larger number is bucketed at 55 and 65. Having no digit at all makes int.Parse throw.
+    /// </summary>
+    private void DetectSizeClass()
+    {
+        int length = this.sizeText.Length;
+        int start = 0;
+        while (start < length && !char.IsDigit(this.sizeText, start))
+        {
+            start++;
+        }
+        // The scan starts one past start, so a one-character run is still kept.
+        int end = start + 1;
+        while (end < length && char.IsDigit(this.sizeText, end))
+        {
+            end++;
+        }
+        int number = int.Parse(this.sizeText.Substring(start, end - start));
+        if (number < 10)
+        {
+            number *= 10;
+            number += 5;
+        }
+        if (number < 65)
+        {
+            if (number < 55)
+            {
+                this.sizeClass = ModemSession.MessageSizeClass.Series45;
+            }
+            else
+            {
+                this.sizeClass = ModemSession.MessageSizeClass.Series55;
+            }
+        }
+        else
+        {
+            this.sizeClass = ModemSession.MessageSizeClass.Series65;
+        }
+    }
+
+    public void StartProgress(int A_0)
+    {
+        if (!this.connected)
+        {
+            // The only entry point allowed while disconnected; it starts only when no earlier
+            // async call is still running.
+            if (this.pending == null || this.pending.IsCompleted)
+            {
+                this.pending = this.progressHandler.BeginInvoke(A_0, null, null);
+            }
+        }
+    }
+
+    public void BeginSession()
+    {
+        if (!this.connected)
+        {
+            return;
+        }
+        // Replaces pending without checking it, unlike the other Begin methods.
+        this.pending = this.beginHandler.BeginInvoke(null, null);
+    }
+
+    public void CloseSession()
+    {
+        // ApplyMode reads the old state, so it runs before the transport is shut down; state
+        // itself is not set to Closed here.
+        this.ApplyMode(ConnectionState.Closed);
+        this.codec.xr();
+        this.controller = null;
+        this.connected = false;
+    }
+
+    public bool CanStartCheck()
+    {
+        // Requires pending to be non-null. Always returns false, whether or not the check was
+        // started.
+        if (this.connected && this.pending.IsCompleted)
+        {
+            this.pending = this.checkHandler.BeginInvoke(null, null);
+        }
+        return false;
+    }
+
+    private void Idle()
+    {
+    }
+
+    public void ProcessEntries(ref MessageListReader.MessageComparer[] A_0)
+    {
+        if (!this.connected)
+        {
+            return;
+        }
+        if (!this.pending.IsCompleted)
+        {
+            return;
+        }
+        this.pending = this.lk.BeginInvoke(A_0, null, null);
+    }
+
+    public bool SendCommand(string A_0)
+    {
+        return this.controller.SendCommand(A_0);
+    }
+
+    public void SendStreamContent(string A_0, Stream A_1)
+    {
+        this.controller.SendStreamContent(A_0, A_1);
+    }
+
+    public void SendFiles(string[] A_0)
+    {
+        // Every file is opened before anything is sent; if one fails to open, the streams already
+        // opened are left open.
+        int num = A_0.Length - 1;
+        FileStream[] array = new FileStream[num + 1];
+        DateTime[] array2 = new DateTime[num + 1];
+        int num2 = num;
+        for (int i = 0; i <= num2; i++)
+        {
+            // FileShare.Read lets other readers open the file while it is being sent.
+            array[i] = new FileStream(A_0[i], FileMode.Open, FileAccess.Read, FileShare.Read);
+            array2[i] = File.GetLastWriteTime(A_0[i]);
+        }
+        this.SendFilesCore(array, array2);
+    }
+
+    public void BeginSendFiles(FileStream[] A_0, DateTime[] A_1)
+    {
+        if (!this.connected)
+        {
+            return;
+        }
+        if (!this.pending.IsCompleted)
+        {
+            return;
+        }
+        this.pending = this.sendFilesHandler.BeginInvoke(A_0, A_1, null, null);
+    }
+
+    private void SendFilesCore(FileStream[] A_0, DateTime[] A_1)
+    {
+        this.controller.SendFiles(A_0, A_1);
+    }
+
+    public bool TryReadListing()
+    {
+        if (!this.connected)
+        {
+            return false;
+        }
+        byte[] array = null;
+        // The MIME type passed here ends in a NUL character.
+        if (!this.controller.ReceiveData("x-obex/folder-listing\0", ref array))
+        {
+            // On failure the cached list is cleared so the old folder's entries are not shown.
+            this.listReader.Messages.Clear();
+            return false;
+        }
+        this.listReader.ParseXml(Encoding.UTF8.GetString(array));
+        return true;
+    }
+
+    public void PauseSession()
+    {
+        if (this.connected && this.pending.IsCompleted)
+        {
+            this.pending = this.pauseHandler.BeginInvoke(null, null);
+        }
+    }
+
+    private void OpenRoot()
+    {
+        // Flag 2 with a null name goes to the root before it is listed, and flag 1 to the parent;
+        // SendAndReturn opens a name with flag 0 and then goes back with flag 1.
+        if (!this.controller.SendFlaggedCommand(null, (ModemController.ModemFlags)2))
+        {
+            return;
+        }
+        this.TryReadListing();
+    }
+
+    public void BeginSendCommand(string A_0)
+    {
+        if (this.connected && this.pending.IsCompleted)
+        {
+            this.pending = this.commandHandler.BeginInvoke(A_0, null, null);
+        }
+    }
+
+    private void SendAndReturn(string A_0)
+    {
+        if (!this.controller.SendFlaggedCommand(A_0, (ModemController.ModemFlags)0))
+        {
+            return;
+        }
+        // Goes back up only if the first command succeeded.
+        this.controller.SendFlaggedCommand(null, (ModemController.ModemFlags)1);
+    }
+
+    public void ResumeSession()
+    {
+        if (this.connected && this.pending.IsCompleted)
+        {
+            this.pending = this.resumeHandler.BeginInvoke(null, null);
+        }
+    }
+
+    public bool CheckConnection()
+    {
+        return this.controller.SendFlaggedCommand(string.Empty, (ModemController.ModemFlags)0);
+    }
+
+    public void BeginOpen(MessageListReader.MessageComparer A_0)
+    {
+        if (this.connected && this.pending.IsCompleted)
+        {
+            this.pending = this.openHandler.BeginInvoke(A_0.hj, null, null);
+        }
+    }
+
+    public bool SendRequest(string A_0)
+    {
+        return this.controller.SendFlaggedCommand(A_0, (ModemController.ModemFlags)2);
+    }
+
+    public void CancelSession()
+    {
+        if (this.connected && this.pending.IsCompleted)
+        {
+            this.pending = this.cancelHandler.BeginInvoke(null, null);
+        }
+    }
+
+    private void OpenParent()
+    {
+        if (!this.controller.SendFlaggedCommand(null, (ModemController.ModemFlags)1))
+        {
+            return;
+        }
+        this.TryReadListing();
+    }
+
+    public void ApplyMode(ConnectionState A_0)
+    {
+        // An OBEX session is closed before any switch so the link does not carry two protocols.
+        switch (this.state)
+        {
+            case ConnectionState.Obex:
+                this.controller.CloseSession();
+                break;
+        }
+        switch (A_0)
+        {
+            case ConnectionState.Rs232:
+                // The AT^SQWE value selects the link protocol: 0 for the RS-232 AT mode, 1 for
+                // BFB.
+                this.atSender.ᜁ("AT^SQWE=0");
+                break;
+            case ConnectionState.Bfb:
+                this.atSender.ᜁ("AT^SQWE=1");
+                break;
+            case ConnectionState.Obex:
+                this.controller.ᜁ();
+                break;
+        }
+    }
+
+    private ModemController Controller
+    {
+        get
+        {
+            return this.controller;
+        }
+        // The setter ignores its value; the controller is only cleared in CloseSession.
+        set
+        {
+        }
+    }
+
+    public bool IsConnected
+    {
+        get
+        {
+            return this.connected;
+        }
+    }
+
+    public ConnectionState State
+    {
+        get
+        {
+            return this.state;
+        }
+        set
+        {
+            // Setting the same state again does not resend the mode command.
+            if (value == this.state)
+            {
+                return;
+            }
+            // ApplyMode reads the old state, so the field is updated only afterwards.
+            this.ApplyMode(value);
+            this.state = value;
+        }
+    }
+
+    public MessageListReader.MessageCollection Messages
+    {
+        get
+        {
+            return this.listReader.Messages;
+        }
+    }
+
+    public ModemSession.MessageSizeClass SizeClass
+    {
+        get
+        {
+            return this.sizeClass;
+        }
+    }
+
+    public string Sender
+    {
+        get
+        {
+            if (!this.connected)
+            {
+                return string.Empty;
+            }
+            return this.sender;
+        }
+    }
+
+    public string SizeText
+    {
+        get
+        {
+            if (!this.connected)
+            {
+                return string.Empty;
+            }
+            return this.sizeText;
+        }
+    }
+
+    public string Identity
+    {
+        get
+        {
+            if (!this.connected)
+            {
+                return string.Empty;
+            }
+            return this.identity;
+        }
+    }
+
+    public ModemSession.OperationResult Result
+    {
+        get
+        {
+            return this.result;
+        }
+    }
+}
