@@ -2,6 +2,11 @@ public partial class MessageListReader
 {
     private MessageCollection messages;
 
+    public MessageListReader ()
+    {
+        messages = new MessageCollection ();
+    }
+
     public MessageListReader (string xml) : this ()
     {
         this.ParseXml(xml);
@@ -119,6 +124,24 @@ public partial class MessageListReader
     {
         private System.Collections.SortedList primaryEntries;
         private System.Collections.SortedList secondaryEntries;
+
+        public MessageCollection ()
+        {
+            primaryEntries = new System.Collections.SortedList ();
+            secondaryEntries = new System.Collections.SortedList ();
+        }
+
+        /// <summary>
+        /// Folders (Kind 1) go to the primary list and files to the secondary one, each keyed by
+        /// the lower-cased name.
+        /// </summary>
+        public void Add (MessageComparer entry)
+        {
+            if (entry.Kind == 1)
+                primaryEntries[entry.Name.ToLower ()] = entry;
+            else
+                secondaryEntries[entry.Name.ToLower ()] = entry;
+        }
 
         public int IndexOf (object value)
         {

@@ -294,7 +294,7 @@ public partial class ModemSession
     {
         if (this.connected && this.pending.IsCompleted)
         {
-            this.pending = this.openHandler.BeginInvoke(A_0.hj, null, null);
+            this.pending = this.openHandler.BeginInvoke(A_0.Name, null, null);
         }
     }
 
