@@ -36,6 +36,16 @@ internal class AppResources
 		return hash;
 	}
 
+	/// <summary>
+	/// The AT command channel of the phone session; ModemSession's constructor sets it.
+	/// </summary>
+	internal static AtCommandSender atSender;
+
+	public static AtCommandSender GetAtSender()
+	{
+		return atSender;
+	}
+
 	public static int GetLanguageID(string name)
 	{
 		return GetHash(name);

@@ -43,6 +43,7 @@ internal sealed partial class ModemController
 		public enum FrameKind : byte
 		{
 			Put			=2,
+			Connect		=128,
 			Disconnect	=129,
 			PutFinal	=130,
 			GetFinal	=131,
@@ -137,6 +138,66 @@ internal sealed partial class ModemController
 		public object GetValue(ModemMessage.CommandCode Code)
 		{
 			return m_Elements[(byte)Code];
+		}
+
+		/// <summary>
+		/// Reads the reply's headers into m_Elements by code: strings without their NUL
+		/// terminator, byte arrays, bytes and ints. A reply to Connect has 4 more bytes (version,
+		/// flags, maximum packet size) before its headers. A header cut short ends the reading.
+		/// </summary>
+		public void Parse(ModemMessage.FrameKind SentKind)
+		{
+			m_Elements.Clear();
+			int l_End=Math.Min(m_TotalLength,(ushort)Length);
+			int l_Pos=(SentKind==ModemMessage.FrameKind.Connect) ? 7 : 3;
+			while(l_Pos<l_End)
+			{
+				byte l_Code=m_Header[l_Pos];
+				int l_Size;
+				switch(l_Code>>6)
+				{
+					case 0:
+					case 1:
+						if(l_Pos+3>l_End)
+							return;
+						l_Size=m_Header[l_Pos+1]<<8 | m_Header[l_Pos+2];
+						if(l_Size<3 || l_Pos+l_Size>l_End)
+							return;
+						byte[] l_Data=new byte[l_Size-3];
+						Buffer.BlockCopy(m_Header,l_Pos+3,l_Data,0,l_Data.Length);
+						if((l_Code>>6)==0)
+							m_Elements[l_Code]=Encoding.BigEndianUnicode.GetString(l_Data).TrimEnd('\0');
+						else
+							m_Elements[l_Code]=l_Data;
+						break;
+					case 2:
+						l_Size=2;
+						if(l_Pos+l_Size>l_End)
+							return;
+						m_Elements[l_Code]=m_Header[l_Pos+1];
+						break;
+					default:
+						l_Size=5;
+						if(l_Pos+l_Size>l_End)
+							return;
+						m_Elements[l_Code]=m_Header[l_Pos+1]<<24 | m_Header[l_Pos+2]<<16 | m_Header[l_Pos+3]<<8 | m_Header[l_Pos+4];
+						break;
+				}
+				l_Pos+=l_Size;
+			}
+		}
+
+		/// <summary>
+		/// The maximum packet size in bytes 5 and 6 of a reply to Connect.
+		/// </summary>
+		public int MaxPacketSize
+		{
+			get
+			{
+				if(m_TotalLength<7)
+					return 0;
+				return m_Header[5]<<8 | m_Header[6];
+			}
 		}
 
 		public byte[] BuildFrame()

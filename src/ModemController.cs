@@ -31,6 +31,50 @@ internal sealed partial class ModemController
 	private int m_BaudRate;
 	private ModemSession.MessageSizeClass m_SizeClass;
 
+	// The folder-browsing service UUID F9EC7BC4-953C-11D2-984E-525400DC9E09, sent as the Target
+	// of Connect.
+	private static readonly byte[] s_FolderBrowsing={0xF9,0xEC,0x7B,0xC4,0x95,0x3C,0x11,0xD2,0x98,0x4E,0x52,0x54,0x00,0xDC,0x9E,0x09};
+
+	public ModemController(FrameCodec Transport,AtCommandSender AtSender,ModemSession.MessageSizeClass SizeClass,int BaudRate)
+	{
+		m_ObexTransport=Transport;
+		m_AtSender=AtSender;
+		m_SizeClass=SizeClass;
+		m_BaudRate=BaudRate;
+		m_MaxPacketSize=0x400;
+		m_Packet=new ModemMessage(m_MaxPacketSize);
+		m_ReceivedPacket=new ModemMessage(m_MaxPacketSize);
+	}
+
+	/// <summary>
+	/// Switches the phone to OBEX with AT^SQWE=3 and connects to its folder-browsing service. The
+	/// phone's maximum packet size from the reply limits the frames sent after it.
+	/// </summary>
+	public bool OpenSession()
+	{
+		if(m_ConnectionOpen)
+			return true;
+		if(!m_AtSender.SendCommand("AT^SQWE=3"))
+			return false;
+
+		m_Packet.WriteHeader(ModemMessage.FrameKind.Connect);
+		m_Packet.AddByte((byte)0x10);		//OBEX version 1.0
+		m_Packet.AddByte((byte)0);			//flags
+		m_Packet.AddBigEndian((short)m_MaxPacketSize);
+		m_Packet.WritePayload(ModemMessage.CommandCode.FileName,s_FolderBrowsing);
+		if(SendPacket()!=ModemMessage.ResponseCode.Success)
+		{
+			// A refused Connect leaves the phone in OBEX mode: escape back to AT commands.
+			LeaveDataMode();
+			return false;
+		}
+
+		if(m_ReceivedPacket.MaxPacketSize>=0xFF)
+			m_MaxPacketSize=m_ReceivedPacket.MaxPacketSize;
+		m_ConnectionOpen=true;
+		return true;
+	}
+
 	public bool CloseSession()
 	{
 		if(m_ConnectionOpen)
@@ -47,9 +91,9 @@ internal sealed partial class ModemController
 		int l_Delay;
 		// The guard time around "+++" depends on the session size class. The same delay is used
 		// before and after the escape so the modem takes it as an escape sequence and not as data.
-		if(m_SizeClass==ModemSession.MessageSizeClass.Medium)
+		if(m_SizeClass==ModemSession.MessageSizeClass.Series55)
 			l_Delay=1046;
-		else if(m_SizeClass==ModemSession.MessageSizeClass.Small)
+		else if(m_SizeClass==ModemSession.MessageSizeClass.Series45)
 			l_Delay=921;
 		else
 			l_Delay=1500;

@@ -13,7 +13,11 @@ public partial class ModemSession
         Progress = 1,
         Warning = 2,
         Error = 3,
-        Done = 4
+        Done = 4,
+        Connected = 5,
+        NoResponse = 6,
+        PortUnavailable = 7,
+        WrongDevice = 8
     }
 
     public delegate void StatusChangedHandler(ModemSession.ModemEventKind A_0, string A_1, string A_2);
@@ -23,6 +27,7 @@ public partial class ModemSession
     private delegate bool CheckHandler();
     private delegate bool StringPredicate(string A_0);
     private delegate void FileStreamHandler(FileStream[] A_0, DateTime[] A_1);
+    private delegate void EntriesHandler(MessageListReader.MessageComparer[] A_0);
 
     public sealed class ModemNotifications
     {
@@ -63,6 +68,7 @@ public partial class ModemSession
     private ModemSession.CheckHandler resumeHandler;
     private ModemSession.StringPredicate openHandler;
     private ModemSession.ActionHandler cancelHandler;
+    private ModemSession.EntriesHandler deleteHandler;
     private FrameCodec codec;
     private AtCommandSender atSender;
     private ModemController controller;
@@ -75,6 +81,146 @@ public partial class ModemSession
     private ModemSession.MessageSizeClass sizeClass;
     private ModemSession.OperationResult result;
     private string identity;
+
+    public ModemSession()
+    {
+        this.progressHandler = new ModemSession.ReceiveEvents(this.ConnectPort);
+        this.beginHandler = new ModemSession.ActionHandler(this.OpenRoot);
+        this.checkHandler = new ModemSession.ActionHandler(this.OpenParent);
+        this.sendFilesHandler = new ModemSession.FileStreamHandler(this.SendFilesCore);
+        this.spareHandler = new ModemSession.ActionHandler(this.Idle);
+        this.pauseHandler = new ModemSession.ActionHandler(this.Idle);
+        this.commandHandler = new ModemSession.SendCommandHandler(this.SendAndReturn);
+        this.resumeHandler = new ModemSession.CheckHandler(this.CheckConnection);
+        this.openHandler = new ModemSession.StringPredicate(this.SendRequest);
+        this.cancelHandler = new ModemSession.ActionHandler(this.Idle);
+        this.deleteHandler = new ModemSession.EntriesHandler(this.DeleteEntries);
+        this.codec = new FrameCodec();
+        this.atSender = new AtCommandSender(this.codec);
+        AppResources.atSender = this.atSender;
+        this.listReader = new MessageListReader();
+        this.state = ConnectionState.Rs232;
+    }
+
+    /// <summary>
+    /// Opens the port (19200 baud with the low speed setting, else 115200), checks that a Siemens
+    /// phone answers, reads its model, IMEI and address book, and makes the OBEX controller.
+    /// </summary>
+    public ModemSession.ModemEventKind Connect(int A_0)
+    {
+        int baudRate = AppSettings.GetBool(523089614) ? 19200 : 115200;
+        if (!this.codec.Open(A_0, baudRate))
+        {
+            return ModemSession.ModemEventKind.PortUnavailable;
+        }
+        if (this.atSender.Execute("AT", 1000) != AtCommandSender.Response.Ok)
+        {
+            this.codec.Close();
+            return ModemSession.ModemEventKind.NoResponse;
+        }
+        this.result = ModemSession.OperationResult.Success;
+        this.sender = this.ReadAnswer("AT+CGMI");
+        if (this.sender == null || this.sender.ToUpper().IndexOf("SIEMENS") == -1)
+        {
+            this.codec.Close();
+            return ModemSession.ModemEventKind.WrongDevice;
+        }
+        this.sizeText = this.ReadAnswer("AT+CGMM");
+        if (this.sizeText == null)
+        {
+            this.sizeText = string.Empty;
+        }
+        this.DetectSizeClass();
+        this.identity = this.ReadAnswer("AT+CGSN");
+        if (this.identity == null)
+        {
+            this.identity = string.Empty;
+        }
+        this.ReadAddressBook();
+        this.controller = new ModemController(this.codec, this.atSender, this.sizeClass, baudRate);
+        this.connected = true;
+        this.state = ConnectionState.Rs232;
+        return ModemSession.ModemEventKind.Connected;
+    }
+
+    /// <summary>
+    /// Sends a command and returns its first answer line (not the echo, not the result), or null
+    /// when it failed; a failure is kept in result.
+    /// </summary>
+    private string ReadAnswer(string A_0)
+    {
+        AtCommandSender.Response response = this.atSender.Execute(A_0, 5000);
+        if (response != AtCommandSender.Response.Ok)
+        {
+            this.result = response == AtCommandSender.Response.Timeout ? ModemSession.OperationResult.Timeout : ModemSession.OperationResult.Failed;
+            return null;
+        }
+        string[] lines = this.atSender.ReadLines();
+        for (int i = 0; i < lines.Length - 1; i++)
+        {
+            if (lines[i] != A_0)
+            {
+                return lines[i].Trim();
+            }
+        }
+        return string.Empty;
+    }
+
+    /// <summary>
+    /// Fills TextCodec from the lines +CPBR: index,"number",type,"name"; type 145 is an
+    /// international number, which gets its "+".
+    /// </summary>
+    private void ReadAddressBook()
+    {
+        TextCodec.Clear();
+        string range = this.ReadAnswer("AT+CPBR=?");
+        if (range == null || range.IndexOf('(') == -1)
+        {
+            return;
+        }
+        int open = range.IndexOf('(');
+        int close = range.IndexOf(')', open);
+        string[] bounds = range.Substring(open + 1, close - open - 1).Split('-');
+        if (this.ReadAnswer("AT+CPBR=" + bounds[0] + "," + bounds[bounds.Length - 1]) == null)
+        {
+            return;
+        }
+        foreach (string line in this.atSender.ReadLines())
+        {
+            if (!line.StartsWith("+CPBR: "))
+            {
+                continue;
+            }
+            int numberStart = line.IndexOf('"') + 1;
+            int numberEnd = line.IndexOf('"', numberStart);
+            int nameStart = line.IndexOf('"', numberEnd + 1) + 1;
+            int nameEnd = line.LastIndexOf('"');
+            if (numberStart == 0 || numberEnd == -1 || nameStart == 0 || nameEnd < nameStart)
+            {
+                continue;
+            }
+            string number = line.Substring(numberStart, numberEnd - numberStart);
+            string type = line.Substring(numberEnd + 2, nameStart - numberEnd - 4).Trim();
+            if (type == "145" && !number.StartsWith("+"))
+            {
+                number = "+" + number;
+            }
+            TextCodec.AddName(number, line.Substring(nameStart, nameEnd - nameStart));
+        }
+    }
+
+    private void ConnectPort(int A_0)
+    {
+        this.Connect(A_0);
+    }
+
+    private void DeleteEntries(MessageListReader.MessageComparer[] A_0)
+    {
+        foreach (MessageListReader.MessageComparer entry in A_0)
+        {
+            this.controller.SendCommand(entry.Name);
+        }
+    }
     /// <summary>
     /// Takes the first digit run in sizeText. One digit is read as a series, e.g. "6" becomes 65; a
     /// larger number is bucketed at 55 and 65. Having no digit at all makes int.Parse throw.
@@ -144,7 +290,7 @@ public partial class ModemSession
         // ApplyMode reads the old state, so it runs before the transport is shut down; state
         // itself is not set to Closed here.
         this.ApplyMode(ConnectionState.Closed);
-        this.codec.xr();
+        this.codec.Close();
         this.controller = null;
         this.connected = false;
     }
@@ -174,7 +320,7 @@ public partial class ModemSession
         {
             return;
         }
-        this.pending = this.lk.BeginInvoke(A_0, null, null);
+        this.pending = this.deleteHandler.BeginInvoke(A_0, null, null);
     }
 
     public bool SendCommand(string A_0)
@@ -334,13 +480,13 @@ public partial class ModemSession
             case ConnectionState.Rs232:
                 // The AT^SQWE value selects the link protocol: 0 for the RS-232 AT mode, 1 for
                 // BFB.
-                this.atSender.ᜁ("AT^SQWE=0");
+                this.atSender.SendCommand("AT^SQWE=0");
                 break;
             case ConnectionState.Bfb:
-                this.atSender.ᜁ("AT^SQWE=1");
+                this.atSender.SendCommand("AT^SQWE=1");
                 break;
             case ConnectionState.Obex:
-                this.controller.ᜁ();
+                this.controller.OpenSession();
                 break;
         }
     }
