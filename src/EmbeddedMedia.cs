@@ -11,7 +11,7 @@ public partial struct EmbeddedMedia
 	static EmbeddedMedia()
 	{
 		System.Drawing.Bitmap firstbitmap = new System.Drawing.Bitmap( AppResources.ResourceAssembly.GetManifestResourceStream("FF946691"));
-		System.IO.Stream tempStream = new System.IO.MemoryStream();
+		System.IO.Stream tempStream;
 		System.Drawing.Bitmap secondbitmap;
 
 		string part1 = @"{\pict\wmetafile8\picwgoal900\pichgoal900 0100090000035315000000003915000000000400000003010800050000000c02c4ff3c00050000000b020000000039150000410b2000cc003c003c0000000000c4ff3c0000000000";
@@ -25,8 +25,8 @@ public partial struct EmbeddedMedia
 				// The strip image is cut into 15 frames, each 60x60, from x = 0 up to x = 840.
 				secondbitmap = firstbitmap.Clone( new System.Drawing.Rectangle(g*60, 0, 60,60), System.Drawing.Imaging.PixelFormat.Format24bppRgb);
 
-				// The stream is never reset, so each frame's hex comes from a stream that already
-				// holds the earlier frames.
+				// Each frame is saved into a stream of its own, so its hex holds that frame alone.
+				tempStream = new System.IO.MemoryStream();
 				secondbitmap.Save(tempStream, codecs[0], null );
 				WMaFEnd[g] = part1+PduCodec.StreamToHexString(tempStream)+"020000000000}";
 				g++;
@@ -83,6 +83,19 @@ public partial struct EmbeddedMedia
 			ev.Value = new byte[ev.Length];
 			Array.Copy(data, i, ev.Value, 0, ev.Length);
 			return true;
+		}
+		return false;
+	}
+
+	/// <summary>
+	/// Finds the first header element of the given type (IEI) and reads it into ev.
+	/// </summary>
+	public bool FindEntry(int Type, ref ClipEntry ev)
+	{
+		for (int q = 0; TryReadEntry(q, ref ev); q++)
+		{
+			if (ev.Type == Type)
+				return true;
 		}
 		return false;
 	}

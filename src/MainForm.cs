@@ -186,20 +186,20 @@ class MainForm : Form
         {
             builder.Length = 0;
             builder.Append("Сегмент ");
-            builder.Append(smsFile.GetSegment(i).PartNumber());
+            builder.Append(smsFile.GetSegment(i).PartNumber);
 
             // The reference number, shown as four hex digits, is added only when the message has
             // more than one part, to tell segments of different messages apart.
             if (smsFile.PartCount() > 1)
             {
                 builder.Append(" {");
-                builder.Append(smsFile.GetSegment(i).ReferenceNumber().ToString("X4"));
+                builder.Append(smsFile.GetSegment(i).ConcatReference.ToString("X4"));
                 builder.Append("}");
             }
 
             // Per-segment status codes exist only for format 0; other formats list the segment
             // number alone.
-            if ((int)smsFile.GetFormat() == 0)
+            if (smsFile.GetMessageType() != SmsFile.MessageType.Memory)
             {
                 string status;
 
@@ -254,11 +254,11 @@ class MainForm : Form
 
         if (this.formatAddress)
         {
-            this.addressBox.Text = TextCodec.FormatNumber(smsFile.GetSegment(segmentIndex).Address());
+            this.addressBox.Text = TextCodec.FormatNumber(smsFile.GetSegment(segmentIndex).Address);
         }
         else
         {
-            this.addressBox.Text = smsFile.GetSegment(segmentIndex).Address();
+            this.addressBox.Text = smsFile.GetSegment(segmentIndex).Address;
         }
 
         this.addressLabel.Text = this.addressBox.Text;
@@ -288,7 +288,7 @@ class MainForm : Form
         }
         else if (smsFile.GetMessageType() != SmsFile.MessageType.Memory)
         {
-            displayName = smsFile.GetSource().Name;
+            displayName = smsFile.GetEntry().Name;
         }
         else
         {
@@ -566,7 +566,7 @@ class MainForm : Form
 
     private void DescribeDataCoding()
     {
-        SmsPdu.PduStatus coding = smsFile.GetSegment(segmentIndex).DataCoding();
+        SmsPdu.PduStatus coding = smsFile.GetSegment(segmentIndex).Status;
         bool hasClass = false;
         bool isWaiting = false;
 
@@ -686,19 +686,19 @@ class MainForm : Form
 
         // Обработка битовых флажков
 
-        this.codingFlag0Box.Checked = ((coding.flags & 1) != 0);
-        this.codingFlag1Box.Checked = ((coding.flags & 2) != 0);
-        this.codingFlag2Box.Checked = ((coding.flags & 4) != 0);
-        this.codingFlag3Box.Checked = ((coding.flags & 8) != 0);
-        this.codingFlag4Box.Checked = ((coding.flags & 16) != 0);
-        this.codingFlag5Box.Checked = ((coding.flags & 32) != 0);
-        this.codingFlag6Box.Checked = ((coding.flags & 64) != 0);
-        this.codingFlag7Box.Checked = ((coding.flags & 128) != 0);
+        this.codingFlag0Box.Checked = ((coding.value & 1) != 0);
+        this.codingFlag1Box.Checked = ((coding.value & 2) != 0);
+        this.codingFlag2Box.Checked = ((coding.value & 4) != 0);
+        this.codingFlag3Box.Checked = ((coding.value & 8) != 0);
+        this.codingFlag4Box.Checked = ((coding.value & 16) != 0);
+        this.codingFlag5Box.Checked = ((coding.value & 32) != 0);
+        this.codingFlag6Box.Checked = ((coding.value & 64) != 0);
+        this.codingFlag7Box.Checked = ((coding.value & 128) != 0);
     }
 
     private void DescribeHeader()
     {
-        SmsPdu.PduHeader header = smsFile.GetSegment(segmentIndex).Header();
+        SmsPdu.PduHeader header = smsFile.GetSegment(segmentIndex).Header;
 
         // Тип PDU
 
@@ -770,7 +770,7 @@ class MainForm : Form
             case 1:
                 // The extension is chosen from the first segment: .smo for a submitted message,
                 // .smi for anything else.
-                if (smsFile.GetSegment(0).Header().MessageType() != SmsPdu.MessageType.Submit)
+                if (smsFile.GetSegment(0).Header.MessageType() != SmsPdu.MessageType.Submit)
                 {
                     extension = ".smi";
                 }
@@ -803,10 +803,10 @@ class MainForm : Form
         this.ShowAddress();
 
         // Дата сегмента
-        if (smsFile.GetSegment(segmentIndex).Timestamp() != DateTime.MinValue)
+        if (smsFile.GetSegment(segmentIndex).Timestamp != DateTime.MinValue)
         {
             this.pduDateBox.Enabled = true;
-            this.pduDateBox.Text = smsFile.GetSegment(segmentIndex).Timestamp().ToString("dd.MM.yyyy в HH:mm:ss");
+            this.pduDateBox.Text = smsFile.GetSegment(segmentIndex).Timestamp.ToString("dd.MM.yyyy в HH:mm:ss");
         }
         else
         {
@@ -815,7 +815,7 @@ class MainForm : Form
         }
 
         // Дата файла
-        if ((int)smsFile.GetFormat() == 0 && smsFile.GetTimestamp() != DateTime.MinValue)
+        if (smsFile.GetMessageType() != SmsFile.MessageType.Memory && smsFile.GetTimestamp() != DateTime.MinValue)
         {
             this.fileDateBox.Enabled = true;
             this.fileDateBox.Text = smsFile.GetTimestamp().ToString("dd.MM.yyyy в HH:mm:ss");
@@ -826,7 +826,7 @@ class MainForm : Form
             this.fileDateBox.Text = "< не доступно >";
         }
 
-        this.serviceCenterBox.Text = smsFile.GetSegment(segmentIndex).ServiceCenter();
+        this.serviceCenterBox.Text = smsFile.GetSegment(segmentIndex).ServiceCenter;
 
         this.DescribeHeader();
         this.DescribeDataCoding();
@@ -840,7 +840,7 @@ class MainForm : Form
 
         DateTime time = DateTime.MinValue;
 
-        if ((int)smsFile.GetFormat() == 0)
+        if (smsFile.GetMessageType() != SmsFile.MessageType.Memory)
         {
             time = smsFile.GetTimestamp();
         }
@@ -849,7 +849,7 @@ class MainForm : Form
         // index.
         if (time == DateTime.MinValue)
         {
-            time = smsFile.GetSegment(-1).Timestamp();
+            time = smsFile.GetSegment(-1).Timestamp;
         }
 
         if (time != DateTime.MinValue)
@@ -876,7 +876,7 @@ class MainForm : Form
         this.pduDateBox.Enabled = false;
         this.pduDateBox.Text = "< не доступно >";
 
-        if ((int)smsFile.GetFormat() == 0 && smsFile.GetTimestamp() != DateTime.MinValue)
+        if (smsFile.GetMessageType() != SmsFile.MessageType.Memory && smsFile.GetTimestamp() != DateTime.MinValue)
         {
             this.dateLabel.Text = smsFile.GetTimestamp().ToString(MessageExporter.HtmlTimeFormat);
         }
@@ -888,7 +888,7 @@ class MainForm : Form
         this.addressCaptionLabel.Text = "Получатель";
         this.timeCaptionLabel.Text = "Сохранено";
         this.validityLabel.Enabled = true;
-        this.validityLabel.Text = RussianUnitFormatter.FormatDuration(smsFile.GetSegment(segmentIndex).ValidityPeriod());
+        this.validityLabel.Text = RussianUnitFormatter.FormatDuration(smsFile.GetSegment(segmentIndex).Validity);
     }
 
     private void segmentComboBox_SelectedIndexChanged(object sender, EventArgs e)
@@ -898,7 +898,7 @@ class MainForm : Form
 
         // Status reports reuse the deliver field set; any other type leaves the fields from the
         // previous segment.
-        switch (smsFile.GetSegment(segmentIndex).Header().MessageType())
+        switch (smsFile.GetSegment(segmentIndex).Header.MessageType())
         {
             case SmsPdu.MessageType.Submit:
                 this.ShowSubmitFields();
@@ -979,7 +979,7 @@ class MainForm : Form
                         break;
 
                     case 1:
-                        AppResources.ListForm.SelectPrevious();
+                        AppResources.ListForm.SelectPreviousItem();
                         break;
                 }
                 break;
@@ -1003,7 +1003,7 @@ class MainForm : Form
                         break;
 
                     case 1:
-                        AppResources.ListForm.SelectNext();
+                        AppResources.ListForm.SelectNextItem();
                         break;
                 }
                 break;

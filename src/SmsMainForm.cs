@@ -105,7 +105,7 @@ internal partial class SmsMainForm : Form
 
         toolBar.ShowToolTips = AppSettings.GetBool(-1495527325);
 
-        if (session.IsConnected() && (currentTask == null || currentTask.IsCompleted))
+        if (session.IsConnected && (currentTask == null || currentTask.IsCompleted))
         {
             bool oldDecode = decodeAddresses;
             decodeAddresses = AppSettings.GetBool(-1589315514);
@@ -332,18 +332,18 @@ internal partial class SmsMainForm : Form
 
         connectButton.Enabled = true;
         StringBuilder phoneName = new StringBuilder();
-        phoneName.Append(session.Sender());
+        phoneName.Append(session.Sender);
         phoneName.Append(" ");
-        phoneName.Append(session.SizeText());
-        switch (session.GetOperationResult())
+        phoneName.Append(session.SizeText);
+        switch (session.Result)
         {
-            case ModemSession.OperationResult.Basic:
+            case ModemSession.OperationResult.Success:
                 phoneStatus.SetImageIndex(12);
                 break;
-            case ModemSession.OperationResult.Extended:
+            case ModemSession.OperationResult.Timeout:
                 phoneStatus.SetImageIndex(14);
                 break;
-            case ModemSession.OperationResult.Limited:
+            case ModemSession.OperationResult.Cancelled:
                 phoneStatus.SetImageIndex(15);
                 break;
             default:
@@ -355,19 +355,19 @@ internal partial class SmsMainForm : Form
 
         if (AppSettings.GetBool(-1227230443))
         {
-            AppResources.GetAtSender().Send("AT+CCLK=\"" + DateTime.Now.ToString("yy\\/MM\\/dd,HH:mm:ss") + "\"");
+            AppResources.GetAtSender().SendCommand("AT+CCLK=\"" + DateTime.Now.ToString("yy\\/MM\\/dd,HH:mm:ss") + "\"");
             Thread.Sleep(250);
         }
-        AppResources.GetAtSender().Send("AT+CPMS=MT");
+        AppResources.GetAtSender().SendCommand("AT+CPMS=MT");
 
         bool synchronize;
-        if (PhoneRegistry.Contains(session.GetPhoneId()))
+        if (PhoneRegistry.Contains(session.Identity))
         {
             synchronize = AppSettings.GetBool(1056589954);
         }
         else
         {
-            PhoneRegistry.Register(session.Sender() + " " + session.SizeText(), session.GetPhoneId());
+            PhoneRegistry.Register(session.Sender + " " + session.SizeText, session.Identity);
             synchronize = MessageBox.Show(this, "Телефон подключен первый раз.\nСоздать архивные копии сообщений?", "Синхронизация", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes;
         }
 
@@ -421,7 +421,7 @@ internal partial class SmsMainForm : Form
             flags |= 256;
 
         syncDialogTask = syncDialogWorker.BeginInvoke(null, null);
-        PhoneRegistry.PhoneEntry entry = PhoneRegistry.GetEntry(session.GetPhoneId());
+        PhoneRegistry.PhoneEntry entry = PhoneRegistry.GetEntry(session.Identity);
         int total = 0;
         if (!LoadAllFolders(dialog, flags))
         {
@@ -452,7 +452,7 @@ internal partial class SmsMainForm : Form
     {
         selectedMessage = (SmsFile)messageList.Items[openedIndex].Tag;
         if (EnsureMessageLoaded(selectedMessage))
-            AppResources.MessageWindow.ShowMessage(selectedMessage);
+            AppResources.MessageWindow.LoadSmsFile(selectedMessage);
     }
 
     private void StartShowSelected()
@@ -524,7 +524,7 @@ internal partial class SmsMainForm : Form
     {
         ArrayList result = new ArrayList(120);
         bool unreadDone = folderIndex != 0;
-        session.SetConnectionState(ModemSession.ConnectionState.AtCommands);
+        session.State = ModemSession.ConnectionState.Rs232;
         bool ok;
         switch (folderIndex >> 1)
         {
@@ -561,12 +561,12 @@ internal partial class SmsMainForm : Form
         {
             SmsFile message = (SmsFile)list[i];
             string address = decodeAddresses
-                ? TextCodec.Decode(message.GetPart(0).GetAddress())
-                : message.GetPart(0).GetAddress();
+                ? TextCodec.FormatNumber(message.GetSegment(0).Address)
+                : message.GetSegment(0).Address;
             ListViewItem item = new ListViewItem(address);
             string date = message.GetStatus() > 1
                 ? string.Empty
-                : message.GetPart(-1).GetTimestamp().ToString(MessageExporter.XmlTimeFormat);
+                : message.GetSegment(-1).Timestamp.ToString(MessageExporter.XmlTimeFormat);
             item.SubItems.Add(date);
             message.SetTransform(reverseTranslit ? textTransform : null);
             item.SubItems.Add(message.GetPreview());
@@ -581,7 +581,7 @@ internal partial class SmsMainForm : Form
                     item.ImageIndex = 8;
                     break;
             }
-            if (message.GetPartCount() < message.GetTotalParts())
+            if (message.SegmentCount() < message.PartCount())
                 item.ImageIndex = item.ImageIndex + 2;
             item.Tag = message;
             messageList.Items.Add(item);
@@ -595,12 +595,12 @@ internal partial class SmsMainForm : Form
         for (int i = 0; i < count; i++)
         {
             SmsFile message = (SmsFile)list[i];
-            MessageListReader.MessageComparer entry = message.GetFileEntry();
-            ListViewItem item = new ListViewItem(entry.FileName.Substring(0, entry.FileName.Length - 4));
-            item.SubItems.Add(entry.Time.ToString(MessageExporter.XmlTimeFormat));
+            MessageListReader.MessageComparer entry = message.GetEntry();
+            ListViewItem item = new ListViewItem(entry.Name.Substring(0, entry.Name.Length - 4));
+            item.SubItems.Add(entry.ModificationTime.ToString(MessageExporter.XmlTimeFormat));
             message.SetTransform(reverseTranslit ? textTransform : null);
             item.SubItems.Add(RussianUnitFormatter.FormatSize(entry.Size));
-            item.ImageIndex = entry.FileName.EndsWith("i") ? 7 : 8;
+            item.ImageIndex = entry.Name.EndsWith("i") ? 7 : 8;
             item.BackColor = (i & 1) == 0 ? Color.Transparent : Color.FromArgb(10, 0, 0, 0);
             item.Tag = message;
             messageList.Items.Add(item);
@@ -609,7 +609,7 @@ internal partial class SmsMainForm : Form
 
     private void DeleteSelected()
     {
-        if (session.IsConnected()
+        if (session.IsConnected
             && messageList.SelectedItems.Count > 0
             && currentTask.IsCompleted
             && MessageBox.Show("Сообщения удаляются безвозвратно. Продолжить?", string.Empty, MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) == DialogResult.Yes)
@@ -665,7 +665,7 @@ internal partial class SmsMainForm : Form
     private void SelectCurrentFolder()
     {
         suppressTreeSelect = true;
-        if ((int)session.GetModel() < 55 && folderTree.SelectedNode.Parent.Index > 0)
+        if ((int)session.SizeClass < 55 && folderTree.SelectedNode.Parent.Index > 0)
             folderTree.SelectedNode = folderTree.Nodes[0].Nodes[folderIndex >> 1];
         suppressTreeSelect = false;
         RefreshList(false);
@@ -673,7 +673,7 @@ internal partial class SmsMainForm : Form
 
     private bool ChangeToPhoneFolder()
     {
-        string path = session.GetSizeClass() == ModemSession.MessageSizeClass.Legacy
+        string path = session.SizeClass == ModemSession.MessageSizeClass.Series55
             ? "Sms\\"
             : "Data\\Sms Archive\\";
         phoneDirectory = (folderIndex >> 1) + 1;
@@ -709,21 +709,21 @@ internal partial class SmsMainForm : Form
 
     private bool EnsureMessageLoaded(SmsFile message)
     {
-        if (message.GetPartCount() > 0)
+        if (message.SegmentCount() > 0)
             return true;
-        if (!session.IsConnected())
+        if (!session.IsConnected)
             return false;
-        if ((int)message.GetOrigin() != 0)
+        if (message.GetMessageType() != SmsFile.MessageType.Archive)
             return false;
 
         bool firstAccess = phoneDirectory == 0;
         if (firstAccess)
-            session.SetConnectionState(ModemSession.ConnectionState.FileTransfer);
+            session.State = ModemSession.ConnectionState.Obex;
         if (phoneDirectory != (folderIndex >> 1) + 1)
             ChangeToPhoneFolder();
 
         MemoryStream stream = new MemoryStream();
-        session.ReadFile(message.GetFileEntry().FileName, stream);
+        session.SendStreamContent(message.GetEntry().FileName, stream);
         if (firstAccess)
             statusPanel.EndProgress();
         if (stream.Length <= 0L)
@@ -773,21 +773,21 @@ internal partial class SmsMainForm : Form
         for (int i = 0; i < messages.Count; i++)
         {
             SmsFile message = (SmsFile)messages[i];
-            int total = message.GetTotalParts();
+            int total = message.PartCount();
             if (total <= 1)
                 continue;
 
             parts.Clear();
-            parts.Add(message.GetPart(0).GetPartNumber(), message);
-            int reference = message.GetPart(0).GetReference();
+            parts.Add(message.GetSegment(0).PartNumber, message);
+            int reference = message.GetSegment(0).ConcatReference;
             for (int j = i + 1; parts.Count < total && j < messages.Count; j++)
             {
                 SmsFile other = (SmsFile)messages[j];
-                if (other.GetPart(0).GetReference() != reference)
+                if (other.GetSegment(0).ConcatReference != reference)
                     continue;
-                if (parts.ContainsKey(other.GetPart(0).GetPartNumber()))
+                if (parts.ContainsKey(other.GetSegment(0).PartNumber))
                     continue;
-                parts.Add(other.GetPart(0).GetPartNumber(), other);
+                parts.Add(other.GetSegment(0).PartNumber, other);
                 messages.RemoveAt(j--);
             }
 
@@ -802,7 +802,7 @@ internal partial class SmsMainForm : Form
     {
         int savedFolder = folderIndex;
         bool phoneDone = (flags & 1) == 0;
-        bool archivesDone = (flags & 16) == 0 || (int)session.GetModel() < 55;
+        bool archivesDone = (flags & 16) == 0 || (int)session.SizeClass < 55;
         bool reload = (flags & 256) == 0;
         bool result = false;
 
@@ -929,7 +929,7 @@ internal partial class SmsMainForm : Form
             Visible = false;
             AppResources.MessageWindow.Close();
         }
-        if (session.IsConnected())
+        if (session.IsConnected)
             session.CloseSession();
     }
 
@@ -1001,7 +1001,7 @@ internal partial class SmsMainForm : Form
         }
 
         TreeNode parent = e.Node.Parent;
-        if (session.IsConnected() && (int)session.GetModel() < 55 && parent.Index > 0)
+        if (session.IsConnected && (int)session.SizeClass < 55 && parent.Index > 0)
         {
             e.Cancel = true;
             return;
@@ -1011,7 +1011,7 @@ internal partial class SmsMainForm : Form
             SetListBackground(e.Node.Parent.Index);
 
         folderIndex = e.Node.Index << 1 | e.Node.Parent.Index;
-        if (session.IsConnected())
+        if (session.IsConnected)
             StartRefresh();
     }
 
@@ -1022,21 +1022,21 @@ internal partial class SmsMainForm : Form
         {
             case 0:
                 connectButton.Enabled = false;
-                if (session.IsConnected())
+                if (session.IsConnected)
                     StartDisconnect();
                 else
                     StartConnect();
                 return;
             case 1:
-                if (session.IsConnected())
+                if (session.IsConnected)
                     StartSync();
                 return;
             case 3:
-                if (session.IsConnected())
+                if (session.IsConnected)
                     StartRefreshForced();
                 return;
             case 4:
-                if (session.IsConnected())
+                if (session.IsConnected)
                     DeleteSelected();
                 return;
             case 6:
@@ -1057,7 +1057,7 @@ internal partial class SmsMainForm : Form
                 return;
             case 8:
                 reverseTranslit = translitButton.Pushed;
-                if (session.IsConnected() && (currentTask == null || currentTask.IsCompleted))
+                if (session.IsConnected && (currentTask == null || currentTask.IsCompleted))
                 {
                     RebuildList();
                     ShowSelectedMessage();
@@ -1067,12 +1067,12 @@ internal partial class SmsMainForm : Form
                 AppResources.GetExportForm().ShowDialog(this);
                 return;
             case 11:
-                AppResources.GetArchivesForm().SetPhone(session.GetPhoneId());
+                AppResources.GetArchivesForm().SetPhone(session.Identity);
                 AppResources.GetArchivesForm().Visible = true;
                 return;
             case 12:
                 Visible = false;
-                AppResources.MessageWindow.SetMode(0);
+                AppResources.MessageWindow.SetViewMode(0);
                 AppResources.MessageWindow.Visible = true;
                 return;
         }
@@ -1085,7 +1085,7 @@ internal partial class SmsMainForm : Form
 
     public void SelectPreviousItem()
     {
-        if (!session.IsConnected() || openedIndex == -1)
+        if (!session.IsConnected || openedIndex == -1)
             return;
         if (openedIndex > 0)
             openedIndex--;
@@ -1096,7 +1096,7 @@ internal partial class SmsMainForm : Form
 
     public void SelectNextItem()
     {
-        if (!session.IsConnected() || openedIndex == -1)
+        if (!session.IsConnected || openedIndex == -1)
             return;
         if (openedIndex + 1 < messageList.Items.Count)
             openedIndex++;
@@ -1107,7 +1107,7 @@ internal partial class SmsMainForm : Form
 
     public ArrayList GetAllMessages(IDataSink sink, int flags)
     {
-        if (!session.IsConnected() || !LoadAllFolders(sink, flags))
+        if (!session.IsConnected || !LoadAllFolders(sink, flags))
         {
             sink.Flush();
             return null;
@@ -1130,7 +1130,7 @@ internal partial class SmsMainForm : Form
 
     public ArrayList GetSelectedMessages(IDataSink sink, int flags)
     {
-        if (!session.IsConnected())
+        if (!session.IsConnected)
         {
             sink.Flush();
             return null;
@@ -1145,7 +1145,7 @@ internal partial class SmsMainForm : Form
         {
             SmsFile message = (SmsFile)messageList.SelectedItems[i].Tag;
             result.Add(message);
-            if ((int)message.GetOrigin() == 0)
+            if (message.GetMessageType() == SmsFile.MessageType.Archive)
                 EnsureMessageLoaded(message);
             sink.Step();
         }

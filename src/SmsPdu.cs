@@ -107,13 +107,13 @@ public partial class SmsPdu
                 {
                     // 16 under this mask means an international number, shown with a leading "+".
                     case 16:
-                        return "+" + PduCodec.ᜁ(-1, array);
+                        return "+" + PduCodec.DecodeSemiOctets(-1, array);
                     // 80 means an alphanumeric sender name packed as GSM 7-bit text, decoded to
                     // the end of the array.
                     case 80:
                         return PduCodec.DecodeGsm7Text(-1, array);
                     default:
-                        return PduCodec.ᜁ(-1, array);
+                        return PduCodec.DecodeSemiOctets(-1, array);
                 }
             }
             return string.Empty;
@@ -338,6 +338,22 @@ public partial class SmsPdu
     private int index;
     private byte[] rawData;
     private int size;
+    private BitReader at = new BitReader();
+    private ClipEntry la;
+
+    /// <summary>
+    /// Reads one PDU, its service-centre field first, as the phone lists it; RawData keeps the
+    /// bytes the PDU took, without anything after it.
+    /// </summary>
+    public SmsPdu(Stream A_0)
+    {
+        BinaryReader reader = new BinaryReader(A_0);
+        long start = A_0.Position;
+        this.ReadPdu(reader);
+        this.size = (int)(A_0.Position - start);
+        A_0.Position = start;
+        this.rawData = reader.ReadBytes(this.size);
+    }
 
     private int GetSeptetFillBits(int A_0)
     {
@@ -378,18 +394,18 @@ public partial class SmsPdu
         }
         else if (this.header.HasMore())
         {
-            this.at.ᜀ(this.userData);
+            this.at.Load(this.userData);
             // With a header, the septets begin after the header plus its length octet and any fill
             // bits, so those bits are skipped before decoding.
             this.userDataSize = this.GetSeptetFillBits(this.userDataHeader.length + 1);
             if (this.userDataSize > 0)
             {
-                this.at.ᜀ(this.userDataSize);
+                this.at.Skip(this.userDataSize);
             }
             this.userDataSize = PduCodec.CalculateSeptetCount(this.userDataHeader.length + 1, PduCodec.EncodingUnit.Octet);
             // The septet length field includes the header, so the septets it takes are removed
             // from the character count.
-            text = PduCodec.DecodeGsm7Text((int)this.userDataLength - this.userDataSize, this.at.ᜀ());
+            text = PduCodec.DecodeGsm7Text((int)this.userDataLength - this.userDataSize, this.at.ReadRemaining());
         }
         else
         {
@@ -522,6 +538,14 @@ public partial class SmsPdu
         }
     }
 
+    public EmbeddedMedia UserDataHeader
+    {
+        get
+        {
+            return this.userDataHeader;
+        }
+    }
+
     public SmsPdu.PduStatus Status
     {
         get
@@ -548,16 +572,14 @@ public partial class SmsPdu
         {
             if (this.header.HasMore())
             {
-                if (this.userDataHeader.GetFrameImage(8))
+                if (this.userDataHeader.FindEntry(8, ref this.la))
                 {
-                    this.userDataHeader.TryReadEntry(8, ref this.la);
-                    // Example: ry[0]=0x34, ry[1]=0x12 gives 0x1234.
-                    return (int)(this.la.ry[0] | this.la.ry[1] << 8);
+                    // Example: Value[0]=0x34, Value[1]=0x12 gives 0x1234.
+                    return (int)(this.la.Value[0] | this.la.Value[1] << 8);
                 }
-                if (this.userDataHeader.GetFrameImage(0))
+                if (this.userDataHeader.FindEntry(0, ref this.la))
                 {
-                    this.userDataHeader.TryReadEntry(0, ref this.la);
-                    return (int)this.la.ry[0];
+                    return (int)this.la.Value[0];
                 }
             }
             return -1;
@@ -574,15 +596,13 @@ public partial class SmsPdu
         {
             if (this.header.HasMore())
             {
-                if (this.userDataHeader.GetFrameImage(8))
+                if (this.userDataHeader.FindEntry(8, ref this.la))
                 {
-                    this.userDataHeader.TryReadEntry(8, ref this.la);
-                    return (int)this.la.ry[2];
+                    return (int)this.la.Value[2];
                 }
-                if (this.userDataHeader.GetFrameImage(0))
+                if (this.userDataHeader.FindEntry(0, ref this.la))
                 {
-                    this.userDataHeader.TryReadEntry(0, ref this.la);
-                    return (int)this.la.ry[1];
+                    return (int)this.la.Value[1];
                 }
             }
             return 1;
@@ -595,15 +615,13 @@ public partial class SmsPdu
         {
             if (this.header.HasMore())
             {
-                if (this.userDataHeader.GetFrameImage(8))
+                if (this.userDataHeader.FindEntry(8, ref this.la))
                 {
-                    this.userDataHeader.TryReadEntry(8, ref this.la);
-                    return (int)this.la.ry[3];
+                    return (int)this.la.Value[3];
                 }
-                if (this.userDataHeader.GetFrameImage(0))
+                if (this.userDataHeader.FindEntry(0, ref this.la))
                 {
-                    this.userDataHeader.TryReadEntry(0, ref this.la);
-                    return (int)this.la.ry[2];
+                    return (int)this.la.Value[2];
                 }
             }
             return 1;

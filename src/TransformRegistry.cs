@@ -149,6 +149,16 @@ internal partial class TransformRegistry
 											   };
 		protected System.Text.StringBuilder output;
 
+		public TextTransform(string Name, string Variant, string[] Abbreviations, string[] Replacements)
+		{
+			name = Name;
+			variant = Variant;
+			abbreviations = Abbreviations;
+			replacements = Replacements;
+			output = new System.Text.StringBuilder();
+			LanguageID = AppResources.GetLanguageID(GetDisplayName());
+		}
+
 		public string GetDisplayName()
 		{
 			if (variant == null)
@@ -352,6 +362,13 @@ internal partial class TransformRegistry
 
 	private partial class WordCaseTransform : TextTransform
 	{
+		// Upper-case Latin letters and digits that look like Cyrillic capitals.
+		public WordCaseTransform() : base("Латиница как кириллица", null,
+			new string[] { "A", "B", "C", "E", "H", "K", "M", "O", "P", "T", "X", "Y", "3", "4", "6", "0" },
+			new string[] { "А", "В", "С", "Е", "Н", "К", "М", "О", "Р", "Т", "Х", "У", "З", "Ч", "Б", "О" })
+		{
+		}
+
 		public override string Apply(string InputText)
 		{
 			if (!ShouldConvert(InputText))
