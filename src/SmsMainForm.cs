@@ -126,7 +126,7 @@ internal partial class SmsMainForm : Form
     private void OnColorsChanged(object sender, EventArgs e)
     {
         BackColor = ThemeColors.LightestTone;
-        headerBitmap = ThemeColors.ApplyPaletteTheme(AppResources.GetBitmap(""));
+        headerBitmap = ThemeColors.ApplyPaletteTheme(AppResources.GetBitmap("PhoneHeader"));
         SetListBackground(folderIndex & 1);
         messageList.RefreshView(0);
     }
@@ -700,9 +700,9 @@ internal partial class SmsMainForm : Form
     {
         Bitmap background;
         if (archive == 1)
-            background = AppResources.GetBitmap("");
+            background = AppResources.GetBitmap("ArchiveListBackground");
         else
-            background = AppResources.GetBitmap("");
+            background = AppResources.GetBitmap("PhoneListBackground");
         background = ThemeColors.ApplyPaletteTheme(background);
         messageList.SetBackground(background);
     }
