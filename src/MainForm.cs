@@ -104,6 +104,254 @@ class MainForm : Form
 
     // ‐‐‐‐ : Конструктор & инициализация
 
+    public MainForm()
+    {
+        this.InitializeComponent();
+        this.ApplyResources();
+        this.RestoreSettings();
+        this.UpdateMinimumSize(false);
+        this.UpdateTitle();
+
+        AppSettings.AddSettingsChanged(new EventHandler(this.OnSettingsChanged));
+        ThemeColors.AddColorsChanged(new EventHandler(this.OnColorsChanged));
+
+        // The header bitmap must be there before the first paint.
+        this.OnColorsChanged(null, null);
+    }
+
+    private CheckBox CreateFlagBox(GroupPanel panel, int bit, int top, string text)
+    {
+        CheckBox box = new CheckBox();
+        box.AutoCheck = false;
+        box.FlatStyle = FlatStyle.System;
+        box.Location = new Point(10 + (bit & 1) * 160, top + (bit >> 1) * 20);
+        box.Size = new Size(155, 18);
+        box.Text = text;
+        panel.Controls.Add(box);
+        return box;
+    }
+
+    private AlignedLabel CreateLabel(Control parent, int left, int top, int width, string text)
+    {
+        AlignedLabel label = new AlignedLabel();
+        label.Location = new Point(left, top);
+        label.Size = new Size(width, 18);
+        label.Text = text;
+        label.SetTextAlign(ContentAlignment.MiddleLeft);
+        parent.Controls.Add(label);
+        return label;
+    }
+
+    private TextBox CreateBox(Control parent, int top)
+    {
+        TextBox box = new TextBox();
+        box.ReadOnly = true;
+        box.Location = new Point(125, top);
+        box.Size = new Size(195, 20);
+        parent.Controls.Add(box);
+        return box;
+    }
+
+    private void InitializeComponent()
+    {
+        this.components = new Container();
+        this.toolBar = new ToolBarButtonSizer();
+        this.openButton = new ToolBarButton();
+        this.saveButton = new ToolBarButton();
+        this.separatorButton1 = new ToolBarButton();
+        this.previousButton = new ToolBarButton();
+        this.nextButton = new ToolBarButton();
+        this.separatorButton2 = new ToolBarButton();
+        this.separatorButton3 = new ToolBarButton();
+        this.listButton = new ToolBarButton();
+        this.viewSwitchButton = new ToolBarButton();
+        this.addressLabel = new AlignedLabel();
+        this.dateLabel = new AlignedLabel();
+        this.messageBodyBox = new MessageBodyBox();
+        this.segmentComboBox = new ComboBox();
+        this.detailsPanel = new ScrollableControl();
+        this.fileInfoPanel = new GroupPanel();
+        this.summaryPanel = new GroupPanel();
+        this.headerPanel = new GroupPanel();
+        this.codingPanel = new GroupPanel();
+        this.spacerControl = new Control();
+        this.saveFileDialog = new SaveFileDialog();
+        this.openFileDialog = new OpenFileDialog();
+        this.folderWatcher = new FileSystemWatcher();
+        this.SuspendLayout();
+
+        // Кнопки: 0 открыть, 1 сохранить, 3 и 4 предыдущее и следующее, 7 список, 8 вид
+        this.toolBar.Appearance = ToolBarAppearance.Flat;
+        this.toolBar.AutoSize = false;
+        this.toolBar.ButtonSize = new Size(24, 24);
+        this.toolBar.Divider = false;
+        this.toolBar.Dock = DockStyle.None;
+        this.toolBar.ImageList = AppResources.GetImageList();
+        this.toolBar.Location = new Point(2, 2);
+        this.toolBar.ShowToolTips = true;
+        this.toolBar.Size = new Size(260, 26);
+        this.toolBar.Buttons.AddRange(new ToolBarButton[]
+        {
+            this.openButton,
+            this.saveButton,
+            this.separatorButton1,
+            this.previousButton,
+            this.nextButton,
+            this.separatorButton2,
+            this.separatorButton3,
+            this.listButton,
+            this.viewSwitchButton
+        });
+        this.toolBar.ButtonClick += new ToolBarButtonClickEventHandler(this.toolBar_ButtonClick);
+        this.openButton.ImageIndex = 0;
+        this.openButton.ToolTipText = "Открыть";
+        this.saveButton.ImageIndex = 2;
+        this.saveButton.ToolTipText = "Сохранить";
+        this.saveButton.Enabled = false;
+        this.separatorButton1.Style = ToolBarButtonStyle.Separator;
+        this.previousButton.ImageIndex = 3;
+        this.previousButton.ToolTipText = "Предыдущее сообщение";
+        this.previousButton.Enabled = false;
+        this.nextButton.ImageIndex = 4;
+        this.nextButton.ToolTipText = "Следующее сообщение";
+        this.nextButton.Enabled = false;
+        this.separatorButton2.Style = ToolBarButtonStyle.Separator;
+        this.separatorButton3.Style = ToolBarButtonStyle.Separator;
+        this.listButton.ImageIndex = 5;
+        this.listButton.ToolTipText = "Список сообщений";
+        this.viewSwitchButton.ImageIndex = 6;
+        this.viewSwitchButton.Style = ToolBarButtonStyle.ToggleButton;
+        this.viewSwitchButton.ToolTipText = "Подробно";
+        this.viewSwitchButton.Enabled = false;
+
+        // Строка адреса и даты под полосой заголовка
+        this.addressLabel.Location = new Point(0, 30);
+        this.addressLabel.Size = new Size(140, 23);
+        this.addressLabel.SetTextAlign(ContentAlignment.MiddleLeft);
+        this.dateLabel.Location = new Point(140, 30);
+        this.dateLabel.Size = new Size(140, 23);
+        this.dateLabel.SetTextAlign(ContentAlignment.MiddleRight);
+
+        this.messageBodyBox.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
+        this.messageBodyBox.AllowDrop = true;
+        this.messageBodyBox.BorderStyle = BorderStyle.None;
+        this.messageBodyBox.Location = new Point(0, 53);
+        this.messageBodyBox.ReadOnly = true;
+        this.messageBodyBox.Size = new Size(280, 297);
+        this.messageBodyBox.TabIndex = 0;
+        this.messageBodyBox.DragDrop += new DragEventHandler(this.OnFileDragDrop);
+        this.messageBodyBox.DragEnter += new DragEventHandler(this.OnFileDragEnter);
+
+        this.segmentComboBox.Anchor = AnchorStyles.Top | AnchorStyles.Right;
+        this.segmentComboBox.DropDownStyle = ComboBoxStyle.DropDownList;
+        this.segmentComboBox.Location = new Point(285, 4);
+        this.segmentComboBox.Size = new Size(330, 21);
+        this.segmentComboBox.Visible = false;
+        this.segmentComboBox.SelectedIndexChanged += new EventHandler(this.segmentComboBox_SelectedIndexChanged);
+
+        // Подробный режим: панели справа от текста, по вертикали их ставит SetLayoutMode
+        this.detailsPanel.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Right;
+        this.detailsPanel.AutoScroll = true;
+        this.detailsPanel.Location = new Point(280, 30);
+        this.detailsPanel.Size = new Size(340, 320);
+        this.detailsPanel.Visible = false;
+        this.detailsPanel.Controls.AddRange(new Control[] { this.fileInfoPanel, this.summaryPanel, this.headerPanel, this.codingPanel, this.spacerControl });
+
+        this.fileInfoPanel.Location = new Point(0, 0);
+        this.fileInfoPanel.Size = new Size(325, 115);
+        this.fileInfoPanel.Text = "Файл";
+        this.fileInfoPanel.SetTextAlign(HorizontalAlignment.Left);
+        this.captionLabel1 = this.CreateLabel(this.fileInfoPanel, 10, 20, 110, "Источник");
+        this.typeLabel = this.CreateLabel(this.fileInfoPanel, 125, 20, 195, string.Empty);
+        this.captionLabel2 = this.CreateLabel(this.fileInfoPanel, 10, 40, 110, "Частей");
+        this.partCountLabel = this.CreateLabel(this.fileInfoPanel, 125, 40, 195, string.Empty);
+        this.segmentCountCaptionLabel = this.CreateLabel(this.fileInfoPanel, 10, 60, 110, "Сегментов");
+        this.segmentCountLabel = this.CreateLabel(this.fileInfoPanel, 125, 60, 195, string.Empty);
+        this.timeCaptionLabel = this.CreateLabel(this.fileInfoPanel, 10, 85, 110, "Сохранено");
+        this.fileDateBox = this.CreateBox(this.fileInfoPanel, 85);
+
+        this.summaryPanel.Location = new Point(0, 115);
+        this.summaryPanel.Size = new Size(325, 115);
+        this.summaryPanel.Text = "Сегмент";
+        this.summaryPanel.SetTextAlign(HorizontalAlignment.Left);
+        this.addressCaptionLabel = this.CreateLabel(this.summaryPanel, 10, 20, 110, "Отправитель");
+        this.addressBox = this.CreateBox(this.summaryPanel, 20);
+        this.serviceCenterCaptionLabel = this.CreateLabel(this.summaryPanel, 10, 43, 110, "Сервисный центр");
+        this.serviceCenterBox = this.CreateBox(this.summaryPanel, 43);
+        this.pduDateCaptionLabel = this.CreateLabel(this.summaryPanel, 10, 66, 110, "Дата");
+        this.pduDateBox = this.CreateBox(this.summaryPanel, 66);
+        this.captionLabel3 = this.CreateLabel(this.summaryPanel, 10, 89, 110, "Срок хранения");
+        this.validityLabel = this.CreateLabel(this.summaryPanel, 125, 89, 195, string.Empty);
+        // Видны в режиме 1, когда панель вырастает до 165
+        this.broadcastCaptionLabel1 = this.CreateLabel(this.summaryPanel, 10, 115, 110, "Частей");
+        this.broadcastPartCountLabel = this.CreateLabel(this.summaryPanel, 125, 115, 195, string.Empty);
+        this.broadcastCaptionLabel2 = this.CreateLabel(this.summaryPanel, 10, 138, 110, "Сегментов");
+        this.broadcastSegmentCountLabel = this.CreateLabel(this.summaryPanel, 125, 138, 195, string.Empty);
+
+        this.headerPanel.Location = new Point(0, 230);
+        this.headerPanel.Size = new Size(325, 140);
+        this.headerPanel.Text = "Заголовок PDU";
+        this.headerPanel.SetTextAlign(HorizontalAlignment.Left);
+        this.CreateLabel(this.headerPanel, 10, 20, 110, "Тип PDU");
+        this.pduTypeLabel = this.CreateLabel(this.headerPanel, 125, 20, 195, string.Empty);
+        this.CreateLabel(this.headerPanel, 10, 40, 110, "Срок хранения");
+        this.validityFormatLabel = this.CreateLabel(this.headerPanel, 125, 40, 195, string.Empty);
+        this.headerFlag0Box = this.CreateFlagBox(this.headerPanel, 0, 60, "Message Type Indicator");
+        this.headerFlag1Box = this.CreateFlagBox(this.headerPanel, 1, 60, string.Empty);
+        this.headerFlag2Box = this.CreateFlagBox(this.headerPanel, 2, 60, string.Empty);
+        this.headerFlag3Box = this.CreateFlagBox(this.headerPanel, 3, 60, string.Empty);
+        this.headerFlag4Box = this.CreateFlagBox(this.headerPanel, 4, 60, string.Empty);
+        this.headerFlag5Box = this.CreateFlagBox(this.headerPanel, 5, 60, string.Empty);
+        this.headerFlag6Box = this.CreateFlagBox(this.headerPanel, 6, 60, "User Data Header");
+        this.headerFlag7Box = this.CreateFlagBox(this.headerPanel, 7, 60, "Reply Path");
+
+        this.codingPanel.Location = new Point(0, 370);
+        this.codingPanel.Size = new Size(325, 160);
+        this.codingPanel.Text = "Схема кодирования";
+        this.codingPanel.SetTextAlign(HorizontalAlignment.Left);
+        this.CreateLabel(this.codingPanel, 10, 20, 110, "Группа");
+        this.codingGroupLabel = this.CreateLabel(this.codingPanel, 125, 20, 195, string.Empty);
+        this.CreateLabel(this.codingPanel, 10, 40, 110, "Класс");
+        this.messageClassLabel = this.CreateLabel(this.codingPanel, 125, 40, 195, string.Empty);
+        this.CreateLabel(this.codingPanel, 10, 60, 110, "Алфавит");
+        this.alphabetLabel = this.CreateLabel(this.codingPanel, 125, 60, 195, string.Empty);
+        this.codingFlag0Box = this.CreateFlagBox(this.codingPanel, 0, 80, string.Empty);
+        this.codingFlag1Box = this.CreateFlagBox(this.codingPanel, 1, 80, string.Empty);
+        this.codingFlag2Box = this.CreateFlagBox(this.codingPanel, 2, 80, string.Empty);
+        this.codingFlag3Box = this.CreateFlagBox(this.codingPanel, 3, 80, string.Empty);
+        this.codingFlag4Box = this.CreateFlagBox(this.codingPanel, 4, 80, string.Empty);
+        this.codingFlag5Box = this.CreateFlagBox(this.codingPanel, 5, 80, string.Empty);
+        this.codingFlag6Box = this.CreateFlagBox(this.codingPanel, 6, 80, "Coding Group");
+        this.codingFlag7Box = this.CreateFlagBox(this.codingPanel, 7, 80, "Coding Group");
+
+        // Отступ под последней панелью для прокрутки
+        this.spacerControl.Location = new Point(0, 530);
+        this.spacerControl.Size = new Size(1, 5);
+
+        this.saveFileDialog.Filter = "Сообщение Siemens (*.smi; *.smo)|*.smi;*.smo|Текст (*.txt)|*.txt|HTML (*.html)|*.html|XML (*.xml)|*.xml";
+        this.openFileDialog.Filter = "Сообщения Siemens (*.smi; *.smo)|*.smi;*.smo";
+
+        this.folderWatcher.NotifyFilter = NotifyFilters.FileName;
+        this.folderWatcher.SynchronizingObject = this;
+        this.folderWatcher.Created += new FileSystemEventHandler(this.folderWatcher_Changed);
+        this.folderWatcher.Deleted += new FileSystemEventHandler(this.folderWatcher_Changed);
+        this.folderWatcher.Renamed += new RenamedEventHandler(this.folderWatcher_Changed);
+
+        this.AllowDrop = true;
+        this.DragDrop += new DragEventHandler(this.OnFileDragDrop);
+        this.DragEnter += new DragEventHandler(this.OnFileDragEnter);
+        this.AutoScale = false;
+        this.ClientSize = new Size(280, 350);
+        this.Controls.Add(this.toolBar);
+        this.Controls.Add(this.segmentComboBox);
+        this.Controls.Add(this.addressLabel);
+        this.Controls.Add(this.dateLabel);
+        this.Controls.Add(this.messageBodyBox);
+        this.Controls.Add(this.detailsPanel);
+        this.StartPosition = FormStartPosition.Manual;
+        this.ResumeLayout(false);
+    }
+
     private void ApplyResources()
     {
         this.Font = AppResources.DefaultFont;
@@ -479,23 +727,24 @@ class MainForm : Form
         FileStream fileStream = new FileStream(path,
             FileMode.Open, FileAccess.Read, FileShare.Read);
 
-        // Установка имени файла
-
-        this.filePath = path;
-
         // Загрузка записи
 
-        this.smsFile = new SmsFile(Path.GetFileName(this.filePath));
+        SmsFile file = new SmsFile(Path.GetFileName(path));
 
-        // On a failed load the file is closed and the form keeps its previous display, but smsFile
-        // and filePath already refer to the new file.
-        if (!this.smsFile.Load(fileStream))
+        // On a failed load the file is closed and the form keeps its previous display, message and
+        // file name.
+        if (!file.Load(fileStream))
         {
             fileStream.Close();
             return;
         }
 
         fileStream.Close();
+
+        // Установка имени файла
+
+        this.filePath = path;
+        this.smsFile = file;
 
         // Layout is suspended so the view mode, labels, segment list and body change in one pass.
         base.SuspendLayout();
@@ -509,6 +758,7 @@ class MainForm : Form
         this.viewSwitchButton.Enabled = true;
 
         this.folderWatcher.Path = Path.GetDirectoryName(this.filePath);
+        this.folderWatcher.EnableRaisingEvents = true;
         // Called directly with null arguments to build the folder list for the new path at once,
         // without waiting for a change event; the handler never reads its arguments.
         this.folderWatcher_Changed(null, null);

@@ -57,6 +57,30 @@ internal partial class SmsMainForm : Form
     private StatusPanel statusPanel;
     private IContainer components;
 
+    public SmsMainForm()
+    {
+        InitializeComponent();
+        SetIcon();
+        session = new ModemSession();
+        LoadSettings();
+        OnColorsChanged(null, null);
+        AppSettings.AddSettingsChanged(new EventHandler(OnSettingsChanged));
+        ThemeColors.AddColorsChanged(new EventHandler(OnColorsChanged));
+        RefreshPorts();
+
+        connectWorker = new WorkerAction(Connect);
+        disconnectWorker = new WorkerAction(Disconnect);
+        syncWorker = new WorkerAction(Synchronize);
+        syncDialogWorker = new WorkerAction(ShowSyncDialog);
+        showSelectedWorker = new WorkerAction(ShowSelectedMessage);
+        openMessageWorker = new WorkerAction(OpenMessage);
+        refreshWorker = new ParameterizedWorkerAction(RefreshList);
+        deleteWorker = new WorkerAction(DeleteMessages);
+
+        if (AppSettings.GetBool(703833444))
+            StartConnect();
+    }
+
     private void SetIcon()
     {
         base.Icon = AppResources.AppIcon;
@@ -551,6 +575,61 @@ internal partial class SmsMainForm : Form
         folders[folderIndex] = result;
         UpdateFolderCount();
         return ok;
+    }
+
+    private bool LoadArchiveFolder()
+    {
+        ArrayList result = new ArrayList();
+        session.State = ModemSession.ConnectionState.Obex;
+        bool ok = ChangeToPhoneFolder() && session.TryReadListing();
+        if (ok)
+        {
+            MessageListReader.MessageCollection entries = session.Messages;
+            for (int i = 0; i < entries.SecondaryCount; i++)
+            {
+                MessageListReader.MessageComparer entry = entries.GetSecondaryAt(i);
+                string name = entry.Name.ToLower();
+                if (name.EndsWith(".smi") || name.EndsWith(".smo"))
+                    result.Add(new SmsFile(entry));
+            }
+        }
+        folders[folderIndex] = result;
+        UpdateFolderCount();
+        return ok;
+    }
+
+    private void DeleteMessages()
+    {
+        statusPanel.SetStatus(11, "Удаление ...");
+        ArrayList selected = new ArrayList();
+        for (int i = 0; i < messageList.SelectedItems.Count; i++)
+            selected.Add(messageList.SelectedItems[i].Tag);
+
+        for (int i = 0; i < selected.Count; i++)
+        {
+            SmsFile message = (SmsFile)selected[i];
+            if (message.GetMessageType() == SmsFile.MessageType.Memory)
+            {
+                session.State = ModemSession.ConnectionState.Rs232;
+                phoneDirectory = 0;
+                int[] indices = message.GetIndices();
+                for (int j = 0; j < indices.Length; j++)
+                    AppResources.GetAtSender().Execute("AT+CMGD=" + indices[j], 300);
+            }
+            else
+            {
+                session.State = ModemSession.ConnectionState.Obex;
+                if (phoneDirectory != (folderIndex >> 1) + 1)
+                    ChangeToPhoneFolder();
+                if (!session.SendCommand(message.GetEntry().Name))
+                    continue;
+            }
+            folders[folderIndex].Remove(message);
+        }
+
+        UpdateFolderCount();
+        RefreshList(false);
+        statusPanel.Reset();
     }
 
     private void FillPhoneList()

@@ -1,0 +1,25 @@
+using System;
+using System.IO;
+using System.Windows.Forms;
+
+internal class Program
+{
+    /// <summary>
+    /// With a file argument the message window opens it and runs; without one the phone window
+    /// runs. The settings are saved when the run ends.
+    /// </summary>
+    [STAThread]
+    private static void Main(string[] args)
+    {
+        if (args.Length > 0)
+        {
+            AppResources.MessageWindow.OpenFile(Path.GetFullPath(args[0]));
+            Application.Run(AppResources.MessageWindow);
+        }
+        else
+        {
+            Application.Run(AppResources.ListForm);
+        }
+        AppSettings.SaveToFile();
+    }
+}
