@@ -802,7 +802,7 @@ internal partial class SmsMainForm : Form
             ChangeToPhoneFolder();
 
         MemoryStream stream = new MemoryStream();
-        session.SendStreamContent(message.GetEntry().FileName, stream);
+        session.SendStreamContent(message.GetEntry().Name, stream);
         if (firstAccess)
             statusPanel.EndProgress();
         if (stream.Length <= 0L)

@@ -1,0 +1,90 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.Text;
+using System.Windows.Forms;
+using Xunit;
+
+public class MessageWindowTests : IDisposable
+{
+    private readonly string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+    private readonly MainForm window = new MainForm();
+
+    public MessageWindowTests()
+    {
+        Directory.CreateDirectory(folder);
+        File.WriteAllBytes(Path.Combine(folder, "note.smo"), Samples.Smi(2, 5, Samples.SubmitPart2, 7, Samples.SubmitPart1));
+        File.WriteAllText(Path.Combine(folder, "plain.smi"), "not a Siemens message");
+    }
+
+    public void Dispose()
+    {
+        window.Dispose();
+        Directory.Delete(folder, true);
+    }
+
+    internal static T Field<T>(object owner, string name)
+    {
+        return (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
+    }
+
+    [Fact]
+    public void OpenedFileFillsAddressDateBodyAndSegmentDetails()
+    {
+        window.OpenFile(Path.Combine(folder, "note.smo"));
+
+        Assert.Equal("+79161234567", Field<Control>(window, "addressLabel").Text);
+        Assert.Equal("05.03.24 14.07", Field<Control>(window, "dateLabel").Text);
+        Assert.Equal("Hello from the second part", Field<Control>(window, "messageBodyBox").Text.TrimEnd());
+        ComboBox segments = Field<ComboBox>(window, "segmentComboBox");
+        Assert.Equal("Сегмент 1 {0042} ( Сохранён, Не отправлен )", segments.Items[0]);
+
+        segments.SelectedIndex = 1;
+        Assert.Equal("SMS-SUBMIT", Field<Control>(window, "pduTypeLabel").Text);
+        Assert.Equal("Relative", Field<Control>(window, "validityFormatLabel").Text);
+        Assert.Equal("+79262000010", Field<Control>(window, "serviceCenterBox").Text);
+        Assert.Equal(" 1 день", Field<Control>(window, "validityLabel").Text);
+        Assert.Equal("GSM 7-bit", Field<Control>(window, "alphabetLabel").Text);
+        Assert.True(Field<CheckBox>(window, "headerFlag6Box").Checked);
+        Assert.Equal("05.03.2024 в 14:07:30", Field<Control>(window, "fileDateBox").Text);
+    }
+
+    [Fact]
+    public void FailedOpenKeepsTheShownMessage()
+    {
+        window.OpenFile(Path.Combine(folder, "note.smo"));
+        string title = window.Text;
+
+        window.OpenFile(Path.Combine(folder, "plain.smi"));
+
+        Assert.Equal(title, window.Text);
+        Assert.Equal("Hello from the second part", Field<Control>(window, "messageBodyBox").Text.TrimEnd());
+        Assert.Equal(Path.Combine(folder, "note.smo"), Field<string>(window, "filePath"));
+        Assert.Equal(2, Field<SmsFile>(window, "smsFile").SegmentCount());
+    }
+
+    [Fact]
+    public void SaveWritesTheFormatOfTheChosenFilter()
+    {
+        window.OpenFile(Path.Combine(folder, "note.smo"));
+        SaveFileDialog dialog = Field<SaveFileDialog>(window, "saveFileDialog");
+        MethodInfo save = typeof(MainForm).GetMethod("SaveCurrent", BindingFlags.NonPublic | BindingFlags.Instance);
+
+        dialog.FilterIndex = 2;
+        dialog.FileName = Path.Combine(folder, "out.txt");
+        save.Invoke(window, null);
+        Assert.EndsWith("Hello from the second part", File.ReadAllText(dialog.FileName));
+
+        dialog.FilterIndex = 1;
+        dialog.FileName = Path.Combine(folder, "copy");
+        save.Invoke(window, null);
+        SmsFile copy = new SmsFile("copy.smo");
+        Assert.True(copy.Load(File.OpenRead(Path.Combine(folder, "copy.smo"))));
+        Assert.Equal("Hello from the second part", copy.GetText());
+
+        dialog.FilterIndex = 4;
+        dialog.FileName = Path.Combine(folder, "out.xml");
+        save.Invoke(window, null);
+        Assert.Contains("direction=\"outgoing\" status=\"unsent\"", File.ReadAllText(dialog.FileName));
+    }
+}
