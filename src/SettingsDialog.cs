@@ -56,6 +56,32 @@ public class SettingsDialog : Form
 	private System.ComponentModel.Container components;
 	private ScrollableControl[] pages;
 	private bool accepted;
+	
+	public SettingsDialog ()
+	{
+		InitializeComponent ();
+		this.Font = AppResources.DefaultFont;
+		this.Icon = AppResources.AppIcon;
+		// Set again now that the border style and control box are final: a frame computed before
+		// them (as Mono does) would leave the client area short of the buttons.
+		this.ClientSize = new Size (430, 275);
+		// In the order of the page list items, which OnPageListSelectedIndexChanged indexes by.
+		pages = new ScrollableControl [] { viewPage, connectionPage, syncPage, exportPage, aboutPage };
+		FillPortsAndSchemes ();
+		ThemeColors.AddColorsChanged (new EventHandler (this.OnColorsChanged));
+		OnColorsChanged (null, null);
+		pageList.SelectedIndex = 0;
+		aboutTitleLabel.Text = "SMS для телефонов Siemens";
+		aboutTextLabel.Text = "Чтение SMS из памяти и архива телефона через COM-порт.\n\n" +
+			"Просмотр сообщений из файлов .smi и .smo, включая форматирование текста, звуки и анимации.\n\n" +
+			"Синхронизация сообщений телефона с локальным архивом.\n\n" +
+			"Экспорт сообщений в TXT, HTML, XML и SMI/SMO.";
+		forumLink.Text = "Форум";
+		// Mono's LinkLabel draws no text aligned to the bottom, so the link itself moves down to
+		// where that alignment put its text.
+		forumLink.TextAlign = ContentAlignment.TopLeft;
+		forumLink.Bounds = new Rectangle (0, 218, 295, 17);
+	}
 	/// <summary>
 	/// Only components is disposed here; the child controls are released through base.Dispose as
 	/// members of Controls.
