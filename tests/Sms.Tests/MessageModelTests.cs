@@ -12,7 +12,7 @@ public class MessageModelTests
         SmsFile message = Samples.Outgoing("note.smo");
 
         Assert.Equal("Hello from the second part", message.GetText());
-        Assert.Equal("+79161234567", message.GetSegment(0).Address);
+        Assert.Equal("+79031112233", message.GetSegment(0).Address);
         Assert.Equal(2, message.PartCount());
         Assert.Equal(new byte[] { 5, 5 }, message.GetStatuses());
         Assert.Equal(3, message.GetStatus());
@@ -48,7 +48,7 @@ public class MessageModelTests
     {
         SmsPdu ucs2 = Samples.Pdu(Samples.Ucs2Deliver);
         Assert.Equal("Привет", ucs2.Body);
-        Assert.Equal("+79161234567", ucs2.Address);
+        Assert.Equal("+79031112233", ucs2.Address);
         Assert.Equal(Samples.FileTime, ucs2.Timestamp);
         Assert.Equal(-1, ucs2.ConcatReference);
 
@@ -64,7 +64,7 @@ public class MessageModelTests
 
         SmsPdu report = Samples.Pdu(Samples.StatusReport);
         Assert.Equal(SmsPdu.MessageType.StatusReport, report.Header.MessageType());
-        Assert.Equal("+79161234567", report.Address);
+        Assert.Equal("+79031112233", report.Address);
         Assert.Contains("Доставлено: " + new DateTime(2024, 3, 5, 14, 9, 0), report.Body);
     }
 
@@ -81,25 +81,25 @@ public class MessageModelTests
         SmsFile raw = new SmsFile("note.smo");
         Assert.True(raw.Load(File.OpenRead(Path.Combine(folder, "note.smo"))));
         Assert.Equal(message.GetText(), raw.GetText());
-        Assert.Equal(string.Join(Environment.NewLine, "+79161234567", "05.03.24 14.07", "Hello from the second part"), File.ReadAllText(Path.Combine(folder, "note.txt")));
+        Assert.Equal(string.Join(Environment.NewLine, "+79031112233", "05.03.24 14.07", "Hello from the second part"), File.ReadAllText(Path.Combine(folder, "note.txt")));
         string html = File.ReadAllText(Path.Combine(folder, "note.html"));
-        Assert.Contains("<TD class=peer nowrap>+79161234567</TD><TD class=time nowrap>05.03.24 14.07</TD>", html);
+        Assert.Contains("<TD class=peer nowrap>+79031112233</TD><TD class=time nowrap>05.03.24 14.07</TD>", html);
         Assert.Contains("Hello from the second part", html);
         Assert.True(File.Exists(Path.Combine(folder, "sms.css")));
         string xml = File.ReadAllText(Path.Combine(folder, "note.xml"));
-        Assert.Contains("peer=\"+79161234567\" time=\"20240305T14:07:30\" body=\"" + PduCodec.BytesToHexString(Encoding.UTF8.GetBytes("Hello from the second part")) + "\"", xml);
+        Assert.Contains("peer=\"+79031112233\" time=\"20240305T14:07:30\" body=\"" + PduCodec.BytesToHexString(Encoding.UTF8.GetBytes("Hello from the second part")) + "\"", xml);
 
         SmsFile other = new SmsFile("old.smi");
         other.Load(new MemoryStream(Samples.Smi(0, 1, Samples.PlainDeliver)));
         ArrayList conversation = new ArrayList(new object[] { message, other });
         foreach (int format in new int[] { 1, 4, 5 })
-            Assert.True(MessageExporter.SaveMessageList(conversation, format, folder, "+79161234567"));
-        string text = File.ReadAllText(Path.Combine(folder, "Разговор с +79161234567.txt"));
-        Assert.StartsWith("Разговор с +79161234567", text);
+            Assert.True(MessageExporter.SaveMessageList(conversation, format, folder, "+79031112233"));
+        string text = File.ReadAllText(Path.Combine(folder, "Разговор с +79031112233.txt"));
+        Assert.StartsWith("Разговор с +79031112233", text);
         Assert.Contains("Hello from the second part", text);
         Assert.Contains("Ok", text);
-        Assert.Contains("Ok", File.ReadAllText(Path.Combine(folder, "Разговор с +79161234567.html")));
-        Assert.Contains("title=\"Разговор с +79161234567\"", File.ReadAllText(Path.Combine(folder, "Разговор с +79161234567.xml")));
+        Assert.Contains("Ok", File.ReadAllText(Path.Combine(folder, "Разговор с +79031112233.html")));
+        Assert.Contains("title=\"Разговор с +79031112233\"", File.ReadAllText(Path.Combine(folder, "Разговор с +79031112233.xml")));
         Directory.Delete(folder, true);
     }
 

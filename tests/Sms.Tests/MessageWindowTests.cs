@@ -33,7 +33,7 @@ public class MessageWindowTests : IDisposable
     {
         window.OpenFile(Path.Combine(folder, "note.smo"));
 
-        Assert.Equal("+79161234567", Field<Control>(window, "addressLabel").Text);
+        Assert.Equal("+79031112233", Field<Control>(window, "addressLabel").Text);
         Assert.Equal("05.03.24 14.07", Field<Control>(window, "dateLabel").Text);
         Assert.Equal("Hello from the second part", Field<Control>(window, "messageBodyBox").Text.TrimEnd());
         ComboBox segments = Field<ComboBox>(window, "segmentComboBox");
