@@ -124,8 +124,8 @@ class MainForm : Form
         CheckBox box = new CheckBox();
         box.AutoCheck = false;
         box.FlatStyle = FlatStyle.System;
-        box.Location = new Point(10 + (bit & 1) * 160, top + (bit >> 1) * 20);
-        box.Size = new Size(155, 18);
+        box.Location = new Point(10 + (bit & 1) * 150, top + (bit >> 1) * 20);
+        box.Size = new Size(150, 18);
         box.Text = text;
         panel.Controls.Add(box);
         return box;
@@ -147,7 +147,7 @@ class MainForm : Form
         TextBox box = new TextBox();
         box.ReadOnly = true;
         box.Location = new Point(125, top);
-        box.Size = new Size(195, 20);
+        box.Size = new Size(185, 20);
         parent.Controls.Add(box);
         return box;
     }
@@ -244,7 +244,8 @@ class MainForm : Form
 
         this.segmentComboBox.Anchor = AnchorStyles.Top | AnchorStyles.Right;
         this.segmentComboBox.DropDownStyle = ComboBoxStyle.DropDownList;
-        this.segmentComboBox.Location = new Point(285, 4);
+        // Anchored to the right edge so that the detail view, 340 pixels wider, shows them there.
+        this.segmentComboBox.Location = new Point(-55, 4);
         this.segmentComboBox.Size = new Size(330, 21);
         this.segmentComboBox.Visible = false;
         this.segmentComboBox.SelectedIndexChanged += new EventHandler(this.segmentComboBox_SelectedIndexChanged);
@@ -252,26 +253,26 @@ class MainForm : Form
         // Подробный режим: панели справа от текста, по вертикали их ставит SetLayoutMode
         this.detailsPanel.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Right;
         this.detailsPanel.AutoScroll = true;
-        this.detailsPanel.Location = new Point(280, 30);
+        this.detailsPanel.Location = new Point(-60, 30);
         this.detailsPanel.Size = new Size(340, 320);
         this.detailsPanel.Visible = false;
         this.detailsPanel.Controls.AddRange(new Control[] { this.fileInfoPanel, this.summaryPanel, this.headerPanel, this.codingPanel, this.spacerControl });
 
         this.fileInfoPanel.Location = new Point(0, 0);
-        this.fileInfoPanel.Size = new Size(325, 115);
+        this.fileInfoPanel.Size = new Size(318, 115);
         this.fileInfoPanel.Text = "Файл";
         this.fileInfoPanel.SetTextAlign(HorizontalAlignment.Left);
         this.captionLabel1 = this.CreateLabel(this.fileInfoPanel, 10, 20, 110, "Источник");
-        this.typeLabel = this.CreateLabel(this.fileInfoPanel, 125, 20, 195, string.Empty);
+        this.typeLabel = this.CreateLabel(this.fileInfoPanel, 125, 20, 185, string.Empty);
         this.captionLabel2 = this.CreateLabel(this.fileInfoPanel, 10, 40, 110, "Частей");
-        this.partCountLabel = this.CreateLabel(this.fileInfoPanel, 125, 40, 195, string.Empty);
+        this.partCountLabel = this.CreateLabel(this.fileInfoPanel, 125, 40, 185, string.Empty);
         this.segmentCountCaptionLabel = this.CreateLabel(this.fileInfoPanel, 10, 60, 110, "Сегментов");
-        this.segmentCountLabel = this.CreateLabel(this.fileInfoPanel, 125, 60, 195, string.Empty);
+        this.segmentCountLabel = this.CreateLabel(this.fileInfoPanel, 125, 60, 185, string.Empty);
         this.timeCaptionLabel = this.CreateLabel(this.fileInfoPanel, 10, 85, 110, "Сохранено");
         this.fileDateBox = this.CreateBox(this.fileInfoPanel, 85);
 
         this.summaryPanel.Location = new Point(0, 115);
-        this.summaryPanel.Size = new Size(325, 115);
+        this.summaryPanel.Size = new Size(318, 115);
         this.summaryPanel.Text = "Сегмент";
         this.summaryPanel.SetTextAlign(HorizontalAlignment.Left);
         this.addressCaptionLabel = this.CreateLabel(this.summaryPanel, 10, 20, 110, "Отправитель");
@@ -281,21 +282,21 @@ class MainForm : Form
         this.pduDateCaptionLabel = this.CreateLabel(this.summaryPanel, 10, 66, 110, "Дата");
         this.pduDateBox = this.CreateBox(this.summaryPanel, 66);
         this.captionLabel3 = this.CreateLabel(this.summaryPanel, 10, 89, 110, "Срок хранения");
-        this.validityLabel = this.CreateLabel(this.summaryPanel, 125, 89, 195, string.Empty);
+        this.validityLabel = this.CreateLabel(this.summaryPanel, 125, 89, 185, string.Empty);
         // Видны в режиме 1, когда панель вырастает до 165
         this.broadcastCaptionLabel1 = this.CreateLabel(this.summaryPanel, 10, 115, 110, "Частей");
-        this.broadcastPartCountLabel = this.CreateLabel(this.summaryPanel, 125, 115, 195, string.Empty);
+        this.broadcastPartCountLabel = this.CreateLabel(this.summaryPanel, 125, 115, 185, string.Empty);
         this.broadcastCaptionLabel2 = this.CreateLabel(this.summaryPanel, 10, 138, 110, "Сегментов");
-        this.broadcastSegmentCountLabel = this.CreateLabel(this.summaryPanel, 125, 138, 195, string.Empty);
+        this.broadcastSegmentCountLabel = this.CreateLabel(this.summaryPanel, 125, 138, 185, string.Empty);
 
         this.headerPanel.Location = new Point(0, 230);
-        this.headerPanel.Size = new Size(325, 140);
+        this.headerPanel.Size = new Size(318, 140);
         this.headerPanel.Text = "Заголовок PDU";
         this.headerPanel.SetTextAlign(HorizontalAlignment.Left);
         this.CreateLabel(this.headerPanel, 10, 20, 110, "Тип PDU");
-        this.pduTypeLabel = this.CreateLabel(this.headerPanel, 125, 20, 195, string.Empty);
+        this.pduTypeLabel = this.CreateLabel(this.headerPanel, 125, 20, 185, string.Empty);
         this.CreateLabel(this.headerPanel, 10, 40, 110, "Срок хранения");
-        this.validityFormatLabel = this.CreateLabel(this.headerPanel, 125, 40, 195, string.Empty);
+        this.validityFormatLabel = this.CreateLabel(this.headerPanel, 125, 40, 185, string.Empty);
         this.headerFlag0Box = this.CreateFlagBox(this.headerPanel, 0, 60, "Message Type Indicator");
         this.headerFlag1Box = this.CreateFlagBox(this.headerPanel, 1, 60, string.Empty);
         this.headerFlag2Box = this.CreateFlagBox(this.headerPanel, 2, 60, string.Empty);
@@ -306,15 +307,15 @@ class MainForm : Form
         this.headerFlag7Box = this.CreateFlagBox(this.headerPanel, 7, 60, "Reply Path");
 
         this.codingPanel.Location = new Point(0, 370);
-        this.codingPanel.Size = new Size(325, 160);
+        this.codingPanel.Size = new Size(318, 160);
         this.codingPanel.Text = "Схема кодирования";
         this.codingPanel.SetTextAlign(HorizontalAlignment.Left);
         this.CreateLabel(this.codingPanel, 10, 20, 110, "Группа");
-        this.codingGroupLabel = this.CreateLabel(this.codingPanel, 125, 20, 195, string.Empty);
+        this.codingGroupLabel = this.CreateLabel(this.codingPanel, 125, 20, 185, string.Empty);
         this.CreateLabel(this.codingPanel, 10, 40, 110, "Класс");
-        this.messageClassLabel = this.CreateLabel(this.codingPanel, 125, 40, 195, string.Empty);
+        this.messageClassLabel = this.CreateLabel(this.codingPanel, 125, 40, 185, string.Empty);
         this.CreateLabel(this.codingPanel, 10, 60, 110, "Алфавит");
-        this.alphabetLabel = this.CreateLabel(this.codingPanel, 125, 60, 195, string.Empty);
+        this.alphabetLabel = this.CreateLabel(this.codingPanel, 125, 60, 185, string.Empty);
         this.codingFlag0Box = this.CreateFlagBox(this.codingPanel, 0, 80, string.Empty);
         this.codingFlag1Box = this.CreateFlagBox(this.codingPanel, 1, 80, string.Empty);
         this.codingFlag2Box = this.CreateFlagBox(this.codingPanel, 2, 80, string.Empty);
@@ -342,12 +343,13 @@ class MainForm : Form
         this.DragEnter += new DragEventHandler(this.OnFileDragEnter);
         this.AutoScale = false;
         this.ClientSize = new Size(280, 350);
+        // The details panel lies above the body, which its anchors may stretch under it.
+        this.Controls.Add(this.detailsPanel);
         this.Controls.Add(this.toolBar);
         this.Controls.Add(this.segmentComboBox);
         this.Controls.Add(this.addressLabel);
         this.Controls.Add(this.dateLabel);
         this.Controls.Add(this.messageBodyBox);
-        this.Controls.Add(this.detailsPanel);
         this.StartPosition = FormStartPosition.Manual;
         this.ResumeLayout(false);
     }
