@@ -4,6 +4,7 @@ using System.IO;
 using System.Text;
 using Xunit;
 
+[Collection(PhoneStandIn.Collection)]
 public class MessageModelTests
 {
     [Fact]

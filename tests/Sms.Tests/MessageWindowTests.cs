@@ -29,9 +29,11 @@ public class MessageWindowTests : IDisposable
     }
 
     [Fact]
-    public void OpenedFileFillsAddressDateBodyAndSegmentDetails()
+    public void DroppedFileFillsAddressDateBodyAndSegmentDetails()
     {
-        window.OpenFile(Path.Combine(folder, "note.smo"));
+        DataObject drop = new DataObject(DataFormats.FileDrop, new string[] { Path.Combine(folder, "note.smo") });
+        typeof(MainForm).GetMethod("OnFileDragDrop", BindingFlags.NonPublic | BindingFlags.Instance)
+            .Invoke(window, new object[] { null, new DragEventArgs(drop, 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy) });
 
         Assert.Equal("+79031112233", Field<Control>(window, "addressLabel").Text);
         Assert.Equal("05.03.24 14.07", Field<Control>(window, "dateLabel").Text);
