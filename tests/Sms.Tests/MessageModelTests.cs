@@ -4,7 +4,6 @@ using System.IO;
 using System.Text;
 using Xunit;
 
-[Collection(PhoneStandIn.Collection)]
 public class MessageModelTests
 {
     [Fact]
