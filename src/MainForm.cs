@@ -181,15 +181,13 @@ class MainForm : Form
         this.SuspendLayout();
 
         // Кнопки: 0 открыть, 1 сохранить, 3 и 4 предыдущее и следующее, 7 список, 8 вид
-        this.toolBar.Appearance = ToolBarAppearance.Flat;
+        this.toolBar.Appearance = ToolBarAppearance.Normal;
         this.toolBar.AutoSize = false;
         this.toolBar.ButtonSize = new Size(24, 24);
         this.toolBar.Divider = false;
-        this.toolBar.Dock = DockStyle.None;
         this.toolBar.ImageList = AppResources.GetImageList();
-        this.toolBar.Location = new Point(2, 2);
         this.toolBar.ShowToolTips = true;
-        this.toolBar.Size = new Size(260, 26);
+        this.toolBar.Size = new Size(280, 30);
         this.toolBar.Buttons.AddRange(new ToolBarButton[]
         {
             this.openButton,
@@ -345,8 +343,8 @@ class MainForm : Form
         this.ClientSize = new Size(280, 350);
         // The details panel lies above the body, which its anchors may stretch under it.
         this.Controls.Add(this.detailsPanel);
-        this.Controls.Add(this.toolBar);
         this.Controls.Add(this.segmentComboBox);
+        this.Controls.Add(this.toolBar);
         this.Controls.Add(this.addressLabel);
         this.Controls.Add(this.dateLabel);
         this.Controls.Add(this.messageBodyBox);
