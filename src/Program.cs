@@ -6,7 +6,7 @@ internal class Program
 {
     /// <summary>
     /// With a file argument the message window opens it and runs; without one the phone window
-    /// runs. The settings are saved when the run ends.
+    /// runs and the message window walks its list. The settings are saved when the run ends.
     /// </summary>
     [STAThread]
     private static void Main(string[] args)
@@ -18,7 +18,9 @@ internal class Program
         }
         else
         {
-            Application.Run(AppResources.ListForm);
+            SmsMainForm listForm = AppResources.ListForm;
+            AppResources.MessageWindow.SetViewMode(1);
+            Application.Run(listForm);
         }
         AppSettings.SaveToFile();
     }
