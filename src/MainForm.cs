@@ -727,12 +727,16 @@ class MainForm : Form
         FileStream fileStream = new FileStream(path,
             FileMode.Open, FileAccess.Read, FileShare.Read);
 
+        // Установка имени файла
+
+        this.filePath = path;
+
         // Загрузка записи
 
-        SmsFile file = new SmsFile(Path.GetFileName(path));
+        SmsFile file = new SmsFile(Path.GetFileName(this.filePath));
 
-        // On a failed load the file is closed and the form keeps its previous display, message and
-        // file name.
+        // On a failed load the file is closed and the form keeps its previous display and message,
+        // while filePath already refers to the new file, so previous and next walk on from it.
         if (!file.Load(fileStream))
         {
             fileStream.Close();
@@ -741,9 +745,6 @@ class MainForm : Form
 
         fileStream.Close();
 
-        // Установка имени файла
-
-        this.filePath = path;
         this.smsFile = file;
 
         // Layout is suspended so the view mode, labels, segment list and body change in one pass.

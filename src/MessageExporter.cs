@@ -267,7 +267,7 @@ internal partial class MessageExporter
         return true;  
     }
 
-    private static bool SaveHtml (SmsFile message, System.IO.Stream stream)
+    private static void WriteStyleSheet (System.IO.Stream stream)
     {
         if (stream is System.IO.FileStream)
         {
@@ -287,6 +287,11 @@ internal partial class MessageExporter
                 fs.Close();
             }
         }
+    }
+
+    private static bool SaveHtml (SmsFile message, System.IO.Stream stream)
+    {
+        WriteStyleSheet (stream);
 
         System.IO.StreamWriter writer = new System.IO.StreamWriter (stream, System.Text.Encoding.Unicode);
 
@@ -496,9 +501,11 @@ internal partial class MessageExporter
 
     private static bool SaveHtmlList (System.Collections.ArrayList messages, System.IO.Stream stream, string title)
     {
+        WriteStyleSheet (stream);
+
         System.IO.StreamWriter writer = new System.IO.StreamWriter (stream, System.Text.Encoding.Unicode);
 
-        writer.Write ("<HTML><HEAD><META http-equiv=\"Content-Type\" content=\"text/html; charset=unicode\"><TITLE>");
+        writer.Write ("<HTML><HEAD><META http-equiv=\"Content-Type\" content=\"text/html; charset=unicode\"><LINK rel=\"Stylesheet\" href=\"sms.css\"><TITLE>");
         writer.Write (System.Net.WebUtility.HtmlEncode (title));
         writer.Write ("</TITLE></HEAD><BODY class=main><TABLE class=main align=center width=50% cellpadding=0 cellspacing=0>");
 

@@ -13,6 +13,9 @@ internal class Program
     {
         if (args.Length > 0)
         {
+            // Shown first: under Mono the body drops its formatting when it is set before its
+            // handle exists.
+            AppResources.MessageWindow.Show();
             AppResources.MessageWindow.OpenFile(Path.GetFullPath(args[0]));
             Application.Run(AppResources.MessageWindow);
         }

@@ -349,7 +349,14 @@ public partial class SmsPdu
     {
         BinaryReader reader = new BinaryReader(A_0);
         long start = A_0.Position;
-        this.ReadPdu(reader);
+        try
+        {
+            this.ReadPdu(reader);
+        }
+        catch (EndOfStreamException) when (this.header.MessageType() == SmsPdu.MessageType.StatusReport)
+        {
+            // A status report may end at TP-ST; the optional fields after it keep their defaults.
+        }
         this.size = (int)(A_0.Position - start);
         A_0.Position = start;
         this.rawData = reader.ReadBytes(this.size);

@@ -92,13 +92,17 @@ public class MessageModelTests
         SmsFile other = new SmsFile("old.smi");
         other.Load(new MemoryStream(Samples.Smi(0, 1, Samples.PlainDeliver)));
         ArrayList conversation = new ArrayList(new object[] { message, other });
+        File.Delete(Path.Combine(folder, "sms.css"));
         foreach (int format in new int[] { 1, 4, 5 })
             Assert.True(MessageExporter.SaveMessageList(conversation, format, folder, "+79031112233"));
         string text = File.ReadAllText(Path.Combine(folder, "Разговор с +79031112233.txt"));
         Assert.StartsWith("Разговор с +79031112233", text);
         Assert.Contains("Hello from the second part", text);
         Assert.Contains("Ok", text);
-        Assert.Contains("Ok", File.ReadAllText(Path.Combine(folder, "Разговор с +79031112233.html")));
+        html = File.ReadAllText(Path.Combine(folder, "Разговор с +79031112233.html"));
+        Assert.Contains("<LINK rel=\"Stylesheet\" href=\"sms.css\">", html);
+        Assert.Contains("Ok", html);
+        Assert.True(File.Exists(Path.Combine(folder, "sms.css")));
         Assert.Contains("title=\"Разговор с +79031112233\"", File.ReadAllText(Path.Combine(folder, "Разговор с +79031112233.xml")));
         Directory.Delete(folder, true);
     }

@@ -52,8 +52,9 @@ public class MessageWindowTests : IDisposable
     }
 
     [Fact]
-    public void FailedOpenKeepsTheShownMessage()
+    public void FailedOpenKeepsTheShownMessageAndNextPassesIt()
     {
+        File.WriteAllBytes(Path.Combine(folder, "reply.smi"), Samples.Smi(0, 1, Samples.PlainDeliver));
         window.OpenFile(Path.Combine(folder, "note.smo"));
         string title = window.Text;
 
@@ -61,8 +62,20 @@ public class MessageWindowTests : IDisposable
 
         Assert.Equal(title, window.Text);
         Assert.Equal("Hello from the second part", Field<Control>(window, "messageBodyBox").Text.TrimEnd());
-        Assert.Equal(Path.Combine(folder, "note.smo"), Field<string>(window, "filePath"));
         Assert.Equal(2, Field<SmsFile>(window, "smsFile").SegmentCount());
+
+        // Three files in a ring: three steps of Next from note.smo show both good ones.
+        window.OpenFile(Path.Combine(folder, "note.smo"));
+        ToolBar toolBar = Field<ToolBar>(window, "toolBar");
+        MethodInfo click = typeof(MainForm).GetMethod("toolBar_ButtonClick", BindingFlags.NonPublic | BindingFlags.Instance);
+        string shown = "";
+        for (int i = 0; i < 3; i++)
+        {
+            click.Invoke(window, new object[] { toolBar, new ToolBarButtonClickEventArgs(toolBar.Buttons[4]) });
+            shown += Field<Control>(window, "messageBodyBox").Text;
+        }
+        Assert.Contains("Ok", shown);
+        Assert.Contains("Hello from the second part", shown);
     }
 
     [Fact]
