@@ -213,8 +213,8 @@ internal class ArchivesForm : Form
             MessageBox.Show(this, "Файл не найден", Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
             return;
         }
-        AppResources.MessageWindow.OpenFile(path);
         AppResources.MessageWindow.Visible = true;
+        AppResources.MessageWindow.OpenFile(path);
     }
 
     // The user's close only hides the window; other closes (the program ending) go through.

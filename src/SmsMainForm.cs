@@ -1055,8 +1055,10 @@ internal partial class SmsMainForm : Form
     private void OnListItemActivate(object sender, EventArgs e)
     {
         openedIndex = messageList.FocusedItem.Index;
-        OpenMessage();
+        // Shown before the message goes in: under Mono a body set before the window first
+        // appears is laid out again on showing, which fails for some texts.
         AppResources.MessageWindow.Visible = true;
+        OpenMessage();
     }
 
     private void OnListKeyDown(object sender, KeyEventArgs e)
