@@ -289,21 +289,15 @@ internal partial class MessageExporter
         }
     }
 
-    private static bool SaveHtml (SmsFile message, System.IO.Stream stream)
+    private static void WriteHtmlRow (System.IO.StreamWriter writer, SmsFile message)
     {
-        WriteStyleSheet (stream);
-
-        System.IO.StreamWriter writer = new System.IO.StreamWriter (stream, System.Text.Encoding.Unicode);
-
         string peer = message.GetSegment (0).Address;
         System.DateTime time = GetMessageTime (message);
 
         if (AppSettings.GetBool (-651730274))
             peer = TextCodec.FormatNumber (peer);
 
-        writer.Write ("<HTML><HEAD><META http-equiv=\"Content-Type\" content=\"text/html; charset=unicode\"><META name=\"Generator\" content=\"13.norrador MoonWalker 0.4\"><LINK rel=\"Stylesheet\" href=\"sms.css\"></HEAD><BODY class=main>" +
-                    "<TABLE class=main align=center width=50% cellpadding=0 cellspacing=0><TR>" +
-                    "<TD class=peer nowrap>");
+        writer.Write ("<TR><TD class=peer nowrap>");
         writer.Write (System.Net.WebUtility.HtmlEncode (peer));
         writer.Write ("</TD><TD class=time nowrap>");
         if (time != System.DateTime.MinValue)
@@ -312,7 +306,19 @@ internal partial class MessageExporter
         // The body is written as GetHtmlText returns it, with no encoding here, unlike the peer
         // above.
         writer.Write (message.GetHtmlText ());
-        writer.Write ("</TD></TR></TABLE></BODY></HTML>");
+        writer.Write ("</TD></TR>");
+    }
+
+    private static bool SaveHtml (SmsFile message, System.IO.Stream stream)
+    {
+        WriteStyleSheet (stream);
+
+        System.IO.StreamWriter writer = new System.IO.StreamWriter (stream, System.Text.Encoding.Unicode);
+
+        writer.Write ("<HTML><HEAD><META http-equiv=\"Content-Type\" content=\"text/html; charset=unicode\"><META name=\"Generator\" content=\"13.norrador MoonWalker 0.4\"><LINK rel=\"Stylesheet\" href=\"sms.css\"></HEAD><BODY class=main>" +
+                    "<TABLE class=main align=center width=50% cellpadding=0 cellspacing=0>");
+        WriteHtmlRow (writer, message);
+        writer.Write ("</TABLE></BODY></HTML>");
         writer.Close ();
 
         return true;
@@ -510,24 +516,7 @@ internal partial class MessageExporter
         writer.Write ("</TITLE></HEAD><BODY class=main><TABLE class=main align=center width=50% cellpadding=0 cellspacing=0>");
 
         for (int i = 0; i < messages.Count; i++)
-        {
-            SmsFile message = (SmsFile) messages[i];
-
-            string peer = message.GetSegment (0).Address;
-            if (AppSettings.GetBool (-651730274))
-                peer = TextCodec.FormatNumber (peer);
-
-            System.DateTime time = GetMessageTime (message);
-
-            writer.Write ("<TR><TD class=peer nowrap>");
-            writer.Write (System.Net.WebUtility.HtmlEncode (peer));
-            writer.Write ("</TD><TD class=time nowrap>");
-            if (time != System.DateTime.MinValue)
-                writer.Write (time.ToString (HtmlTimeFormat));
-            writer.Write ("</TD></TR><TR><TD class=body colspan=2>");
-            writer.Write (message.GetHtmlText ());
-            writer.Write ("</TD></TR>");
-        }
+            WriteHtmlRow (writer, (SmsFile) messages[i]);
 
         writer.Write ("</TABLE></BODY></HTML>");
         writer.Close ();
