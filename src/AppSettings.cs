@@ -215,9 +215,10 @@ public class AppSettings
 			}
 		}
 		// Cutting the file at the write position drops leftover bytes when the new content is
-		// shorter than the old.
+		// shorter than the old. The writer is flushed, not closed: closing it would close the
+		// shared stream for every later save.
+		streamWriter.Flush();
 		AppSettings.stream.SetLength(AppSettings.stream.Position);
-		streamWriter.Close();
 	}
 
 	public static void RaiseSettingsChanged()

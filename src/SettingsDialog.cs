@@ -126,6 +126,8 @@ public class SettingsDialog : Form
 				portNames [i] = (string) portsKey.GetValue (deviceNames [i]);
 			}
 		}
+		if (portsKey != null)
+			portsKey.Close ();
 		// Only COM1 to COM9 are offered, and always all nine whether present or not, so combo
 		// index i always means port i + 1; the connection settings rely on this.
 		builder.Append ("COM");
@@ -681,12 +683,13 @@ public class SettingsDialog : Form
 		ignoreNullCheck.Checked = AppSettings.GetBool (-240228348);
 		this.systemColorsCheck.Checked = AppSettings.GetBool (-1082202738);
 		showTooltipsCheck.Checked = AppSettings.GetBool (-1495527325);
+		// The two transliteration options are loaded with or without a scheme, as they are saved.
+		applyToUnicodeCheck.Checked = AppSettings.GetBool (-954496694);
+		sentenceCaseCheck.Checked = AppSettings.GetBool (-1536171420);
 		// Scheme id 0 means no scheme is chosen.
 		int schemeId = AppSettings.GetInt (-591090691);
 		if (schemeId == 0)
 		{
-			// These early returns skip the two transliteration options below, so those check boxes
-			// keep whatever state they already had.
 			schemeCombo.SelectedIndex = -1;
 			return;
 		}
@@ -701,8 +704,6 @@ public class SettingsDialog : Form
 		// The combo holds the names from TransformRegistry.GetNames, so selection by display name
 		// assumes those names match GetDisplayName.
 		schemeCombo.SelectedItem = scheme.GetDisplayName ();
-		applyToUnicodeCheck.Checked = AppSettings.GetBool (-954496694);
-		sentenceCaseCheck.Checked = AppSettings.GetBool (-1536171420);
 	}
 	
 	private void SaveViewSettings ()

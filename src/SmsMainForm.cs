@@ -88,8 +88,6 @@ internal partial class SmsMainForm : Form
 
     private void LoadSettings()
     {
-        Point origin = PointToScreen(new Point(0, 0));
-        Location = new Point(AppSettings.GetInt(188362642) - origin.X, AppSettings.GetInt(656486626) - origin.Y);
         ClientSize = new Size(AppSettings.GetInt(1948405999), AppSettings.GetInt(-1178409546));
         if (AppSettings.GetInt(-399312924) == 2)
         {
@@ -107,6 +105,9 @@ internal partial class SmsMainForm : Form
         reverseTranslit = AppSettings.GetBool(-391118283);
         if (reverseTranslit)
             translitButton.Pushed = true;
+        // Placed last: the move saves the window's settings, which must be loaded by then.
+        Point origin = PointToScreen(new Point(0, 0));
+        Location = new Point(AppSettings.GetInt(188362642) - origin.X, AppSettings.GetInt(656486626) - origin.Y);
     }
 
     private void SaveSettings()
@@ -129,10 +130,10 @@ internal partial class SmsMainForm : Form
 
         toolBar.ShowToolTips = AppSettings.GetBool(-1495527325);
 
+        bool oldDecode = decodeAddresses;
+        decodeAddresses = AppSettings.GetBool(-1589315514);
         if (session.IsConnected && (currentTask == null || currentTask.IsCompleted))
         {
-            bool oldDecode = decodeAddresses;
-            decodeAddresses = AppSettings.GetBool(-1589315514);
             bool rebuild = false;
             if (oldDecode != decodeAddresses && (folderIndex & 1) == 0)
                 rebuild = true;
@@ -319,13 +320,13 @@ internal partial class SmsMainForm : Form
         {
             connectButton.Enabled = false;
             if (FrameCodec.GetPortStatus(portNumber) != 0)
-                result = session.Connect(portNumbers[portComboBox.SelectedIndex]);
+                result = portComboBox.SelectedIndex == -1 ? ModemSession.ModemEventKind.PortUnavailable : session.Connect(portNumbers[portComboBox.SelectedIndex]);
             else
                 result = session.Connect(portNumber);
         }
         else
         {
-            result = session.Connect(portNumbers[portComboBox.SelectedIndex]);
+            result = portComboBox.SelectedIndex == -1 ? ModemSession.ModemEventKind.PortUnavailable : session.Connect(portNumbers[portComboBox.SelectedIndex]);
         }
 
         if (result != ModemSession.ModemEventKind.Connected)
@@ -534,14 +535,20 @@ internal partial class SmsMainForm : Form
             }
             statusPanel.Reset();
         }
-        messageList.BeginUpdate();
-        if ((folderIndex & 1) != 0)
-            FillArchiveList();
-        else
-            FillPhoneList();
-        messageList.RefreshView(0);
-        FocusLastItem();
-        messageList.EndUpdate();
+        // Filled and scrolled on the list's own thread, and focused after the update: under Mono
+        // a list is drawn while a worker's items go in, a worker's scrolling hangs, and the
+        // focused item is not found among items added since BeginUpdate.
+        messageList.Invoke(new MethodInvoker(delegate
+        {
+            messageList.BeginUpdate();
+            if ((folderIndex & 1) != 0)
+                FillArchiveList();
+            else
+                FillPhoneList();
+            messageList.RefreshView(0);
+            messageList.EndUpdate();
+            FocusLastItem();
+        }));
     }
 
     private bool ReadPhoneMessages()
@@ -745,7 +752,12 @@ internal partial class SmsMainForm : Form
     {
         suppressTreeSelect = true;
         if ((int)session.SizeClass < 55 && folderTree.SelectedNode.Parent.Index > 0)
+        {
+            // The tree's own handler is held off here, so the index leaves the archive itself.
             folderTree.SelectedNode = folderTree.Nodes[0].Nodes[folderIndex >> 1];
+            folderIndex &= ~1;
+            SetListBackground(0);
+        }
         suppressTreeSelect = false;
         RefreshList(false);
     }
@@ -1002,6 +1014,7 @@ internal partial class SmsMainForm : Form
 
     protected override void OnClosing(CancelEventArgs e)
     {
+        SaveSettings();
         AppResources.MessageWindow.Visible = false;
         if (Visible)
         {
@@ -1058,6 +1071,10 @@ internal partial class SmsMainForm : Form
         // Shown before the message goes in: under Mono a body set before the window first
         // appears is laid out again on showing, which fails for some texts.
         AppResources.MessageWindow.Visible = true;
+        // The reading that the selection started ends first: the session reads one file at a
+        // time.
+        while (!currentTask.IsCompleted)
+            Application.DoEvents();
         OpenMessage();
     }
 
@@ -1102,6 +1119,9 @@ internal partial class SmsMainForm : Form
         switch (index)
         {
             case 0:
+                // A running task would keep the connect or disconnect from starting.
+                if (currentTask != null && !currentTask.IsCompleted)
+                    return;
                 connectButton.Enabled = false;
                 if (session.IsConnected)
                     StartDisconnect();

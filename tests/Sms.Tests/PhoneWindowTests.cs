@@ -1,7 +1,9 @@
 using System;
 using System.Collections;
+using System.ComponentModel;
 using System.IO;
 using System.Reflection;
+using System.Text;
 using System.Windows.Forms;
 using Xunit;
 
@@ -43,6 +45,12 @@ public class PhoneWindowTests : IDisposable
         return typeof(SmsMainForm).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(window, arguments);
     }
 
+    private void WaitForTask()
+    {
+        while (!MessageWindowTests.Field<IAsyncResult>(window, "currentTask").IsCompleted)
+            Application.DoEvents();
+    }
+
     private ListView.ListViewItemCollection OpenFolder(int folderIndex)
     {
         typeof(SmsMainForm).GetField("folderIndex", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(window, folderIndex);
@@ -77,6 +85,81 @@ public class PhoneWindowTests : IDisposable
         SmsFile file = (SmsFile)Find(items, "0002").Tag;
         Assert.True((bool)Call("EnsureMessageLoaded", file));
         Assert.Equal("Archive part one, archive part two.", file.GetText());
+    }
+
+    [Fact]
+    public void ConnectFromAnArchiveFolderOfAnOlderModelListsPhoneMemory()
+    {
+        Call("Disconnect");
+        File.WriteAllText(Path.Combine(phone.DataFolder, "identity.json"), "{\"manufacturer\": \"SIEMENS\", \"model\": \"S45\", \"imei\": \"" + Imei + "\"}");
+        FolderTree tree = MessageWindowTests.Field<FolderTree>(window, "folderTree");
+        tree.SelectedNode = tree.Nodes[1].Nodes[0];
+        Call("Connect");
+        Assert.Equal(0, MessageWindowTests.Field<int>(window, "folderIndex"));
+        Assert.Equal(4, MessageWindowTests.Field<ListView>(window, "messageList").Items.Count);
+    }
+
+    [Fact]
+    public void ConnectClickedDuringATaskOrWithoutAPortLeavesTheButtonsUsable()
+    {
+        ToolBar toolBar = MessageWindowTests.Field<ToolBar>(window, "toolBar");
+        ToolBarButton connect = MessageWindowTests.Field<ToolBarButton>(window, "connectButton");
+        Call("StartRefreshForced");
+        Call("OnToolBarButtonClick", toolBar, new ToolBarButtonClickEventArgs(toolBar.Buttons[0]));
+        WaitForTask();
+        Assert.True(connect.Enabled);
+
+        Call("Disconnect");
+        File.Delete(Path.Combine(phone.Folder, "COM" + phone.Port));
+        Call("RefreshPorts");
+        Timer closeError = new Timer();
+        closeError.Interval = 200;
+        closeError.Tick += delegate
+        {
+            foreach (Form form in Application.OpenForms)
+                if (form.Modal)
+                {
+                    form.Close();
+                    break;
+                }
+        };
+        closeError.Start();
+        Call("Connect");
+        closeError.Dispose();
+        Assert.True(connect.Enabled);
+        Assert.True(MessageWindowTests.Field<ComboBox>(window, "portComboBox").Enabled);
+    }
+
+    [Fact]
+    public void DoubleClickOpensTheFileThatTheSelectionIsReading()
+    {
+        ListView list = MessageWindowTests.Field<ListView>(window, "messageList");
+        ListView.ListViewItemCollection items = OpenFolder(1);
+        WaitForTask();
+        ListViewItem item = items[0].Text == "0001" ? items[0] : items[1];
+        item.Focused = true;
+        item.Selected = true;
+        Call("OnListItemActivate", list, EventArgs.Empty);
+        Assert.Same(item.Tag, MessageWindowTests.Field<SmsFile>(AppResources.MessageWindow, "smsFile"));
+        Assert.Equal(1, ((SmsFile)item.Tag).SegmentCount());
+    }
+
+    [Fact]
+    public void ClosingSavesTheWindowSettingsAndTheFileTakesMoreThanOneSave()
+    {
+        MessageWindowTests.Field<MessageListView>(window, "messageList").SetSortOrder(2);
+        window.Visible = false;
+        Call("OnClosing", new CancelEventArgs());
+        Assert.Equal(2, AppSettings.GetInt(-399312924));
+        SmsMainForm next = new SmsMainForm();
+        Assert.Equal(2, MessageWindowTests.Field<MessageListView>(next, "messageList").GetSortOrder());
+        next.Dispose();
+        AppSettings.SaveToFile();
+        AppSettings.SaveToFile();
+        AppSettings.SetInt(-399312924, 1);
+        string name = ((FileStream)typeof(AppSettings).GetField("stream", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Name;
+        using (StreamReader reader = new StreamReader(new FileStream(name, FileMode.Open, FileAccess.Read, FileShare.ReadWrite), Encoding.Unicode))
+            Assert.Contains((-399312924).ToString("X") + "=09=2", reader.ReadToEnd());
     }
 
     [Fact]
