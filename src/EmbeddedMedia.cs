@@ -29,15 +29,18 @@ public partial struct EmbeddedMedia
 				tempStream = new System.IO.MemoryStream();
 				secondbitmap.Save(tempStream, codecs[0], null );
 				WMaFEnd[g] = part1+PduCodec.StreamToHexString(tempStream)+"020000000000}";
+				secondbitmap.Dispose();
 				g++;
 			}
 
 			part1 =@"{\pict\wmetafile8\picwgoal240\pichgoal240 010009000003bb0100000000a101000000000400000003010800050000000c02f0ff1000050000000b0200000000a1010000410b2000cc001000100000000000f0ff100000000000";
+			firstbitmap.Dispose();
 			firstbitmap = new System.Drawing.Bitmap( AppResources.ResourceAssembly.GetManifestResourceStream("3D73C1E7"));
 
 			tempStream = new System.IO.MemoryStream();
 			firstbitmap.Save(tempStream, codecs[0], null );
 			part2 = part1+PduCodec.StreamToHexString(tempStream)+"030000000000} ";
+			firstbitmap.Dispose();
 
 			WMaFStart = new string[] { "(" + part2 + "- Chimes high)",
 										   "(" + part2 + "- Chimes low)",

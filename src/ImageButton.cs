@@ -23,12 +23,14 @@ public class ImageButton : System.Windows.Forms.Control
     {
         hovered = true;
         base.Invalidate(false);
+        base.OnMouseEnter(e);
     }
 
     protected override void OnMouseLeave (System.EventArgs e)
     {
         hovered = false;
         base.Invalidate(false);
+        base.OnMouseLeave(e);
     }
 
     protected override void WndProc (ref System.Windows.Forms.Message m)
@@ -115,6 +117,7 @@ public class ImageButton : System.Windows.Forms.Control
             format.LineAlignment = System.Drawing.StringAlignment.Center;
 
             g.DrawString(Text, this.Font, brush, base.Width / 2 + 1, base.Height / 2, format);
+            format.Dispose();
         } else
         {
             System.Drawing.Size size = images.ImageSize;

@@ -285,6 +285,7 @@ internal partial class MessageExporter
                 fs.Write(buf, 0, (int)s.Length);
                 fs.Flush();
                 fs.Close();
+                s.Close();
             }
         }
     }

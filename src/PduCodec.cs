@@ -69,9 +69,8 @@ public class PduCodec
 		if (date != DateTime.MinValue)
 		{
 			int value = date.Year;
-			// The year 2000 itself takes the else branch and is stored as 100, which does not fit
-			// two BCD digits.
-			if (value > 2000)
+			// Years from 2000 on are stored as two digits from 00, so 2000 itself is 00.
+			if (value >= 2000)
 			{
 				value -= 2000;
 			}
@@ -262,6 +261,7 @@ public class PduCodec
 			return new byte[0];
 		}
 		byte highNibble = 0;
+		int nibbleCount = 0;
 		byte[] asciiBytes = Encoding.ASCII.GetBytes(hex);
 		byte[] result = new byte[hex.Length / 2];
 		int byteIndex = 0;
@@ -283,11 +283,11 @@ public class PduCodec
 			}
 			else
 			{
-				// Non-hex characters are skipped, but the nibble pairing still follows the
-				// character index, so one shifts every later pair.
+				// Non-hex characters are skipped; the pairing counts hex digits only, so a
+				// separator does not shift the pairs after it.
 				continue;
 			}
-			if ((charIndex & 1) == 1)
+			if ((nibbleCount++ & 1) == 1)
 			{
 				highNibble = (byte)(highNibble << 4 | value);
 				result[byteIndex] = highNibble;

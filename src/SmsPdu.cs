@@ -97,10 +97,10 @@ public partial class SmsPdu
 
         public override string ToString()
         {
-            if (bytes != null)
+            if (bytes != null && bytes.Length >= 2)
             {
                 // Digits start after the length and type-of-address octets; a 2-byte address gives
-                // an empty digit array.
+                // an empty digit array, and a service centre of length zero (1 byte) reads as empty.
                 byte[] array = new byte[bytes.Length - 2];
                 Array.Copy(bytes, 2, array, 0, array.Length);
                 switch (bytes[1] & 112)
@@ -389,8 +389,13 @@ public partial class SmsPdu
     {
         string text;
         SmsPdu.StatusFlags alphabet = this.dataCoding.Outcome();
+        // A zero user-data length leaves userData null, which is empty text in any alphabet.
+        if (this.userData == null)
+        {
+            text = string.Empty;
+        }
         // Sent (4) marks 8-bit data, decoded with the system ANSI code page.
-        if (alphabet == SmsPdu.StatusFlags.Sent)
+        else if (alphabet == SmsPdu.StatusFlags.Sent)
         {
             text = Encoding.Default.GetString(this.userData);
         }

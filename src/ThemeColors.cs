@@ -59,9 +59,13 @@ internal class ThemeColors
         // differed, so repeated settings events with the same value do nothing.
         if (themeEnabled != (themeEnabled = AppSettings.GetBool(-1082202738)))
         {
-            // A changed setting only refreshes tones when the hue also moved, so toggling the
-            // theme alone raises no event here.
-            if (RefreshBaseColor() && colorsChanged != null)
+            // The tones depend on the setting itself, so they are recomputed and the event raised
+            // even when the hue has not moved.
+            if (!RefreshBaseColor())
+            {
+                UpdateTones();
+            }
+            if (colorsChanged != null)
             {
                 colorsChanged(null, null);
             }
@@ -82,10 +86,11 @@ internal class ThemeColors
     private static bool RefreshBaseColor()
     {
         int previousHue = hue;
+        int previousSaturation = saturation;
         SetBaseColor(SystemColors.Control);
-        // Only a hue change counts; a shift in lightness or saturation alone keeps the old tones
-        // and raises no event.
-        if (previousHue == hue)
+        // The tones follow hue and saturation only; a shift in lightness alone keeps them and
+        // raises no event.
+        if (previousHue == hue && previousSaturation == saturation)
         {
             return false;
         }

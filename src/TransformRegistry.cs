@@ -40,11 +40,12 @@ internal partial class TransformRegistry
 
 				string currentLanguage = null;
 				string meaningOfLanguage = null;
-				string s = stream.ReadLine();
+				string s;
 
 				//Get Language name...
-				if (s.StartsWith(";"))
+				if (stream.Peek() == ';')
 				{
+					s = stream.ReadLine();
 					s = s.Substring(1);
 					s = s.Trim();
 					currentLanguage = s;
@@ -54,11 +55,11 @@ internal partial class TransformRegistry
 						continue;
 
 					//Get Language Description...
-					s = stream.ReadLine();
-					// Only a second line starting with ';' is the description; otherwise that line
-					// is consumed and lost, never read as a replacement pair.
-					if (s.StartsWith(";"))
+					// Only a second line starting with ';' is the description; any other line is
+					// left for the pair loop below.
+					if (stream.Peek() == ';')
 					{
+						s = stream.ReadLine();
 						s = s.Substring(1);
 						s = s.Trim();
 						meaningOfLanguage = s;
@@ -396,9 +397,9 @@ internal partial class TransformRegistry
 					read++;
 
 				AppendReplaced(InputText.Substring(total, read - total));
-				// The single separator after the word is skipped and never copied; a following run
-				// of whitespace is copied by the next pass.
-				total = read + 1;
+				// The whitespace after the word, trailing whitespace included, is copied by the
+				// next pass.
+				total = read;
 			}
 
 			InputText = output.ToString();

@@ -62,6 +62,11 @@ public class MessageModelTests
         Assert.Equal("Operator", named.Address);
         Assert.Equal("Hi yo", named.Body);
 
+        // A zero service-centre length octet: no service centre.
+        SmsPdu direct = Samples.Pdu("00" + Samples.PlainDeliver.Substring(16));
+        Assert.Equal(string.Empty, direct.ServiceCenter);
+        Assert.Equal("Ok", direct.Body);
+
         SmsPdu report = Samples.Pdu(Samples.StatusReport);
         Assert.Equal(SmsPdu.MessageType.StatusReport, report.Header.MessageType());
         Assert.Equal("+79031112233", report.Address);

@@ -102,4 +102,28 @@ public class MessageWindowTests : IDisposable
         save.Invoke(window, null);
         Assert.Contains("direction=\"outgoing\" status=\"unsent\"", File.ReadAllText(dialog.FileName));
     }
+
+    [Fact]
+    public void ThemeSettingRetintsTheWindow()
+    {
+        bool before = AppSettings.GetBool(-1082202738);
+        MethodInfo changed = typeof(ThemeColors).GetMethod("OnSettingsChanged", BindingFlags.NonPublic | BindingFlags.Static);
+        int raised = 0;
+        EventHandler count = delegate { raised++; };
+        ThemeColors.AddColorsChanged(count);
+        try
+        {
+            AppSettings.SetBool(-1082202738, !before);
+            changed.Invoke(null, new object[] { null, null });
+            Assert.Equal(1, raised);
+            Assert.Equal(ThemeColors.ColorFromLightness(220).ToArgb(), ThemeColors.LightTone.ToArgb());
+            Assert.Equal(ThemeColors.ColorFromLightness(0xf5).ToArgb(), window.BackColor.ToArgb());
+        }
+        finally
+        {
+            ThemeColors.RemoveColorsChanged(count);
+            AppSettings.SetBool(-1082202738, before);
+            changed.Invoke(null, new object[] { null, null });
+        }
+    }
 }
