@@ -130,17 +130,28 @@ internal sealed partial class ModemController
 				{
 					l_Cancel=false;
 					ChunkProgress((int)OutputStream.Length,m_ReceivedPacket.DataSize(),ref l_Cancel);
+					if(l_Cancel)
+					{
+						m_Packet.WriteHeader(ModemMessage.FrameKind.Abort);
+						SendPacket();
+						return false;
+					}
 				}
 			}
 		}
 		while(SendPacket()==ModemMessage.ResponseCode.Busy);
+
+		// The last reply carries the final bytes as end-of-body.
+		byte[] l_LastData=m_ReceivedPacket.GetValue(ModemMessage.CommandCode.ChunkData) as byte[];
+		if(l_LastData!=null)
+			OutputStream.Write(l_LastData,0,l_LastData.Length);
 
 		if(ChunkProgress!=null)
 		{
 			l_Cancel=false;
 			ChunkProgress(0,0,ref l_Cancel);
 		}
-		return true;
+		return m_ReceivedPacket.Response==ModemMessage.ResponseCode.Success;
 	}
 
 	public bool ReceiveData(string Path,ref byte[] FileData)
@@ -168,6 +179,10 @@ internal sealed partial class ModemController
 		// Chunks already gathered are dropped unless the last reply was Success.
 		if(m_ReceivedPacket.Response!=ModemMessage.ResponseCode.Success)
 			return false;
+		// The Success reply carries the last chunk as end-of-body.
+		byte[] l_LastData=m_ReceivedPacket.GetValue(ModemMessage.CommandCode.ChunkData) as byte[];
+		if(l_LastData!=null)
+			l_Data.AddBytes(l_LastData);
 		FileData=l_Data.ToBytes();
 		return true;
 	}
@@ -252,7 +267,7 @@ internal sealed partial class ModemController
 					break;
 				}
 
-				if(Files[l_FileCounter].Position>=Files[l_FileCounter].Length)
+				if(m_Packet.Kind==ModemMessage.FrameKind.PutFinal)
 					break;
 				m_Packet.WriteHeader(ModemMessage.FrameKind.Put);
 			}
@@ -304,7 +319,7 @@ internal sealed partial class ModemController
 			if(SendPacket()!=ModemMessage.ResponseCode.Busy && m_ReceivedPacket.Response!=ModemMessage.ResponseCode.Success)
 				return false;
 
-			if(InputStream.Position>=InputStream.Length)
+			if(m_Packet.Kind==ModemMessage.FrameKind.PutFinal)
 				break;
 			m_Packet.WriteHeader(ModemMessage.FrameKind.Put);
 		}

@@ -288,8 +288,9 @@ public partial class ModemSession
     public void CloseSession()
     {
         // ApplyMode reads the old state, so it runs before the transport is shut down; state
-        // itself is not set to Closed here.
+        // is set to Closed afterwards.
         this.ApplyMode(ConnectionState.Closed);
+        this.state = ConnectionState.Closed;
         this.codec.Close();
         this.controller = null;
         this.connected = false;

@@ -40,11 +40,10 @@ internal class NativeMethods
     [DllImport("kernel32.dll", SetLastError=true)]
     public static extern bool ClearCommError(IntPtr file, int errors, out NativeMethods.CommStatus status);
     /// <summary>
-    /// Declared with a 64-bit function code, so the value passed must fit what the native side
-    /// reads for this argument.
+    /// The function code is a 32-bit DWORD on the native side.
     /// </summary>
     [DllImport("kernel32.dll", SetLastError=true)]
-    public static extern bool EscapeCommFunction(IntPtr file, long function);
+    public static extern bool EscapeCommFunction(IntPtr file, int function);
     [DllImport("kernel32.dll", SetLastError=true)]
     public static extern bool SetCommTimeouts(IntPtr file, ref NativeMethods.CommTimeouts timeouts);
     /// <summary>
@@ -226,9 +225,10 @@ internal class NativeMethods
         public int DcbLength;
         public int BaudRate;
         public int Flags;
+        public short ReservedWord;
         public short XonLimit;
         public short XoffLimit;
-        public short ByteSize;
+        public byte ByteSize;
         public byte Parity;
         public byte StopBits;
         public byte XonChar;
@@ -236,8 +236,7 @@ internal class NativeMethods
         public byte ErrorChar;
         public byte EofChar;
         public byte EvtChar;
-        public byte Reserved;
-        public short ReservedWord;
+        public short Reserved;
     }
     public struct WindowInfo
     {

@@ -348,6 +348,9 @@ class Phone:
         size = self.mps - 3 - len(before) - 3
         chunk = self.get_data[self.get_pos:self.get_pos + size]
         self.get_pos += len(chunk)
+        if not before and self.get_pos >= len(self.get_data):   # the last bytes end the Get
+            self.get_data = None
+            return self.reply(OK, self.header(0x49, chunk))
         return self.reply(CONTINUE, before + self.header(0x48, chunk))
 
     def listing(self):

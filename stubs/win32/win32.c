@@ -39,9 +39,10 @@ typedef struct
 	int32_t DcbLength;
 	int32_t BaudRate;
 	int32_t Flags;
+	int16_t ReservedWord;
 	int16_t XonLimit;
 	int16_t XoffLimit;
-	int16_t ByteSize;
+	uint8_t ByteSize;
 	uint8_t Parity;
 	uint8_t StopBits;
 	uint8_t XonChar;
@@ -49,8 +50,7 @@ typedef struct
 	uint8_t ErrorChar;
 	uint8_t EofChar;
 	uint8_t EvtChar;
-	uint8_t Reserved;
-	int16_t ReservedWord;
+	int16_t Reserved;
 } DCB_;
 
 typedef struct

@@ -84,6 +84,13 @@ public class PhoneLinkTests
     {
         using (PhoneStandIn phone = new PhoneStandIn(3))
         {
+            // Enough files for a listing, and one long enough for a file, to end in the reply
+            // that finishes the Get.
+            string inbox = Path.Combine(phone.DataFolder, "files", "Data", "Sms Archive", "Inbox");
+            byte[] data = new byte[3000];
+            new Random(3).NextBytes(data);
+            for (int i = 0; i < 20; i++)
+                File.WriteAllBytes(Path.Combine(inbox, "1" + i.ToString("000") + ".smi"), data);
             ModemSession session = Connect();
             session.State = ModemSession.ConnectionState.Obex;
             Assert.True(session.CheckConnection());
@@ -99,12 +106,43 @@ public class PhoneLinkTests
             MemoryStream stream = new MemoryStream();
             session.SendStreamContent(name, stream);
             Assert.Equal(File.ReadAllBytes(files[0]), stream.ToArray());
+            stream = new MemoryStream();
+            session.SendStreamContent("1000.smi", stream);
+            Assert.Equal(data, stream.ToArray());
             Assert.True(session.SendCommand(name));
             Assert.False(File.Exists(files[0]));
 
             session.State = ModemSession.ConnectionState.Rs232;
             Assert.Equal(AtCommandSender.Response.Ok, AppResources.GetAtSender().Execute("AT", 1000));
             session.CloseSession();
+        }
+    }
+
+    [Fact]
+    public void ObexPutsFilesThatFillTheirLastFrame()
+    {
+        using (PhoneStandIn phone = new PhoneStandIn(3))
+        {
+            ModemSession session = Connect();
+            session.State = ModemSession.ConnectionState.Obex;
+            Assert.True(session.SendRequest("Data\\Sms Archive\\Inbox"));
+            // The frame head, the name "a.smi", the time, the size and the chunk head leave 979
+            // bytes in the first frame.
+            byte[] data = new byte[1024 - 3 - 15 - 19 - 5 - 3];
+            new Random(5).NextBytes(data);
+            string local = Path.Combine(phone.Folder, "a.smi");
+            File.WriteAllBytes(local, data);
+            session.SendFiles(new string[] { local });
+            string sent = Path.Combine(phone.DataFolder, "files", "Data", "Sms Archive", "Inbox", "a.smi");
+            Assert.Equal(data, File.ReadAllBytes(sent));
+            File.Delete(sent);
+            ModemController controller = MessageWindowTests.Field<ModemController>(session, "controller");
+            Assert.True(controller.SendFileWithTime("a.smi", Samples.FileTime, new MemoryStream(data)));
+            Assert.Equal(data, File.ReadAllBytes(sent));
+
+            // Closed from OBEX, the session can be set again.
+            session.CloseSession();
+            session.State = ModemSession.ConnectionState.Rs232;
         }
     }
 }
