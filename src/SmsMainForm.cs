@@ -415,7 +415,7 @@ internal partial class SmsMainForm : Form
     {
         folders = null;
         folderTree.ClearCounts();
-        messageList.Items.Clear();
+        messageList.Invoke(new MethodInvoker(messageList.Items.Clear));
         messageViewer.Clear();
         statusPanel.SetImageIndex(11);
         statusPanel.Text = "Отключение ...";
@@ -519,7 +519,7 @@ internal partial class SmsMainForm : Form
     private void RefreshList(object state)
     {
         openedIndex = -1;
-        messageList.Items.Clear();
+        messageList.Invoke(new MethodInvoker(messageList.Items.Clear));
         messageViewer.Clear();
         if ((bool)state || folders[folderIndex] == null)
         {
@@ -535,9 +535,9 @@ internal partial class SmsMainForm : Form
             }
             statusPanel.Reset();
         }
-        // Filled and scrolled on the list's own thread, and focused after the update: under Mono
-        // a list is drawn while a worker's items go in, a worker's scrolling hangs, and the
-        // focused item is not found among items added since BeginUpdate.
+        // Cleared, filled and scrolled on the list's own thread, and focused after the update:
+        // under Mono a list is drawn while a worker's items change, a worker's scrolling hangs,
+        // and the focused item is not found among items added since BeginUpdate.
         messageList.Invoke(new MethodInvoker(delegate
         {
             messageList.BeginUpdate();

@@ -53,8 +53,10 @@ public class PhoneWindowTests : IDisposable
 
     private ListView.ListViewItemCollection OpenFolder(int folderIndex)
     {
+        WaitForTask();
         typeof(SmsMainForm).GetField("folderIndex", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(window, folderIndex);
-        Call("RefreshList", true);
+        Call("StartRefreshForced");
+        WaitForTask();
         return MessageWindowTests.Field<ListView>(window, "messageList").Items;
     }
 
@@ -135,7 +137,6 @@ public class PhoneWindowTests : IDisposable
     {
         ListView list = MessageWindowTests.Field<ListView>(window, "messageList");
         ListView.ListViewItemCollection items = OpenFolder(1);
-        WaitForTask();
         ListViewItem item = items[0].Text == "0001" ? items[0] : items[1];
         item.Focused = true;
         item.Selected = true;
