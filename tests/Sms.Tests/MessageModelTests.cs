@@ -144,6 +144,8 @@ public class MessageModelTests
     public void SettingsFileHoldsKeyTypeAndValueLines()
     {
         AppSettings.SaveToFile();
+        // A later save in the same run writes the file again.
+        AppSettings.SaveToFile();
         string[] lines = File.ReadAllLines(AppResources.po + "6B0D75C0", Encoding.Unicode);
         Assert.Contains((1935735189).ToString("X") + "=09=" + AppSettings.GetInt(1935735189).ToString("X"), lines);
         Assert.Contains((-1589315514).ToString("X") + "=03=" + (AppSettings.GetBool(-1589315514) ? "1" : "0"), lines);

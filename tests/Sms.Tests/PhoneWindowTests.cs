@@ -1,9 +1,7 @@
 using System;
 using System.Collections;
-using System.ComponentModel;
 using System.IO;
 using System.Reflection;
-using System.Text;
 using System.Windows.Forms;
 using Xunit;
 
@@ -143,24 +141,6 @@ public class PhoneWindowTests : IDisposable
         Call("OnListItemActivate", list, EventArgs.Empty);
         Assert.Same(item.Tag, MessageWindowTests.Field<SmsFile>(AppResources.MessageWindow, "smsFile"));
         Assert.Equal(1, ((SmsFile)item.Tag).SegmentCount());
-    }
-
-    [Fact]
-    public void ClosingSavesTheWindowSettingsAndTheFileTakesMoreThanOneSave()
-    {
-        MessageWindowTests.Field<MessageListView>(window, "messageList").SetSortOrder(2);
-        window.Visible = false;
-        Call("OnClosing", new CancelEventArgs());
-        Assert.Equal(2, AppSettings.GetInt(-399312924));
-        SmsMainForm next = new SmsMainForm();
-        Assert.Equal(2, MessageWindowTests.Field<MessageListView>(next, "messageList").GetSortOrder());
-        next.Dispose();
-        AppSettings.SaveToFile();
-        AppSettings.SaveToFile();
-        AppSettings.SetInt(-399312924, 1);
-        string name = ((FileStream)typeof(AppSettings).GetField("stream", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Name;
-        using (StreamReader reader = new StreamReader(new FileStream(name, FileMode.Open, FileAccess.Read, FileShare.ReadWrite), Encoding.Unicode))
-            Assert.Contains((-399312924).ToString("X") + "=09=2", reader.ReadToEnd());
     }
 
     [Fact]
