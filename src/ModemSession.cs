@@ -337,16 +337,27 @@ public partial class ModemSession
     public void SendFiles(string[] A_0)
     {
         // Every file is opened before anything is sent; if one fails to open, the streams already
-        // opened are left open.
+        // opened are closed.
         int num = A_0.Length - 1;
         FileStream[] array = new FileStream[num + 1];
         DateTime[] array2 = new DateTime[num + 1];
         int num2 = num;
         for (int i = 0; i <= num2; i++)
         {
-            // FileShare.Read lets other readers open the file while it is being sent.
-            array[i] = new FileStream(A_0[i], FileMode.Open, FileAccess.Read, FileShare.Read);
-            array2[i] = File.GetLastWriteTime(A_0[i]);
+            try
+            {
+                // FileShare.Read lets other readers open the file while it is being sent.
+                array[i] = new FileStream(A_0[i], FileMode.Open, FileAccess.Read, FileShare.Read);
+                array2[i] = File.GetLastWriteTime(A_0[i]);
+            }
+            catch
+            {
+                for (int j = 0; j < i; j++)
+                {
+                    array[j].Close();
+                }
+                throw;
+            }
         }
         this.SendFilesCore(array, array2);
     }

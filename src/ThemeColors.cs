@@ -102,6 +102,14 @@ internal class ThemeColors
     {
         // A coloured base tints the four tones; a grey base uses shared system pens, which must
         // not be disposed.
+        // The pens of an earlier tint are disposed before they are replaced.
+        if (LightestPen != null && LightestTone != Color.WhiteSmoke)
+        {
+            LightestPen.Dispose();
+            LightPen.Dispose();
+            DarkPen.Dispose();
+            DarkestPen.Dispose();
+        }
         if (saturation > 0)
         {
             LightestTone = ColorFromLightness(0xf5);
