@@ -101,8 +101,8 @@ internal class ThemeColors
     private static void UpdateTones()
     {
         // A coloured base tints the four tones; a grey base uses shared system pens, which must
-        // not be disposed.
-        // The pens of an earlier tint are disposed before they are replaced.
+        // not be disposed. The pens of an earlier tint, known by a tone other than the grey
+        // base's WhiteSmoke, are disposed before they are replaced.
         if (LightestPen != null && LightestTone != Color.WhiteSmoke)
         {
             LightestPen.Dispose();
