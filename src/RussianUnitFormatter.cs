@@ -91,10 +91,9 @@ public class RussianUnitFormatter
     {
         // Only the last two digits decide the form, so 11 to 14 fall to the default form, e.g. 111
         // gives form 2 but 121 gives form 0.
-        int num = count % 100;
         // The forms array must hold three entries: the form for one, for two to four, and for five
         // and up. A negative count gives a negative remainder and falls to the last form.
-        switch (num)
+        switch (count % 100)
         {
             case 1:
             case 21:

@@ -14,9 +14,9 @@ internal partial class TransformRegistry
         // failure here fails every later call into the registry.
         string[] filesToLoad = Directory.GetFiles(AppResources.AppPath, "*.tsc");
 
-		ArrayList tempLanguages = new ArrayList();
-		ArrayList source = new ArrayList();
-        ArrayList attachments = new ArrayList();
+		ArrayList abbreviationList = new ArrayList();
+		ArrayList names = new ArrayList();
+        ArrayList replacementList = new ArrayList();
 
         Conversions = new Hashtable();
 
@@ -24,7 +24,7 @@ internal partial class TransformRegistry
 		TextTransform conv = new WordCaseTransform();
 		// The built-in transform is added first, so it is always the first entry in the names list
 		// and is registered before any file.
-		source.Add(conv.GetDisplayName());
+		names.Add(conv.GetDisplayName());
 		// Hashtable.Add throws on a duplicate key, so two transforms that report the same id stop
 		// the whole load.
 		Conversions.Add(conv.GetId(), conv);
@@ -39,7 +39,7 @@ internal partial class TransformRegistry
 					continue;
 
 				string currentLanguage = null;
-				string meaningOfLanguage = null;
+				string variant = null;
 				string s;
 
 				//Get Language name...
@@ -62,14 +62,14 @@ internal partial class TransformRegistry
 						s = stream.ReadLine();
 						s = s.Substring(1);
 						s = s.Trim();
-						meaningOfLanguage = s;
+						variant = s;
 					}
 				}
 
 				// These lists are reused for each file, so they must be cleared before the pairs
 				// are read.
-				tempLanguages.Clear(); //clear structures for the string replacements.
-				attachments.Clear();
+				abbreviationList.Clear(); //clear structures for the string replacements.
+				replacementList.Clear();
 
 				while (stream.Peek() != -1) //till file is complete
 				{
@@ -87,21 +87,21 @@ internal partial class TransformRegistry
 						// after it, so "a=" and "=b" are dropped; the text is split at the first
 						// '='.
 						if (index >= 1 && index != s.Length - 1) {
-						   tempLanguages.Add(s.Substring(0, index));
-						   attachments.Add(s.Substring(index + 1)); 
+						   abbreviationList.Add(s.Substring(0, index));
+						   replacementList.Add(s.Substring(index + 1)); 
 						}
 					}
 				} //inner while
 
 				// Files with no usable pair add no entry, even when they have a name line.
-				if (tempLanguages.Count != 0)
+				if (abbreviationList.Count != 0)
 				{
 					// Without a name line, the file name without its extension becomes the name.
 					if (currentLanguage == null)
 						currentLanguage = Path.GetFileNameWithoutExtension(filesToLoad[i]);
 
-					conv = new TextTransform(currentLanguage, meaningOfLanguage, (string[])tempLanguages.ToArray(typeof(string)), (string[])attachments.ToArray(typeof(string)));
-					source.Add(conv.GetDisplayName());
+					conv = new TextTransform(currentLanguage, variant, (string[])abbreviationList.ToArray(typeof(string)), (string[])replacementList.ToArray(typeof(string)));
+					names.Add(conv.GetDisplayName());
 					Conversions.Add(conv.GetId(), conv); //add element to hash table.
 				}
 			}
@@ -111,7 +111,7 @@ internal partial class TransformRegistry
 			}
 		} //outer loop
         
-        Languages = (string[])source.ToArray(typeof(string));
+        Languages = (string[])names.ToArray(typeof(string));
 	}
 
     public static string[] GetNames()
@@ -124,9 +124,9 @@ internal partial class TransformRegistry
 		return (TextTransform)Conversions[ID];
 	}
 
-	public static TextTransform GetTransformByName(string Str)
+	public static TextTransform GetTransformByName(string name)
 	{
-		return (TextTransform)Conversions[AppResources.GetLanguageID(Str)];
+		return (TextTransform)Conversions[AppResources.GetLanguageID(name)];
 	}
 
 	public static bool ContainsId(int ID)
@@ -176,34 +176,34 @@ internal partial class TransformRegistry
 		public virtual string Apply(string InputText)
 		{
 			char[] input = InputText.ToCharArray();
-			int read = 0;
-			int total = 0;
+			int wordEnd = 0;
+			int wordStart = 0;
 
 			// The output builder is shared by every call on this instance, so it is reset here and
 			// calls must not overlap.
 			output.Length = 0;
 
-			while (total < input.Length)
+			while (wordStart < input.Length)
 			{
 				//skip whitespace
-				while (total < input.Length && char.IsWhiteSpace(input[total]))
-					total++;
+				while (wordStart < input.Length && char.IsWhiteSpace(input[wordStart]))
+					wordStart++;
 
 				//copy the skipped whitespace
-				if (total - read > 0)
-					output.Append(InputText.ToCharArray(read, total - read));
+				if (wordStart - wordEnd > 0)
+					output.Append(InputText.ToCharArray(wordEnd, wordStart - wordEnd));
 
 				//find the end of the word
-				read = total;
-				while (read < input.Length && !char.IsWhiteSpace(input[read]))
-					read++;
+				wordEnd = wordStart;
+				while (wordEnd < input.Length && !char.IsWhiteSpace(input[wordEnd]))
+					wordEnd++;
 
 				//...and take one following space with it
-				if (read < input.Length && input[read] == ' ')
-					read++;
+				if (wordEnd < input.Length && input[wordEnd] == ' ')
+					wordEnd++;
 
-				AppendConverted(InputText.Substring(total, read - total));
-				total = read;
+				AppendConverted(InputText.Substring(wordStart, wordEnd - wordStart));
+				wordStart = wordEnd;
 			}
 
 			InputText = output.ToString();
@@ -270,11 +270,11 @@ internal partial class TransformRegistry
 		private void AppendConverted(string InputText)
 		{
 			CultureInfo TextCulture = CultureInfo.CurrentCulture;
-			string TempStr;
+			string abbreviation;
 
-			// Despite the names, both checks return true when the word should be converted: it has
-			// a letter, or is one non-'9' character, and does not start with a link prefix.
-			if (ShouldSkip(InputText) && StartsWithUrlPrefix(InputText))
+			// The word is converted when it has a letter, or is one non-digit character or '9', and
+			// does not start with a link prefix.
+			if (IsConvertible(InputText) && HasNoUrlPrefix(InputText))
 			{
 				int index = 0;
 				while (index < InputText.Length)
@@ -284,25 +284,25 @@ internal partial class TransformRegistry
 					// listed earlier hides a longer one.
 					for (tempIndex = 0; tempIndex < abbreviations.Length; tempIndex++)
 					{
-						TempStr = abbreviations[tempIndex];
+						abbreviation = abbreviations[tempIndex];
 						//find matching text...(search is case insensitive)
-						if (String.Compare(InputText, index, TempStr, 0, TempStr.Length, true, TextCulture) == 0)
+						if (String.Compare(InputText, index, abbreviation, 0, abbreviation.Length, true, TextCulture) == 0)
 						{
-							string InputChar = replacements[tempIndex];
+							string replacement = replacements[tempIndex];
 
 							// The case of the first matched character sets the case of the whole
 							// replacement: "LOL" and "Lol" both give upper case.
 							if (char.IsUpper(InputText[index]))
 							{
-								InputChar = InputChar.ToUpper();
+								replacement = replacement.ToUpper();
 							}
 							else
 							{
-								InputChar = InputChar.ToLower();
+								replacement = replacement.ToLower();
 							}
 
-							output.Append(InputChar);
-							index += TempStr.Length;
+							output.Append(replacement);
+							index += abbreviation.Length;
 							break;
 						}
 					}
@@ -322,7 +322,7 @@ internal partial class TransformRegistry
 		}
 
 
-		protected bool ShouldSkip(string InputText)
+		protected bool IsConvertible(string InputText)
 		{
 			int letters = 0;
 
@@ -349,7 +349,7 @@ internal partial class TransformRegistry
 		}
 
 
-		protected bool StartsWithUrlPrefix(string InputText)
+		protected bool HasNoUrlPrefix(string InputText)
 		{	
 			for (int i = 0; i < urlPrefixes.Length; i++)
 			{
@@ -376,30 +376,30 @@ internal partial class TransformRegistry
 				return InputText;
 
 			char[] input = InputText.ToCharArray();
-			int read = 0;
-			int total = 0;
+			int wordEnd = 0;
+			int wordStart = 0;
 									
 			output.Length = 0;
 
-			while (total < input.Length)
+			while (wordStart < input.Length)
 			{
 				//skip whitespace
-				while (total < input.Length && char.IsWhiteSpace(input[total]))
-					total++;
+				while (wordStart < input.Length && char.IsWhiteSpace(input[wordStart]))
+					wordStart++;
 
 				//copy the skipped whitespace
-				if (total - read > 0)
-					output.Append(InputText.ToCharArray(read, total - read));
+				if (wordStart - wordEnd > 0)
+					output.Append(InputText.ToCharArray(wordEnd, wordStart - wordEnd));
 
 				//find the end of the word
-				read = total;
-				while (read < input.Length && !char.IsWhiteSpace(input[read]))
-					read++;
+				wordEnd = wordStart;
+				while (wordEnd < input.Length && !char.IsWhiteSpace(input[wordEnd]))
+					wordEnd++;
 
-				AppendReplaced(InputText.Substring(total, read - total));
+				AppendReplaced(InputText.Substring(wordStart, wordEnd - wordStart));
 				// The whitespace after the word, trailing whitespace included, is copied by the
 				// next pass.
-				total = read;
+				wordStart = wordEnd;
 			}
 
 			InputText = output.ToString();
@@ -418,9 +418,9 @@ internal partial class TransformRegistry
 		private void AppendReplaced(string InputText)
 		{
 			CultureInfo TextCulture = CultureInfo.CurrentCulture;
-			string TempStr, TempStr2;
+			string abbreviation;
 
-			if (ShouldSkip(InputText) && StartsWithUrlPrefix(InputText))
+			if (IsConvertible(InputText) && HasNoUrlPrefix(InputText))
 			{ 	
 				int index = 0;
 				while (index < InputText.Length)
@@ -428,15 +428,14 @@ internal partial class TransformRegistry
 					int tempIndex;
 					for (tempIndex = 0; tempIndex < abbreviations.Length; tempIndex++)
 					{
-						TempStr = abbreviations[tempIndex];
+						abbreviation = abbreviations[tempIndex];
 
 						// Unlike the base transform, this match is case-sensitive and the
 						// replacement keeps its stored case.
-						if (String.Compare(InputText, index, TempStr, 0, TempStr.Length, false, TextCulture) == 0)
+						if (String.Compare(InputText, index, abbreviation, 0, abbreviation.Length, false, TextCulture) == 0)
 						{
-							TempStr2 = replacements[tempIndex];
-							output.Append(TempStr2);
-							index += TempStr.Length;
+							output.Append(replacements[tempIndex]);
+							index += abbreviation.Length;
 							break;
 						}
 					}
