@@ -78,7 +78,7 @@ public class ImageButton : System.Windows.Forms.Control
             // WM_NCPAINT returns 0 so that no non-client frame is drawn.
             case 0x85 : 
             {	
-                m.Result = new System.IntPtr (0);
+                m.Result = System.IntPtr.Zero;
             }
             break;
 
@@ -92,7 +92,7 @@ public class ImageButton : System.Windows.Forms.Control
 
     private unsafe void DrawItem (ref System.Windows.Forms.Message m)
     {
-        NativeMethods.OverlayRecord* record = (NativeMethods.OverlayRecord*) (void*) m.LParam;
+        NativeMethods.OverlayRecord* record = (NativeMethods.OverlayRecord*) m.LParam;
 
         // State bit 0x0004 marks the button disabled and bit 0x0001 marks it pressed.
         int state = record->Index;
@@ -171,7 +171,7 @@ public class ImageButton : System.Windows.Forms.Control
 
     private void PaintParentBackground (System.IntPtr hdc)
     {
-        System.Drawing.Point origin = new System.Drawing.Point(0);
+        System.Drawing.Point origin = System.Drawing.Point.Empty;
         // Finds this control's origin in parent coordinates. Shifting the DC origin by that amount
         // makes the parent's WM_ERASEBKGND paint the matching region into this DC. The old origin
         // is restored afterwards.

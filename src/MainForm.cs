@@ -74,18 +74,18 @@ class MainForm : Form
     private AlignedLabel addressCaptionLabel;
     private TextBox addressBox;
     private AlignedLabel validityLabel;
-    private AlignedLabel captionLabel1;
-    private AlignedLabel captionLabel2;
-    private AlignedLabel captionLabel3;
+    private AlignedLabel sourceCaptionLabel;
+    private AlignedLabel partCountCaptionLabel;
+    private AlignedLabel validityCaptionLabel;
     private AlignedLabel typeLabel;
     private AlignedLabel segmentCountCaptionLabel;
     private AlignedLabel segmentCountLabel;
     private AlignedLabel partCountLabel;
     private GroupPanel fileInfoPanel;
-    private AlignedLabel broadcastCaptionLabel1;
-    private AlignedLabel broadcastCaptionLabel2;
-    private AlignedLabel broadcastPartCountLabel;
-    private AlignedLabel broadcastSegmentCountLabel;
+    private AlignedLabel memoryPartCountCaptionLabel;
+    private AlignedLabel memorySegmentCountCaptionLabel;
+    private AlignedLabel memoryPartCountLabel;
+    private AlignedLabel memorySegmentCountLabel;
     private GroupPanel headerPanel;
     private GroupPanel codingPanel;
     private GroupPanel summaryPanel;
@@ -260,9 +260,9 @@ class MainForm : Form
         this.fileInfoPanel.Size = new Size(318, 115);
         this.fileInfoPanel.Text = "Файл";
         this.fileInfoPanel.SetTextAlign(HorizontalAlignment.Left);
-        this.captionLabel1 = this.CreateLabel(this.fileInfoPanel, 10, 20, 110, "Источник");
+        this.sourceCaptionLabel = this.CreateLabel(this.fileInfoPanel, 10, 20, 110, "Источник");
         this.typeLabel = this.CreateLabel(this.fileInfoPanel, 125, 20, 185, string.Empty);
-        this.captionLabel2 = this.CreateLabel(this.fileInfoPanel, 10, 40, 110, "Частей");
+        this.partCountCaptionLabel = this.CreateLabel(this.fileInfoPanel, 10, 40, 110, "Частей");
         this.partCountLabel = this.CreateLabel(this.fileInfoPanel, 125, 40, 185, string.Empty);
         this.segmentCountCaptionLabel = this.CreateLabel(this.fileInfoPanel, 10, 60, 110, "Сегментов");
         this.segmentCountLabel = this.CreateLabel(this.fileInfoPanel, 125, 60, 185, string.Empty);
@@ -279,13 +279,13 @@ class MainForm : Form
         this.serviceCenterBox = this.CreateBox(this.summaryPanel, 43);
         this.pduDateCaptionLabel = this.CreateLabel(this.summaryPanel, 10, 66, 110, "Дата");
         this.pduDateBox = this.CreateBox(this.summaryPanel, 66);
-        this.captionLabel3 = this.CreateLabel(this.summaryPanel, 10, 89, 110, "Срок хранения");
+        this.validityCaptionLabel = this.CreateLabel(this.summaryPanel, 10, 89, 110, "Срок хранения");
         this.validityLabel = this.CreateLabel(this.summaryPanel, 125, 89, 185, string.Empty);
         // Видны в режиме 1, когда панель вырастает до 165
-        this.broadcastCaptionLabel1 = this.CreateLabel(this.summaryPanel, 10, 115, 110, "Частей");
-        this.broadcastPartCountLabel = this.CreateLabel(this.summaryPanel, 125, 115, 185, string.Empty);
-        this.broadcastCaptionLabel2 = this.CreateLabel(this.summaryPanel, 10, 138, 110, "Сегментов");
-        this.broadcastSegmentCountLabel = this.CreateLabel(this.summaryPanel, 125, 138, 185, string.Empty);
+        this.memoryPartCountCaptionLabel = this.CreateLabel(this.summaryPanel, 10, 115, 110, "Частей");
+        this.memoryPartCountLabel = this.CreateLabel(this.summaryPanel, 125, 115, 185, string.Empty);
+        this.memorySegmentCountCaptionLabel = this.CreateLabel(this.summaryPanel, 10, 138, 110, "Сегментов");
+        this.memorySegmentCountLabel = this.CreateLabel(this.summaryPanel, 125, 138, 185, string.Empty);
 
         this.headerPanel.Location = new Point(0, 230);
         this.headerPanel.Size = new Size(318, 140);
@@ -489,8 +489,6 @@ class MainForm : Form
         }
 
         this.segmentComboBox.EndUpdate();
-
-        builder = null;
     }
 
     private void ShowAddress()
@@ -623,7 +621,7 @@ class MainForm : Form
     internal void SetLayoutMode(int mode)
     {
         // Layout mode 1 hides the file panel and moves the other panels up, making the summary 50
-        // pixels taller to hold the broadcast counts.
+        // pixels taller to hold the memory message counts.
         if (layoutMode == mode)
             return;
 
@@ -788,8 +786,8 @@ class MainForm : Form
         }
         else
         {
-            this.broadcastPartCountLabel.Text = this.smsFile.PartCount().ToString();
-            this.broadcastSegmentCountLabel.Text = this.smsFile.SegmentCount().ToString();
+            this.memoryPartCountLabel.Text = this.smsFile.PartCount().ToString();
+            this.memorySegmentCountLabel.Text = this.smsFile.SegmentCount().ToString();
 
             this.SetLayoutMode(1);
         }
@@ -817,14 +815,14 @@ class MainForm : Form
 
     private void DescribeDataCoding()
     {
-        SmsPdu.PduStatus coding = smsFile.GetSegment(segmentIndex).Status;
+        SmsPdu.PduStatus coding = smsFile.GetSegment(segmentIndex).DataCoding;
         bool hasClass = false;
         bool isWaiting = false;
 
         // Группа кодирования
-        switch (coding.StateCode())
+        switch (coding.CodingGroup())
         {
-            case SmsPdu.StatusFlags.Pending:
+            case SmsPdu.StatusFlags.GeneralGroup:
                 this.codingGroupLabel.Text = "General";
                 this.codingFlag3Box.Text = string.Empty;
                 this.codingFlag4Box.Text = "Message Class Indicator";
@@ -832,7 +830,7 @@ class MainForm : Form
                 hasClass = true;
                 break;
 
-            case SmsPdu.StatusFlags.Rejected | SmsPdu.StatusFlags.Unknown:
+            case SmsPdu.StatusFlags.DataClassGroup:
                 this.codingGroupLabel.Text = "Data Coding, Message Class";
                 this.codingFlag3Box.Text = "Reserved";
                 this.codingFlag4Box.Text = "Coding Group";
@@ -840,17 +838,17 @@ class MainForm : Form
                 hasClass = true;
                 break;
 
-            case (SmsPdu.StatusFlags)0x80:
+            case SmsPdu.StatusFlags.ReservedGroup:
                 this.codingGroupLabel.Text = "Reserved";
                 break;
 
-            case SmsPdu.StatusFlags.Expired:
+            case SmsPdu.StatusFlags.WaitingDiscardGroup:
                 this.codingGroupLabel.Text = "Message Waiting: Discard";
                 isWaiting = true;
                 break;
 
-            case SmsPdu.StatusFlags.Unknown:
-            case SmsPdu.StatusFlags.Failed:
+            case SmsPdu.StatusFlags.WaitingStoreGroup:
+            case SmsPdu.StatusFlags.WaitingStoreUcs2Group:
                 this.codingGroupLabel.Text = "Message Waiting: Store";
                 isWaiting = true;
                 break;
@@ -859,27 +857,27 @@ class MainForm : Form
         if (hasClass)
         {
             // Класс сообщения
-            if (!coding.IsPending())
+            if (!coding.HasMessageClass())
             {
                 this.messageClassLabel.Text = "Not present";
             }
             else
             {
-                switch (coding.ErrorClass())
+                switch (coding.MessageClass())
                 {
                     case SmsPdu.StatusFlags.None:
                         this.messageClassLabel.Text = "Class 0 ( FLASH )";
                         break;
 
-                    case SmsPdu.StatusFlags.Bit0:
+                    case SmsPdu.StatusFlags.Code1:
                         this.messageClassLabel.Text = "Class 1 ( SE )";
                         break;
 
-                    case SmsPdu.StatusFlags.Bit1:
+                    case SmsPdu.StatusFlags.Code2:
                         this.messageClassLabel.Text = "Class 2 ( SIM )";
                         break;
 
-                    case SmsPdu.StatusFlags.Bit2:
+                    case SmsPdu.StatusFlags.Code3:
                         this.messageClassLabel.Text = "Class 3 ( TE )";
                         break;
                 }
@@ -892,21 +890,21 @@ class MainForm : Form
         else if (isWaiting)
         {
             // Тип ожидающего сообщения
-            switch (coding.PrimaryStatus())
+            switch (coding.IndicationType())
             {
                 case SmsPdu.StatusFlags.None:
                     this.messageClassLabel.Text = "Voicemail";
                     break;
 
-                case SmsPdu.StatusFlags.Bit0:
+                case SmsPdu.StatusFlags.Code1:
                     this.messageClassLabel.Text = "Fax";
                     break;
 
-                case SmsPdu.StatusFlags.Bit1:
+                case SmsPdu.StatusFlags.Code2:
                     this.messageClassLabel.Text = "E-mail";
                     break;
 
-                case SmsPdu.StatusFlags.Bit2:
+                case SmsPdu.StatusFlags.Code3:
                     this.messageClassLabel.Text = "Other";
                     break;
             }
@@ -920,17 +918,17 @@ class MainForm : Form
         }
 
         // Алфавит
-        switch (coding.Outcome())
+        switch (coding.Alphabet())
         {
             case SmsPdu.StatusFlags.None:
                 this.alphabetLabel.Text = "GSM 7-bit";
                 break;
 
-            case SmsPdu.StatusFlags.Sent:
+            case SmsPdu.StatusFlags.Alphabet8Bit:
                 this.alphabetLabel.Text = "Custom 8-bit";
                 break;
 
-            case SmsPdu.StatusFlags.Delivered:
+            case SmsPdu.StatusFlags.AlphabetUcs2:
                 this.alphabetLabel.Text = "UCS2 16-bit";
                 break;
         }
@@ -974,15 +972,15 @@ class MainForm : Form
                         this.validityFormatLabel.Text = "Not present";
                         break;
 
-                    case SmsPdu.MessageType.Alphabet7:
+                    case SmsPdu.MessageType.ValidityRelative:
                         this.validityFormatLabel.Text = "Relative";
                         break;
 
-                    case SmsPdu.MessageType.Alphabet8:
+                    case SmsPdu.MessageType.ValidityEnhanced:
                         this.validityFormatLabel.Text = "Enhanced";
                         break;
 
-                    case SmsPdu.MessageType.AlphabetUcs2:
+                    case SmsPdu.MessageType.ValidityAbsolute:
                         this.validityFormatLabel.Text = "Absolute";
                         break;
                 }

@@ -253,7 +253,7 @@ internal class SmsFile
         if (AppSettings.GetBool(-240228348))
             result = result.Replace("\0", string.Empty);
         if (this.transform != null
-            && (this.segments[0].Status.Outcome() != SmsPdu.StatusFlags.Delivered || AppSettings.GetBool(-954496694)))
+            && (this.segments[0].DataCoding.Alphabet() != SmsPdu.StatusFlags.AlphabetUcs2 || AppSettings.GetBool(-954496694)))
             result = this.transform.Apply(result);
         return result;
     }

@@ -15,17 +15,17 @@ public partial class SmsPdu
         Code2  = 2,
         Code3  = 3,
         Zero  = 0,
-        Sent  = 4,
-        Delivered  = 8,
+        Alphabet8Bit  = 4,
+        AlphabetUcs2  = 8,
         Replaced  = 12,
         Forwarded  = 16,
         Rejected  = 32,
-        Pending  = 48,
-        Expired  = 192,
-        Unknown  = 208,
-        Failed  = 224,
-        Mask = 240,
-        Final = 128
+        GeneralGroup  = 48,
+        WaitingDiscardGroup  = 192,
+        WaitingStoreGroup  = 208,
+        WaitingStoreUcs2Group  = 224,
+        DataClassGroup = 240,
+        ReservedGroup = 128
     }
 
     [Flags()]
@@ -56,9 +56,9 @@ public partial class SmsPdu
         StatusReportAlias = 2,
         Command = 3,
         Reserved = 0,
-        Alphabet7 = 16,
-        Alphabet8 = 8,
-        AlphabetUcs2 = 24,
+        ValidityRelative = 16,
+        ValidityEnhanced = 8,
+        ValidityAbsolute = 24,
         Compressed = 32,
         Padding = 4,
         Extended = 32,
@@ -71,13 +71,13 @@ public partial class SmsPdu
 
         public byte[] bytes;
 
-        public SmsPdu.AddressFlags TypeOfNumber()
+        public SmsPdu.AddressFlags NumberingPlan()
         {
             // Low nibble of the type-of-address octet (the byte after the length octet).
             return (SmsPdu.AddressFlags)((byte)(bytes[1] & 15));
         }
 
-        public SmsPdu.AddressFlags NumberingPlan()
+        public SmsPdu.AddressFlags TypeOfNumber()
         {
             // Bits 4-6 of the type-of-address octet; ToString switches on this same mask.
             return (SmsPdu.AddressFlags)((byte)(bytes[1] & 112));
@@ -88,11 +88,11 @@ public partial class SmsPdu
             bytes = null;
         }
 
-        public void Read(BinaryReader A_0)
+        public void Read(BinaryReader reader)
         {
             // PeekChar reads the leading digit count without consuming it; that many nibbles
             // become octets, plus 2 for the length and type-of-address octets themselves.
-            bytes = A_0.ReadBytes(PduCodec.CalculateOctetCount(A_0.PeekChar(), PduCodec.EncodingUnit.Nibble) + 2);
+            bytes = reader.ReadBytes(PduCodec.CalculateOctetCount(reader.PeekChar(), PduCodec.EncodingUnit.Nibble) + 2);
         }
 
         public override string ToString()
@@ -131,7 +131,7 @@ public partial class SmsPdu
             return (SmsPdu.MessageType)((byte)(flags & 3));
         }
 
-        public bool HasUserDataHeader()
+        public bool HasMoreMessages()
         {
             return (flags & 4) > 0;
         }
@@ -142,7 +142,7 @@ public partial class SmsPdu
             return (SmsPdu.MessageType)((byte)(flags & 24));
         }
 
-        public bool HasMore()
+        public bool HasUserDataHeader()
         {
             // Bit 6 gates the user-data header: ReadUserData, DecodeText and the part properties
             // all check it.
@@ -160,71 +160,71 @@ public partial class SmsPdu
 
         public byte value;
 
-        public SmsPdu.StatusFlags ErrorClass()
+        public SmsPdu.StatusFlags MessageClass()
         {
             return (SmsPdu.StatusFlags)((byte)(value & 3));
         }
 
-        public SmsPdu.StatusFlags PrimaryStatus()
+        public SmsPdu.StatusFlags IndicationType()
         {
             return (SmsPdu.StatusFlags)((byte)(value & 3));
         }
 
         /// <summary>
-        /// Picks the alphabet from the data coding scheme: Delivered (8) is treated as UCS-2, Sent
-        /// (4) as 8-bit, anything else falls back to GSM 7-bit in DecodeText.
+        /// Picks the alphabet from the data coding scheme: AlphabetUcs2 (8) is treated as UCS-2,
+        /// Alphabet8Bit (4) as 8-bit, anything else falls back to GSM 7-bit in DecodeText.
         /// </summary>
-        public SmsPdu.StatusFlags Outcome()
+        public SmsPdu.StatusFlags Alphabet()
         {
-            SmsPdu.StatusFlags state = this.StateCode();
-            if ((byte)state <= 192)
+            SmsPdu.StatusFlags group = this.CodingGroup();
+            if (group <= SmsPdu.StatusFlags.WaitingDiscardGroup)
             {
-                if (state == SmsPdu.StatusFlags.Pending)
+                if (group == SmsPdu.StatusFlags.GeneralGroup)
                 {
                     // General coding group: bits 2-3 give the alphabet directly, e.g. 0x08 returns
                     // 8 (UCS-2).
                     return (SmsPdu.StatusFlags)((byte)(value & 12));
                 }
-                if (state == SmsPdu.StatusFlags.Expired)
+                if (group == SmsPdu.StatusFlags.WaitingDiscardGroup)
                 {
                     return SmsPdu.StatusFlags.None;
                 }
             }
             else
             {
-                if (state == SmsPdu.StatusFlags.Unknown)
+                if (group == SmsPdu.StatusFlags.WaitingStoreGroup)
                 {
                     return SmsPdu.StatusFlags.None;
                 }
-                if (state == SmsPdu.StatusFlags.Failed)
+                if (group == SmsPdu.StatusFlags.WaitingStoreUcs2Group)
                 {
                     // Data coding group 0xE0 always reports UCS-2.
-                    return SmsPdu.StatusFlags.Delivered;
+                    return SmsPdu.StatusFlags.AlphabetUcs2;
                 }
-                if (state == (SmsPdu.StatusFlags.Rejected | SmsPdu.StatusFlags.Unknown))
+                if (group == SmsPdu.StatusFlags.DataClassGroup)
                 {
                     // Group 0xF0: bit 2 alone decides, 8-bit if set, 7-bit otherwise.
                     return (SmsPdu.StatusFlags)((byte)(value & 4));
                 }
             }
-            return SmsPdu.StatusFlags.Delivered;
+            return SmsPdu.StatusFlags.AlphabetUcs2;
         }
 
         /// <summary>
-        /// Folds every high nibble up to 48 into Pending so Outcome handles all general-coding
+        /// Folds every high nibble up to 48 into GeneralGroup so Alphabet handles all general-coding
         /// groups in one branch.
         /// </summary>
-        public SmsPdu.StatusFlags StateCode()
+        public SmsPdu.StatusFlags CodingGroup()
         {
             if ((value & 240) <= 48)
             {
-                return SmsPdu.StatusFlags.Pending;
+                return SmsPdu.StatusFlags.GeneralGroup;
             }
             if ((value & 192) == 192)
             {
                 return (SmsPdu.StatusFlags)((byte)(value & 240));
             }
-            return SmsPdu.StatusFlags.Final;
+            return SmsPdu.StatusFlags.ReservedGroup;
         }
 
         public bool HasDeliveryFlag()
@@ -232,12 +232,12 @@ public partial class SmsPdu
             return (value & 8) > 0;
         }
 
-        public bool IsPending()
+        public bool HasMessageClass()
         {
             return (value & 16) > 0;
         }
 
-        public bool IsPermanent()
+        public bool IsCompressed()
         {
             return (value & 32) > 0;
         }
@@ -252,20 +252,20 @@ public partial class SmsPdu
         /// The format comes from the header's validity bits: 16 is a one-byte relative value, 8 and
         /// 24 are 7-byte fields; any other value reads nothing and leaves bytes as it was.
         /// </summary>
-        public void Read(BinaryReader A_0, SmsPdu.MessageType A_1)
+        public void Read(BinaryReader reader, SmsPdu.MessageType format)
         {
-            this.format = A_1;
+            this.format = format;
             switch (this.format)
             {
-                case SmsPdu.MessageType.Alphabet7:
+                case SmsPdu.MessageType.ValidityRelative:
                     bytes = new byte[1];
-                    bytes[0] = A_0.ReadByte();
+                    bytes[0] = reader.ReadByte();
                     break;
-                case SmsPdu.MessageType.AlphabetUcs2:
-                    bytes = A_0.ReadBytes(7);
+                case SmsPdu.MessageType.ValidityAbsolute:
+                    bytes = reader.ReadBytes(7);
                     break;
-                case SmsPdu.MessageType.Alphabet8:
-                    bytes = A_0.ReadBytes(7);
+                case SmsPdu.MessageType.ValidityEnhanced:
+                    bytes = reader.ReadBytes(7);
                     break;
                 default:
                     return;
@@ -280,11 +280,11 @@ public partial class SmsPdu
         {
             switch (this.format)
             {
-                case SmsPdu.MessageType.Alphabet7:
+                case SmsPdu.MessageType.ValidityRelative:
                     return this.RelativeValidity();
-                case SmsPdu.MessageType.AlphabetUcs2:
+                case SmsPdu.MessageType.ValidityAbsolute:
                 case SmsPdu.MessageType.Deliver:
-                case SmsPdu.MessageType.Alphabet8:
+                case SmsPdu.MessageType.ValidityEnhanced:
                     return TimeSpan.MinValue;
                 default:
                     return TimeSpan.MinValue;
@@ -338,17 +338,17 @@ public partial class SmsPdu
     private int index;
     private byte[] rawData;
     private int size;
-    private BitReader at = new BitReader();
-    private ClipEntry la;
+    private BitReader bitReader = new BitReader();
+    private ClipEntry headerEntry;
 
     /// <summary>
     /// Reads one PDU, its service-centre field first, as the phone lists it; RawData keeps the
     /// bytes the PDU took, without anything after it.
     /// </summary>
-    public SmsPdu(Stream A_0)
+    public SmsPdu(Stream stream)
     {
-        BinaryReader reader = new BinaryReader(A_0);
-        long start = A_0.Position;
+        BinaryReader reader = new BinaryReader(stream);
+        long start = stream.Position;
         try
         {
             this.ReadPdu(reader);
@@ -357,30 +357,31 @@ public partial class SmsPdu
         {
             // A status report may end at TP-ST; the optional fields after it keep their defaults.
         }
-        this.size = (int)(A_0.Position - start);
-        A_0.Position = start;
+        this.size = (int)(stream.Position - start);
+        stream.Position = start;
         this.rawData = reader.ReadBytes(this.size);
     }
 
-    private int GetSeptetFillBits(int A_0)
+    private int GetSeptetFillBits(int headerOctets)
     {
-        // Returns the bits that pad a user-data header of A_0 octets up to a septet boundary.
+        // Returns the bits that pad a user-data header of headerOctets octets up to a septet
+        // boundary.
         // Example: 6 octets = 48 bits, 48 % 7 = 6, so 1 fill bit.
-        A_0 = A_0 * 8 % 7;
-        if (A_0 > 0)
+        headerOctets = headerOctets * 8 % 7;
+        if (headerOctets > 0)
         {
-            return 7 - A_0;
+            return 7 - headerOctets;
         }
         return 0;
     }
 
-    private int GetOctetFillBits(int A_0)
+    private int GetOctetFillBits(int septetCount)
     {
         // Unlike GetSeptetFillBits, an exact fit returns 8 rather than 0.
-        A_0 = A_0 * 7 % 8;
-        if (A_0 > 0)
+        septetCount = septetCount * 7 % 8;
+        if (septetCount > 0)
         {
-            return 8 - A_0;
+            return 8 - septetCount;
         }
         return 8;
     }
@@ -388,36 +389,36 @@ public partial class SmsPdu
     private string DecodeText()
     {
         string text;
-        SmsPdu.StatusFlags alphabet = this.dataCoding.Outcome();
+        SmsPdu.StatusFlags alphabet = this.dataCoding.Alphabet();
         // A zero user-data length leaves userData null, which is empty text in any alphabet.
         if (this.userData == null)
         {
             text = string.Empty;
         }
-        // Sent (4) marks 8-bit data, decoded with the system ANSI code page.
-        else if (alphabet == SmsPdu.StatusFlags.Sent)
+        // Alphabet8Bit (4) marks 8-bit data, decoded with the system ANSI code page.
+        else if (alphabet == SmsPdu.StatusFlags.Alphabet8Bit)
         {
             text = Encoding.Default.GetString(this.userData);
         }
-        else if (alphabet == SmsPdu.StatusFlags.Delivered)
+        else if (alphabet == SmsPdu.StatusFlags.AlphabetUcs2)
         {
-            // Delivered (8) marks UCS-2, which is big-endian UTF-16.
+            // AlphabetUcs2 (8) marks UCS-2, which is big-endian UTF-16.
             text = Encoding.BigEndianUnicode.GetString(this.userData);
         }
-        else if (this.header.HasMore())
+        else if (this.header.HasUserDataHeader())
         {
-            this.at.Load(this.userData);
+            this.bitReader.Load(this.userData);
             // With a header, the septets begin after the header plus its length octet and any fill
             // bits, so those bits are skipped before decoding.
             this.userDataSize = this.GetSeptetFillBits(this.userDataHeader.length + 1);
             if (this.userDataSize > 0)
             {
-                this.at.Skip(this.userDataSize);
+                this.bitReader.Skip(this.userDataSize);
             }
             this.userDataSize = PduCodec.CalculateSeptetCount(this.userDataHeader.length + 1, PduCodec.EncodingUnit.Octet);
             // The septet length field includes the header, so the septets it takes are removed
             // from the character count.
-            text = PduCodec.DecodeGsm7Text((int)this.userDataLength - this.userDataSize, this.at.ReadRemaining());
+            text = PduCodec.DecodeGsm7Text((int)this.userDataLength - this.userDataSize, this.bitReader.ReadRemaining());
         }
         else
         {
@@ -463,76 +464,76 @@ public partial class SmsPdu
         return stringBuilder.ToString();
     }
 
-    private void ReadPdu(BinaryReader A_0)
+    private void ReadPdu(BinaryReader reader)
     {
         // The service-centre field counts only the bytes after its own length octet, unlike
         // PduAddress.Read, which counts digits.
-        this.serviceCenter.bytes = A_0.ReadBytes(A_0.PeekChar() + 1);
-        this.header.flags = A_0.ReadByte();
+        this.serviceCenter.bytes = reader.ReadBytes(reader.PeekChar() + 1);
+        this.header.flags = reader.ReadByte();
         // Command PDUs get no type-specific parse, but ReadUserData still runs on whatever bytes
         // follow the header.
         switch (this.header.MessageType())
         {
             case SmsPdu.MessageType.Submit:
-                this.ReadSubmit(A_0);
+                this.ReadSubmit(reader);
                 break;
             case SmsPdu.MessageType.Deliver:
-                this.ReadDeliver(A_0);
+                this.ReadDeliver(reader);
                 break;
             case SmsPdu.MessageType.StatusReport:
-                this.ReadStatusReport(A_0);
+                this.ReadStatusReport(reader);
                 break;
         }
-        this.ReadUserData(A_0);
+        this.ReadUserData(reader);
     }
 
-    private void ReadDeliver(BinaryReader A_0)
+    private void ReadDeliver(BinaryReader reader)
     {
-        this.originator.Read(A_0);
-        this.protocolId = A_0.ReadByte();
-        this.dataCoding.value = A_0.ReadByte();
-        this.timestamp = A_0.ReadBytes(7);
+        this.originator.Read(reader);
+        this.protocolId = reader.ReadByte();
+        this.dataCoding.value = reader.ReadByte();
+        this.timestamp = reader.ReadBytes(7);
     }
 
-    private void ReadSubmit(BinaryReader A_0)
+    private void ReadSubmit(BinaryReader reader)
     {
-        this.messageReference = A_0.ReadByte();
-        this.recipient.Read(A_0);
-        this.protocolId = A_0.ReadByte();
-        this.dataCoding.value = A_0.ReadByte();
+        this.messageReference = reader.ReadByte();
+        this.recipient.Read(reader);
+        this.protocolId = reader.ReadByte();
+        this.dataCoding.value = reader.ReadByte();
         // Must follow the header read, because the validity field size depends on the header
         // flags.
-        this.validity.Read(A_0, this.header.ValidityFormat());
+        this.validity.Read(reader, this.header.ValidityFormat());
     }
 
-    private void ReadStatusReport(BinaryReader A_0)
+    private void ReadStatusReport(BinaryReader reader)
     {
-        this.messageReference = A_0.ReadByte();
-        this.recipient.Read(A_0);
-        this.timestamp = A_0.ReadBytes(7);
-        this.dischargeTime = A_0.ReadBytes(7);
-        this.status = A_0.ReadByte();
+        this.messageReference = reader.ReadByte();
+        this.recipient.Read(reader);
+        this.timestamp = reader.ReadBytes(7);
+        this.dischargeTime = reader.ReadBytes(7);
+        this.status = reader.ReadByte();
         // This byte is read and discarded only to keep the stream aligned with the fields that
         // follow.
-        A_0.ReadByte();
-        this.protocolId = A_0.ReadByte();
-        this.dataCoding.value = A_0.ReadByte();
+        reader.ReadByte();
+        this.protocolId = reader.ReadByte();
+        this.dataCoding.value = reader.ReadByte();
     }
 
-    private void ReadUserData(BinaryReader A_0)
+    private void ReadUserData(BinaryReader reader)
     {
-        this.userDataLength = A_0.ReadByte();
+        this.userDataLength = reader.ReadByte();
         // A zero length leaves userData as it was, so DecodeText depends on its earlier value.
         if (this.userDataLength > 0)
         {
-            if (this.header.HasMore())
+            if (this.header.HasUserDataHeader())
             {
-                this.userDataHeader.Read(A_0);
+                this.userDataHeader.Read(reader);
             }
-            SmsPdu.StatusFlags alphabet = this.dataCoding.Outcome();
+            SmsPdu.StatusFlags alphabet = this.dataCoding.Alphabet();
             // For 8-bit and UCS-2 the length field counts octets; for 7-bit it counts septets,
             // turned into packed octets here.
-            if (alphabet == SmsPdu.StatusFlags.Delivered || alphabet == SmsPdu.StatusFlags.Sent)
+            if (alphabet == SmsPdu.StatusFlags.AlphabetUcs2 || alphabet == SmsPdu.StatusFlags.Alphabet8Bit)
             {
                 this.userDataSize = this.userDataLength;
             }
@@ -540,13 +541,13 @@ public partial class SmsPdu
             {
                 this.userDataSize = PduCodec.CalculateOctetCount((int)this.userDataLength, PduCodec.EncodingUnit.Septet);
             }
-            if (this.header.HasMore())
+            if (this.header.HasUserDataHeader())
             {
                 // The header and its length octet were already consumed, so they are subtracted
                 // from the payload to read.
                 this.userDataSize -= 1 + this.userDataHeader.length;
             }
-            this.userData = A_0.ReadBytes(this.userDataSize);
+            this.userData = reader.ReadBytes(this.userDataSize);
         }
     }
 
@@ -558,7 +559,7 @@ public partial class SmsPdu
         }
     }
 
-    public SmsPdu.PduStatus Status
+    public SmsPdu.PduStatus DataCoding
     {
         get
         {
@@ -582,16 +583,16 @@ public partial class SmsPdu
     {
         get
         {
-            if (this.header.HasMore())
+            if (this.header.HasUserDataHeader())
             {
-                if (this.userDataHeader.FindEntry(8, ref this.la))
+                if (this.userDataHeader.FindEntry(8, ref this.headerEntry))
                 {
                     // Example: Value[0]=0x34, Value[1]=0x12 gives 0x1234.
-                    return (int)(this.la.Value[0] | this.la.Value[1] << 8);
+                    return (int)(this.headerEntry.Value[0] | this.headerEntry.Value[1] << 8);
                 }
-                if (this.userDataHeader.FindEntry(0, ref this.la))
+                if (this.userDataHeader.FindEntry(0, ref this.headerEntry))
                 {
-                    return (int)this.la.Value[0];
+                    return (int)this.headerEntry.Value[0];
                 }
             }
             return -1;
@@ -606,15 +607,15 @@ public partial class SmsPdu
     {
         get
         {
-            if (this.header.HasMore())
+            if (this.header.HasUserDataHeader())
             {
-                if (this.userDataHeader.FindEntry(8, ref this.la))
+                if (this.userDataHeader.FindEntry(8, ref this.headerEntry))
                 {
-                    return (int)this.la.Value[2];
+                    return (int)this.headerEntry.Value[2];
                 }
-                if (this.userDataHeader.FindEntry(0, ref this.la))
+                if (this.userDataHeader.FindEntry(0, ref this.headerEntry))
                 {
-                    return (int)this.la.Value[1];
+                    return (int)this.headerEntry.Value[1];
                 }
             }
             return 1;
@@ -625,15 +626,15 @@ public partial class SmsPdu
     {
         get
         {
-            if (this.header.HasMore())
+            if (this.header.HasUserDataHeader())
             {
-                if (this.userDataHeader.FindEntry(8, ref this.la))
+                if (this.userDataHeader.FindEntry(8, ref this.headerEntry))
                 {
-                    return (int)this.la.Value[3];
+                    return (int)this.headerEntry.Value[3];
                 }
-                if (this.userDataHeader.FindEntry(0, ref this.la))
+                if (this.userDataHeader.FindEntry(0, ref this.headerEntry))
                 {
-                    return (int)this.la.Value[2];
+                    return (int)this.headerEntry.Value[2];
                 }
             }
             return 1;
