@@ -4,7 +4,7 @@
 /// </summary>
 internal interface IDataSink
 {
-	void Write(int A_0, int A_1);
+	void Write(int stage, int count);
 
 	void Flush();
 

@@ -8,15 +8,15 @@ internal sealed partial class ModemController
 	{
 		public enum CommandCode : byte
 		{
-			Text		=1,
+			Name		=1,
 			Status		=5,
-			Utf8Text	=66,
+			Type		=66,
 			Timestamp	=68,
 			Offset		=196,
-			FileName	=70,
+			Target		=70,
 			Part		=71,
-			Chunk		=72,
-			ChunkData	=73,
+			Body		=72,
+			EndOfBody	=73,
 			ChunkEnd	=74,
 			Ack			=76,
 			Nack		=77,
@@ -34,7 +34,7 @@ internal sealed partial class ModemController
 		public enum ResponseCode : byte
 		{
 			Pending		=192,
-			Busy		=144,
+			Continue	=144,
 			Retry		=195,
 			Success		=160,
 			Failure		=255

@@ -13,8 +13,8 @@ internal sealed partial class ModemController
 	[Flags]
 	public enum ModemFlags : byte
 	{
-		ReadOnly=1,
-		Encrypted=2
+		BackUp=1,
+		DontCreate=2
 	}
 
 	public event TransferProgressHandler ProgressChanged;
@@ -61,7 +61,7 @@ internal sealed partial class ModemController
 		m_Packet.AddByte((byte)0x10);		//OBEX version 1.0
 		m_Packet.AddByte((byte)0);			//flags
 		m_Packet.AddBigEndian((short)m_MaxPacketSize);
-		m_Packet.WritePayload(ModemMessage.CommandCode.FileName,s_FolderBrowsing);
+		m_Packet.WritePayload(ModemMessage.CommandCode.Target,s_FolderBrowsing);
 		if(SendPacket()!=ModemMessage.ResponseCode.Success)
 		{
 			// A refused Connect leaves the phone in OBEX mode: escape back to AT commands.
@@ -107,22 +107,22 @@ internal sealed partial class ModemController
 		m_ConnectionOpen=false;
 	}
 
-	public bool SendStreamContent(String Path,Stream OutputStream)
+	public bool ReadFile(String Path,Stream OutputStream)
 	{
 		m_Packet.WriteHeader(ModemMessage.FrameKind.GetFinal);
-		m_Packet.WriteString(ModemMessage.CommandCode.Text,Path);
-		// The phone must answer the first Get with Busy for data to follow. Success or failure on
+		m_Packet.WriteString(ModemMessage.CommandCode.Name,Path);
+		// The phone must answer the first Get with Continue for data to follow. Success or failure on
 		// the first reply both return false.
-		if(SendPacket()!=ModemMessage.ResponseCode.Busy)
+		if(SendPacket()!=ModemMessage.ResponseCode.Continue)
 			return false;
 
 		// Every later request is an empty GetFinal that asks for the next chunk. The loop runs
-		// until the reply is no longer Busy.
+		// until the reply is no longer Continue.
 		m_Packet.WriteHeader(ModemMessage.FrameKind.GetFinal);
 		bool l_Cancel;
 		do
 		{
-			byte[] l_RawData=(byte[])m_ReceivedPacket.GetValue(ModemMessage.CommandCode.Chunk);
+			byte[] l_RawData=(byte[])m_ReceivedPacket.GetValue(ModemMessage.CommandCode.Body);
 			if(l_RawData!=null)
 			{
 				OutputStream.Write(l_RawData,0,l_RawData.Length);
@@ -139,10 +139,10 @@ internal sealed partial class ModemController
 				}
 			}
 		}
-		while(SendPacket()==ModemMessage.ResponseCode.Busy);
+		while(SendPacket()==ModemMessage.ResponseCode.Continue);
 
 		// The last reply carries the final bytes as end-of-body.
-		byte[] l_LastData=m_ReceivedPacket.GetValue(ModemMessage.CommandCode.ChunkData) as byte[];
+		byte[] l_LastData=m_ReceivedPacket.GetValue(ModemMessage.CommandCode.EndOfBody) as byte[];
 		if(l_LastData!=null)
 			OutputStream.Write(l_LastData,0,l_LastData.Length);
 
@@ -157,8 +157,8 @@ internal sealed partial class ModemController
 	public bool ReceiveData(string Path,ref byte[] FileData)
 	{
 		m_Packet.WriteHeader(ModemMessage.FrameKind.GetFinal);
-		m_Packet.WritePayload(ModemMessage.CommandCode.Utf8Text,System.Text.Encoding.UTF8.GetBytes(Path));
-		if(SendPacket()!=ModemMessage.ResponseCode.Busy)
+		m_Packet.WritePayload(ModemMessage.CommandCode.Type,System.Text.Encoding.UTF8.GetBytes(Path));
+		if(SendPacket()!=ModemMessage.ResponseCode.Continue)
 			return false;
 
 		// A missing or non-int Size header leaves 0, and the buffer then starts at the maximum
@@ -170,27 +170,27 @@ internal sealed partial class ModemController
 
 		do
 		{
-			byte[] l_RawData=m_ReceivedPacket.GetValue(ModemMessage.CommandCode.Chunk) as byte[];
+			byte[] l_RawData=m_ReceivedPacket.GetValue(ModemMessage.CommandCode.Body) as byte[];
 			if(l_RawData!=null)
 				l_Data.AddBytes(l_RawData);
 		}
-		while(SendPacket()==ModemMessage.ResponseCode.Busy);
+		while(SendPacket()==ModemMessage.ResponseCode.Continue);
 
 		// Chunks already gathered are dropped unless the last reply was Success.
 		if(m_ReceivedPacket.Response!=ModemMessage.ResponseCode.Success)
 			return false;
 		// The Success reply carries the last chunk as end-of-body.
-		byte[] l_LastData=m_ReceivedPacket.GetValue(ModemMessage.CommandCode.ChunkData) as byte[];
+		byte[] l_LastData=m_ReceivedPacket.GetValue(ModemMessage.CommandCode.EndOfBody) as byte[];
 		if(l_LastData!=null)
 			l_Data.AddBytes(l_LastData);
 		FileData=l_Data.ToBytes();
 		return true;
 	}
 
-	public bool SendCommand(String FileName)
+	public bool DeleteFile(String FileName)
 	{
 		m_Packet.WriteHeader(ModemMessage.FrameKind.PutFinal);
-		m_Packet.WriteString(ModemMessage.CommandCode.Text,FileName);
+		m_Packet.WriteString(ModemMessage.CommandCode.Name,FileName);
 		return SendPacket()==ModemMessage.ResponseCode.Success;
 	}
 
@@ -214,7 +214,7 @@ internal sealed partial class ModemController
 				break;
 
 			m_Packet.WriteHeader(ModemMessage.FrameKind.Put);
-			m_Packet.WriteString(ModemMessage.CommandCode.Text,l_CleanFileName);
+			m_Packet.WriteString(ModemMessage.CommandCode.Name,l_CleanFileName);
 			m_Packet.WritePayload(ModemMessage.CommandCode.Timestamp,PduCodec.EncodeDateTimeAscii(Files_Timestamps[l_FileCounter]));
 			m_Packet.WriteInt(ModemMessage.CommandCode.Size,(int)Files[l_FileCounter].Length);
 
@@ -242,14 +242,14 @@ internal sealed partial class ModemController
 				Files[l_FileCounter].Read(l_RawData,0,l_RawData.Length);
 				l_FileWrittenBytes+=l_RawData.Length;
 				if(l_PreambleSize<=l_BodyMaxSize)
-					m_Packet.WritePayload(ModemMessage.CommandCode.Chunk,l_RawData);
+					m_Packet.WritePayload(ModemMessage.CommandCode.Body,l_RawData);
 				else
-					m_Packet.WritePayload(ModemMessage.CommandCode.ChunkData,l_RawData);
+					m_Packet.WritePayload(ModemMessage.CommandCode.EndOfBody,l_RawData);
 
-				// Busy or Success keep the transfer going. Any other reply, including the Abort
+				// Continue or Success keep the transfer going. Any other reply, including the Abort
 				// that SendPacket reports on a short write or read, ends the whole batch with
 				// false.
-				if(SendPacket()!=ModemMessage.ResponseCode.Busy && m_ReceivedPacket.Response!=ModemMessage.ResponseCode.Success)
+				if(SendPacket()!=ModemMessage.ResponseCode.Continue && m_ReceivedPacket.Response!=ModemMessage.ResponseCode.Success)
 					return false;
 
 				if(ChunkProgress!=null)
@@ -262,7 +262,7 @@ internal sealed partial class ModemController
 					m_Packet.WriteHeader(ModemMessage.FrameKind.Abort);
 					SendPacket();
 					m_Packet.WriteHeader(ModemMessage.FrameKind.PutFinal);
-					m_Packet.WriteString(ModemMessage.CommandCode.Text,l_CleanFileName);
+					m_Packet.WriteString(ModemMessage.CommandCode.Name,l_CleanFileName);
 					SendPacket();
 					break;
 				}
@@ -292,7 +292,7 @@ internal sealed partial class ModemController
 	public bool SendFileWithTime(String FileName,DateTime FileTimeStamp,Stream InputStream)
 	{
 		m_Packet.WriteHeader(ModemMessage.FrameKind.Put);
-		m_Packet.WriteString(ModemMessage.CommandCode.Text,FileName);
+		m_Packet.WriteString(ModemMessage.CommandCode.Name,FileName);
 		m_Packet.WritePayload(ModemMessage.CommandCode.Timestamp,PduCodec.EncodeDateTimeAscii(FileTimeStamp));
 		m_Packet.WriteInt(ModemMessage.CommandCode.Size,(int)InputStream.Length);
 
@@ -312,11 +312,11 @@ internal sealed partial class ModemController
 			}
 			InputStream.Read(l_RawData,0,l_RawData.Length);
 			if(l_PreambleSize<=l_BodySize)
-				m_Packet.WritePayload(ModemMessage.CommandCode.Chunk,l_RawData);
+				m_Packet.WritePayload(ModemMessage.CommandCode.Body,l_RawData);
 			else
-				m_Packet.WritePayload(ModemMessage.CommandCode.ChunkData,l_RawData);
+				m_Packet.WritePayload(ModemMessage.CommandCode.EndOfBody,l_RawData);
 
-			if(SendPacket()!=ModemMessage.ResponseCode.Busy && m_ReceivedPacket.Response!=ModemMessage.ResponseCode.Success)
+			if(SendPacket()!=ModemMessage.ResponseCode.Continue && m_ReceivedPacket.Response!=ModemMessage.ResponseCode.Success)
 				return false;
 
 			if(m_Packet.Kind==ModemMessage.FrameKind.PutFinal)
@@ -348,14 +348,14 @@ internal sealed partial class ModemController
 		else
 		{
 			// On a failed write or header read, the reply is faked as Abort so callers see a
-			// response that is neither Busy nor Success.
+			// response that is neither Continue nor Success.
 			m_ReceivedPacket.WriteHeader(ModemMessage.FrameKind.Abort);
 		}
 		m_ReceivedPacket.Parse(m_Packet.Kind);
 		return m_ReceivedPacket.Response;
 	}
 
-	public bool SendFlaggedCommand(string NewDirectory,ModemFlags Flags)
+	public bool SetPath(string NewDirectory,ModemFlags Flags)
 	{
 		if(!m_ConnectionOpen)
 			return false;
@@ -366,7 +366,7 @@ internal sealed partial class ModemController
 		m_Packet.AddByte((byte)Flags);
 		m_Packet.AddByte((byte)0);
 		if(NewDirectory!=null)
-			m_Packet.WriteString(ModemMessage.CommandCode.Text,NewDirectory);
+			m_Packet.WriteString(ModemMessage.CommandCode.Name,NewDirectory);
 		return SendPacket()==ModemMessage.ResponseCode.Success;
 	}
 }

@@ -20,14 +20,14 @@ public partial class ModemSession
         WrongDevice = 8
     }
 
-    public delegate void StatusChangedHandler(ModemSession.ModemEventKind A_0, string A_1, string A_2);
+    public delegate void StatusChangedHandler(ModemSession.ModemEventKind kind, string text, string detail);
     private delegate void ActionHandler();
-    private delegate void ReceiveEvents(int A_0);
-    private delegate void SendCommandHandler(string A_0);
+    private delegate void ReceiveEvents(int port);
+    private delegate void SendCommandHandler(string name);
     private delegate bool CheckHandler();
-    private delegate bool StringPredicate(string A_0);
-    private delegate void FileStreamHandler(FileStream[] A_0, DateTime[] A_1);
-    private delegate void EntriesHandler(MessageListReader.MessageComparer[] A_0);
+    private delegate bool StringPredicate(string name);
+    private delegate void FileStreamHandler(FileStream[] files, DateTime[] times);
+    private delegate void EntriesHandler(MessageListReader.MessageComparer[] entries);
 
     public sealed class ModemNotifications
     {
@@ -76,8 +76,8 @@ public partial class ModemSession
     private ConnectionState state;
     private bool connected;
     private MessageListReader listReader;
-    private string sender;
-    private string sizeText;
+    private string manufacturer;
+    private string model;
     private ModemSession.MessageSizeClass sizeClass;
     private ModemSession.OperationResult result;
     private string identity;
@@ -91,8 +91,8 @@ public partial class ModemSession
         this.spareHandler = new ModemSession.ActionHandler(this.Idle);
         this.pauseHandler = new ModemSession.ActionHandler(this.Idle);
         this.commandHandler = new ModemSession.SendCommandHandler(this.SendAndReturn);
-        this.resumeHandler = new ModemSession.CheckHandler(this.CheckConnection);
-        this.openHandler = new ModemSession.StringPredicate(this.SendRequest);
+        this.resumeHandler = new ModemSession.CheckHandler(this.ChangeToRoot);
+        this.openHandler = new ModemSession.StringPredicate(this.OpenFolder);
         this.cancelHandler = new ModemSession.ActionHandler(this.Idle);
         this.deleteHandler = new ModemSession.EntriesHandler(this.DeleteEntries);
         this.codec = new FrameCodec();
@@ -106,10 +106,10 @@ public partial class ModemSession
     /// Opens the port (19200 baud with the low speed setting, else 115200), checks that a Siemens
     /// phone answers, reads its model, IMEI and address book, and makes the OBEX controller.
     /// </summary>
-    public ModemSession.ModemEventKind Connect(int A_0)
+    public ModemSession.ModemEventKind Connect(int port)
     {
         int baudRate = AppSettings.GetBool(523089614) ? 19200 : 115200;
-        if (!this.codec.Open(A_0, baudRate))
+        if (!this.codec.Open(port, baudRate))
         {
             return ModemSession.ModemEventKind.PortUnavailable;
         }
@@ -119,16 +119,16 @@ public partial class ModemSession
             return ModemSession.ModemEventKind.NoResponse;
         }
         this.result = ModemSession.OperationResult.Success;
-        this.sender = this.ReadAnswer("AT+CGMI");
-        if (this.sender == null || this.sender.ToUpper().IndexOf("SIEMENS") == -1)
+        this.manufacturer = this.ReadAnswer("AT+CGMI");
+        if (this.manufacturer == null || this.manufacturer.ToUpper().IndexOf("SIEMENS") == -1)
         {
             this.codec.Close();
             return ModemSession.ModemEventKind.WrongDevice;
         }
-        this.sizeText = this.ReadAnswer("AT+CGMM");
-        if (this.sizeText == null)
+        this.model = this.ReadAnswer("AT+CGMM");
+        if (this.model == null)
         {
-            this.sizeText = string.Empty;
+            this.model = string.Empty;
         }
         this.DetectSizeClass();
         this.identity = this.ReadAnswer("AT+CGSN");
@@ -147,9 +147,9 @@ public partial class ModemSession
     /// Sends a command and returns its first answer line (not the echo, not the result), or null
     /// when it failed; a failure is kept in result.
     /// </summary>
-    private string ReadAnswer(string A_0)
+    private string ReadAnswer(string command)
     {
-        AtCommandSender.Response response = this.atSender.Execute(A_0, 5000);
+        AtCommandSender.Response response = this.atSender.Execute(command, 5000);
         if (response != AtCommandSender.Response.Ok)
         {
             this.result = response == AtCommandSender.Response.Timeout ? ModemSession.OperationResult.Timeout : ModemSession.OperationResult.Failed;
@@ -158,7 +158,7 @@ public partial class ModemSession
         string[] lines = this.atSender.ReadLines();
         for (int i = 0; i < lines.Length - 1; i++)
         {
-            if (lines[i] != A_0)
+            if (lines[i] != command)
             {
                 return lines[i].Trim();
             }
@@ -209,37 +209,37 @@ public partial class ModemSession
         }
     }
 
-    private void ConnectPort(int A_0)
+    private void ConnectPort(int port)
     {
-        this.Connect(A_0);
+        this.Connect(port);
     }
 
-    private void DeleteEntries(MessageListReader.MessageComparer[] A_0)
+    private void DeleteEntries(MessageListReader.MessageComparer[] entries)
     {
-        foreach (MessageListReader.MessageComparer entry in A_0)
+        foreach (MessageListReader.MessageComparer entry in entries)
         {
-            this.controller.SendCommand(entry.Name);
+            this.controller.DeleteFile(entry.Name);
         }
     }
     /// <summary>
-    /// Takes the first digit run in sizeText. One digit is read as a series, e.g. "6" becomes 65; a
+    /// Takes the first digit run in model. One digit is read as a series, e.g. "6" becomes 65; a
     /// larger number is bucketed at 55 and 65. Having no digit at all makes int.Parse throw.
     /// </summary>
     private void DetectSizeClass()
     {
-        int length = this.sizeText.Length;
+        int length = this.model.Length;
         int start = 0;
-        while (start < length && !char.IsDigit(this.sizeText, start))
+        while (start < length && !char.IsDigit(this.model, start))
         {
             start++;
         }
         // The scan starts one past start, so a one-character run is still kept.
         int end = start + 1;
-        while (end < length && char.IsDigit(this.sizeText, end))
+        while (end < length && char.IsDigit(this.model, end))
         {
             end++;
         }
-        int number = int.Parse(this.sizeText.Substring(start, end - start));
+        int number = int.Parse(this.model.Substring(start, end - start));
         if (number < 10)
         {
             number *= 10;
@@ -262,7 +262,7 @@ public partial class ModemSession
         }
     }
 
-    public void StartProgress(int A_0)
+    public void StartProgress(int port)
     {
         if (!this.connected)
         {
@@ -270,7 +270,7 @@ public partial class ModemSession
             // async call is still running.
             if (this.pending == null || this.pending.IsCompleted)
             {
-                this.pending = this.progressHandler.BeginInvoke(A_0, null, null);
+                this.pending = this.progressHandler.BeginInvoke(port, null, null);
             }
         }
     }
@@ -311,7 +311,7 @@ public partial class ModemSession
     {
     }
 
-    public void ProcessEntries(ref MessageListReader.MessageComparer[] A_0)
+    public void ProcessEntries(ref MessageListReader.MessageComparer[] entries)
     {
         if (!this.connected)
         {
@@ -321,48 +321,46 @@ public partial class ModemSession
         {
             return;
         }
-        this.pending = this.deleteHandler.BeginInvoke(A_0, null, null);
+        this.pending = this.deleteHandler.BeginInvoke(entries, null, null);
     }
 
-    public bool SendCommand(string A_0)
+    public bool DeleteFile(string name)
     {
-        return this.controller.SendCommand(A_0);
+        return this.controller.DeleteFile(name);
     }
 
-    public void SendStreamContent(string A_0, Stream A_1)
+    public void ReadFile(string name, Stream stream)
     {
-        this.controller.SendStreamContent(A_0, A_1);
+        this.controller.ReadFile(name, stream);
     }
 
-    public void SendFiles(string[] A_0)
+    public void SendFiles(string[] paths)
     {
         // Every file is opened before anything is sent; if one fails to open, the streams already
         // opened are closed.
-        int num = A_0.Length - 1;
-        FileStream[] array = new FileStream[num + 1];
-        DateTime[] array2 = new DateTime[num + 1];
-        int num2 = num;
-        for (int i = 0; i <= num2; i++)
+        FileStream[] streams = new FileStream[paths.Length];
+        DateTime[] times = new DateTime[paths.Length];
+        for (int i = 0; i < paths.Length; i++)
         {
             try
             {
                 // FileShare.Read lets other readers open the file while it is being sent.
-                array[i] = new FileStream(A_0[i], FileMode.Open, FileAccess.Read, FileShare.Read);
-                array2[i] = File.GetLastWriteTime(A_0[i]);
+                streams[i] = new FileStream(paths[i], FileMode.Open, FileAccess.Read, FileShare.Read);
+                times[i] = File.GetLastWriteTime(paths[i]);
             }
             catch
             {
                 for (int j = 0; j < i; j++)
                 {
-                    array[j].Close();
+                    streams[j].Close();
                 }
                 throw;
             }
         }
-        this.SendFilesCore(array, array2);
+        this.SendFilesCore(streams, times);
     }
 
-    public void BeginSendFiles(FileStream[] A_0, DateTime[] A_1)
+    public void BeginSendFiles(FileStream[] files, DateTime[] times)
     {
         if (!this.connected)
         {
@@ -372,12 +370,12 @@ public partial class ModemSession
         {
             return;
         }
-        this.pending = this.sendFilesHandler.BeginInvoke(A_0, A_1, null, null);
+        this.pending = this.sendFilesHandler.BeginInvoke(files, times, null, null);
     }
 
-    private void SendFilesCore(FileStream[] A_0, DateTime[] A_1)
+    private void SendFilesCore(FileStream[] files, DateTime[] times)
     {
-        this.controller.SendFiles(A_0, A_1);
+        this.controller.SendFiles(files, times);
     }
 
     public bool TryReadListing()
@@ -410,29 +408,29 @@ public partial class ModemSession
     {
         // Flag 2 with a null name goes to the root before it is listed, and flag 1 to the parent;
         // SendAndReturn opens a name with flag 0 and then goes back with flag 1.
-        if (!this.controller.SendFlaggedCommand(null, (ModemController.ModemFlags)2))
+        if (!this.controller.SetPath(null, ModemController.ModemFlags.DontCreate))
         {
             return;
         }
         this.TryReadListing();
     }
 
-    public void BeginSendCommand(string A_0)
+    public void BeginSendCommand(string folder)
     {
         if (this.connected && this.pending.IsCompleted)
         {
-            this.pending = this.commandHandler.BeginInvoke(A_0, null, null);
+            this.pending = this.commandHandler.BeginInvoke(folder, null, null);
         }
     }
 
-    private void SendAndReturn(string A_0)
+    private void SendAndReturn(string folder)
     {
-        if (!this.controller.SendFlaggedCommand(A_0, (ModemController.ModemFlags)0))
+        if (!this.controller.SetPath(folder, (ModemController.ModemFlags)0))
         {
             return;
         }
         // Goes back up only if the first command succeeded.
-        this.controller.SendFlaggedCommand(null, (ModemController.ModemFlags)1);
+        this.controller.SetPath(null, ModemController.ModemFlags.BackUp);
     }
 
     public void ResumeSession()
@@ -443,22 +441,22 @@ public partial class ModemSession
         }
     }
 
-    public bool CheckConnection()
+    public bool ChangeToRoot()
     {
-        return this.controller.SendFlaggedCommand(string.Empty, (ModemController.ModemFlags)0);
+        return this.controller.SetPath(string.Empty, (ModemController.ModemFlags)0);
     }
 
-    public void BeginOpen(MessageListReader.MessageComparer A_0)
+    public void BeginOpen(MessageListReader.MessageComparer entry)
     {
         if (this.connected && this.pending.IsCompleted)
         {
-            this.pending = this.openHandler.BeginInvoke(A_0.Name, null, null);
+            this.pending = this.openHandler.BeginInvoke(entry.Name, null, null);
         }
     }
 
-    public bool SendRequest(string A_0)
+    public bool OpenFolder(string folder)
     {
-        return this.controller.SendFlaggedCommand(A_0, (ModemController.ModemFlags)2);
+        return this.controller.SetPath(folder, ModemController.ModemFlags.DontCreate);
     }
 
     public void CancelSession()
@@ -471,14 +469,14 @@ public partial class ModemSession
 
     private void OpenParent()
     {
-        if (!this.controller.SendFlaggedCommand(null, (ModemController.ModemFlags)1))
+        if (!this.controller.SetPath(null, ModemController.ModemFlags.BackUp))
         {
             return;
         }
         this.TryReadListing();
     }
 
-    public void ApplyMode(ConnectionState A_0)
+    public void ApplyMode(ConnectionState mode)
     {
         // An OBEX session is closed before any switch so the link does not carry two protocols.
         switch (this.state)
@@ -487,7 +485,7 @@ public partial class ModemSession
                 this.controller.CloseSession();
                 break;
         }
-        switch (A_0)
+        switch (mode)
         {
             case ConnectionState.Rs232:
                 // The AT^SQWE value selects the link protocol: 0 for the RS-232 AT mode, 1 for
@@ -558,7 +556,7 @@ public partial class ModemSession
         }
     }
 
-    public string Sender
+    public string Manufacturer
     {
         get
         {
@@ -566,11 +564,11 @@ public partial class ModemSession
             {
                 return string.Empty;
             }
-            return this.sender;
+            return this.manufacturer;
         }
     }
 
-    public string SizeText
+    public string Model
     {
         get
         {
@@ -578,7 +576,7 @@ public partial class ModemSession
             {
                 return string.Empty;
             }
-            return this.sizeText;
+            return this.model;
         }
     }
 

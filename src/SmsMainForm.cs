@@ -357,9 +357,9 @@ internal partial class SmsMainForm : Form
 
         connectButton.Enabled = true;
         StringBuilder phoneName = new StringBuilder();
-        phoneName.Append(session.Sender);
+        phoneName.Append(session.Manufacturer);
         phoneName.Append(" ");
-        phoneName.Append(session.SizeText);
+        phoneName.Append(session.Model);
         switch (session.Result)
         {
             case ModemSession.OperationResult.Success:
@@ -392,7 +392,7 @@ internal partial class SmsMainForm : Form
         }
         else
         {
-            PhoneRegistry.Register(session.Sender + " " + session.SizeText, session.Identity);
+            PhoneRegistry.Register(session.Manufacturer + " " + session.Model, session.Identity);
             synchronize = MessageBox.Show(this, "Телефон подключен первый раз.\nСоздать архивные копии сообщений?", "Синхронизация", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes;
         }
 
@@ -628,7 +628,7 @@ internal partial class SmsMainForm : Form
                 session.State = ModemSession.ConnectionState.Obex;
                 if (phoneDirectory != (folderIndex >> 1) + 1)
                     ChangeToPhoneFolder();
-                if (!session.SendCommand(message.GetEntry().Name))
+                if (!session.DeleteFile(message.GetEntry().Name))
                     continue;
             }
             folders[folderIndex].Remove(message);
@@ -780,9 +780,9 @@ internal partial class SmsMainForm : Form
                 path += "Draft";
                 break;
         }
-        if (!session.CheckConnection())
+        if (!session.ChangeToRoot())
             return false;
-        if (!session.SendRequest(path))
+        if (!session.OpenFolder(path))
             return false;
         return true;
     }
@@ -814,7 +814,7 @@ internal partial class SmsMainForm : Form
             ChangeToPhoneFolder();
 
         MemoryStream stream = new MemoryStream();
-        session.SendStreamContent(message.GetEntry().Name, stream);
+        session.ReadFile(message.GetEntry().Name, stream);
         if (firstAccess)
             statusPanel.EndProgress();
         if (stream.Length <= 0L)

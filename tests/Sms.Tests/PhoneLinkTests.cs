@@ -29,7 +29,7 @@ public class PhoneLinkTests
         using (new PhoneStandIn(3))
         {
             ModemSession session = Connect();
-            Assert.Equal("S65", session.SizeText);
+            Assert.Equal("S65", session.Model);
             Assert.Equal("354321001234561", session.Identity);
             Assert.Equal(ModemSession.MessageSizeClass.Series65, session.SizeClass);
             Assert.Equal(ModemSession.OperationResult.Success, session.Result);
@@ -93,8 +93,8 @@ public class PhoneLinkTests
                 File.WriteAllBytes(Path.Combine(inbox, "1" + i.ToString("000") + ".smi"), data);
             ModemSession session = Connect();
             session.State = ModemSession.ConnectionState.Obex;
-            Assert.True(session.CheckConnection());
-            Assert.True(session.SendRequest("Data\\Sms Archive\\Inbox"));
+            Assert.True(session.ChangeToRoot());
+            Assert.True(session.OpenFolder("Data\\Sms Archive\\Inbox"));
             Assert.True(session.TryReadListing());
             string[] files = Directory.GetFiles(Path.Combine(phone.DataFolder, "files", "Data", "Sms Archive", "Inbox"));
             Array.Sort(files, StringComparer.OrdinalIgnoreCase);
@@ -104,12 +104,12 @@ public class PhoneLinkTests
 
             string name = session.Messages[0].Name;
             MemoryStream stream = new MemoryStream();
-            session.SendStreamContent(name, stream);
+            session.ReadFile(name, stream);
             Assert.Equal(File.ReadAllBytes(files[0]), stream.ToArray());
             stream = new MemoryStream();
-            session.SendStreamContent("1000.smi", stream);
+            session.ReadFile("1000.smi", stream);
             Assert.Equal(data, stream.ToArray());
-            Assert.True(session.SendCommand(name));
+            Assert.True(session.DeleteFile(name));
             Assert.False(File.Exists(files[0]));
 
             session.State = ModemSession.ConnectionState.Rs232;
@@ -125,7 +125,7 @@ public class PhoneLinkTests
         {
             ModemSession session = Connect();
             session.State = ModemSession.ConnectionState.Obex;
-            Assert.True(session.SendRequest("Data\\Sms Archive\\Inbox"));
+            Assert.True(session.OpenFolder("Data\\Sms Archive\\Inbox"));
             // The frame head, the name "a.smi", the time, the size and the chunk head leave 979
             // bytes in the first frame.
             byte[] data = new byte[1024 - 3 - 15 - 19 - 5 - 3];
