@@ -13,7 +13,7 @@ internal class AppResources
 	/// <summary>
 	/// The folder of the settings file, ending in a separator so a file name can be appended.
 	/// </summary>
-	public static string po = AppPath + Path.DirectorySeparatorChar;
+	public static string SettingsFolder = AppPath + Path.DirectorySeparatorChar;
 
 	public static string AppPath
 	{

@@ -13,9 +13,9 @@ public class AppSettings
 	private static IConvertible conv;
 	private static EventHandler settingsChanged;
 
-	private static object obj;
-	private static bool boo;
-	private static int type;
+	private static object parsedValue;
+	private static bool boolValue;
+	private static int number;
 	private static string s;
 
 	/// <summary>
@@ -40,7 +40,7 @@ public class AppSettings
 	{
 		AppSettings.settings = new Hashtable();
 		AppSettings.stream =
-			new FileStream(AppResources.po + "6B0D75C0", FileMode.OpenOrCreate,
+			new FileStream(AppResources.SettingsFolder + "6B0D75C0", FileMode.OpenOrCreate,
 				FileAccess.ReadWrite, FileShare.ReadWrite, 1024, false);
 		LoadDefaults();
 		// A file of 164 bytes or less is treated as holding no entries, so only the defaults
@@ -54,20 +54,20 @@ public class AppSettings
 	{
 		AppSettings.settings.Add(2051344185, 0);
 		AppSettings.settings.Add(722184073, true);
-		AppSettings.settings.Add((int)-1589315514, true);
-		AppSettings.settings.Add((int)-947722038, false);
-		AppSettings.settings.Add((int)-240228348, true);
-		AppSettings.settings.Add((int)-591090691, 0);
-		AppSettings.settings.Add((int)-954496694, 0);
-		AppSettings.settings.Add((int)-1536171420, false);
-		AppSettings.settings.Add((int)-399312924, 1);
-		AppSettings.settings.Add((int)-1082202738, false);
-		AppSettings.settings.Add((int)-1495527325, false);
+		AppSettings.settings.Add(-1589315514, true);
+		AppSettings.settings.Add(-947722038, false);
+		AppSettings.settings.Add(-240228348, true);
+		AppSettings.settings.Add(-591090691, 0);
+		AppSettings.settings.Add(-954496694, 0);
+		AppSettings.settings.Add(-1536171420, false);
+		AppSettings.settings.Add(-399312924, 1);
+		AppSettings.settings.Add(-1082202738, false);
+		AppSettings.settings.Add(-1495527325, false);
 		AppSettings.settings.Add(1935735189, 1);
 		AppSettings.settings.Add(703833444, false);
 		AppSettings.settings.Add(523089614, false);
-		AppSettings.settings.Add((int)-641191180, false);
-		AppSettings.settings.Add((int) -1227230443, true);
+		AppSettings.settings.Add(-641191180, false);
+		AppSettings.settings.Add(-1227230443, true);
 		AppSettings.settings.Add(1056589954, false);
 		AppSettings.settings.Add(1092482997, false);
 		StringBuilder stringBuilder = new StringBuilder(260);
@@ -85,32 +85,32 @@ public class AppSettings
 		AppSettings.settings.Add(1824490370, stringBuilder.ToString());
 		AppSettings.settings.Add(1010134849, false);
 		AppSettings.settings.Add(1509791366, true);
-		AppSettings.settings.Add((int)-1217274118, false);
-		AppSettings.settings.Add((int)-1724230169, false);
-		AppSettings.settings.Add((int)-1330015433, true);
-		AppSettings.settings.Add((int)-651730274, true);
-		AppSettings.settings.Add((int)-859980490, true);
+		AppSettings.settings.Add(-1217274118, false);
+		AppSettings.settings.Add(-1724230169, false);
+		AppSettings.settings.Add(-1330015433, true);
+		AppSettings.settings.Add(-651730274, true);
+		AppSettings.settings.Add(-859980490, true);
 		// This centres a window of about 290 pixels on the primary screen. For example, a width of
 		// 1920 gives 960 - 145 = 815.
-		AppSettings.settings.Add((int)-357255066, Screen.PrimaryScreen.Bounds.Width / 2 - 145);
-		AppSettings.settings.Add((int)-401286506, Screen.PrimaryScreen.Bounds.Height / 2 - 175);
+		AppSettings.settings.Add(-357255066, Screen.PrimaryScreen.Bounds.Width / 2 - 145);
+		AppSettings.settings.Add(-401286506, Screen.PrimaryScreen.Bounds.Height / 2 - 175);
 		AppSettings.settings.Add(1084385435, 280);
 		AppSettings.settings.Add(1938514562, 350);
-		AppSettings.settings.Add((int)-242470075, 4);
+		AppSettings.settings.Add(-242470075, 4);
 		AppSettings.settings.Add(188362642, Screen.PrimaryScreen.Bounds.Width / 2 - 300);
 		AppSettings.settings.Add(656486626, Screen.PrimaryScreen.Bounds.Height / 2 - 200);
 		AppSettings.settings.Add(1948405999, 600);
-		AppSettings.settings.Add((int)-1178409546, 400);
-		AppSettings.settings.Add((int)-391118283, false);
-		AppSettings.settings.Add((int)-1565753617, 0);
+		AppSettings.settings.Add(-1178409546, 400);
+		AppSettings.settings.Add(-391118283, false);
+		AppSettings.settings.Add(-1565753617, 0);
 		AppSettings.settings.Add(255608247, Environment.GetFolderPath(Environment.SpecialFolder.Personal));
-		AppSettings.settings.Add((int)-516508345, string.Empty);
+		AppSettings.settings.Add(-516508345, string.Empty);
 		AppSettings.settings.Add(1978181430, Environment.GetFolderPath(Environment.SpecialFolder.Personal));
 		AppSettings.settings.Add(422471665, 1);
 		AppSettings.settings.Add(1891059059, string.Empty);
-		AppSettings.settings.Add((int)-2010318321, true);
-		AppSettings.settings.Add((int)-322604446, true);
-		AppSettings.settings.Add((int)-1750498203, string.Empty);
+		AppSettings.settings.Add(-2010318321, true);
+		AppSettings.settings.Add(-322604446, true);
+		AppSettings.settings.Add(-1750498203, string.Empty);
 	}
 
 	private static void LoadFromFile()
@@ -128,30 +128,30 @@ public class AppSettings
 				{
 					// The key is hex. A negative key is saved as eight hex digits, such as -1 as
 					// FFFFFFFF, and HexNumber parsing reads it back as the same negative int.
-					AppSettings.type = int.Parse(AppSettings.s.Substring(0, AppSettings.s.
+					AppSettings.number = int.Parse(AppSettings.s.Substring(0, AppSettings.s.
 						IndexOf("=")), NumberStyles.HexNumber);
 					// The two hex digits after the first '=' name the value type: 03 is bool, 09
 					// is hex int and 12 (18) is a UTF-8 string in hex. SaveToFile writes these
 					// same codes.
-					int type = int.Parse(AppSettings.s.Substring(AppSettings.s.IndexOf("=") + 
+					int typeCode = int.Parse(AppSettings.s.Substring(AppSettings.s.IndexOf("=") + 
 												1, 2), NumberStyles.HexNumber);
-					switch (type)
+					switch (typeCode)
 					{
 					case 3:
-						AppSettings.obj = 
+						AppSettings.parsedValue = 
 						   int.Parse(AppSettings.s.Substring(AppSettings.s.LastIndexOf("=") + 
 										1)) != 0;
 						break;
 					case 9:
-						AppSettings.obj = 
+						AppSettings.parsedValue = 
 						   int.Parse(AppSettings.s.Substring(AppSettings.s.LastIndexOf("=") + 
 										1), NumberStyles.HexNumber);
 						break;
 					case 18:
-						AppSettings.obj = AppSettings.s.Substring(AppSettings.s.LastIndexOf("=") + 
+						AppSettings.parsedValue = AppSettings.s.Substring(AppSettings.s.LastIndexOf("=") + 
 										1);
-						AppSettings.obj = System.Text.Encoding.UTF8.GetString(PduCodec.
-							HexStringToBytes((string)AppSettings.obj));
+						AppSettings.parsedValue = System.Text.Encoding.UTF8.GetString(PduCodec.
+							HexStringToBytes((string)AppSettings.parsedValue));
 						break;
 					// An unknown type code leaves the key at its current value.
 					default:
@@ -159,8 +159,8 @@ public class AppSettings
 					}
 					// Keys without a default are dropped, so only known settings come back from
 					// the file.
-					if (AppSettings.settings.Contains(AppSettings.type))
-						AppSettings.settings[AppSettings.type] = AppSettings.obj;
+					if (AppSettings.settings.Contains(AppSettings.number))
+						AppSettings.settings[AppSettings.number] = AppSettings.parsedValue;
 				}
 			}
 		}
@@ -179,26 +179,26 @@ public class AppSettings
 		while (enumerator.MoveNext())
 		{
 			AppSettings.conv = (IConvertible)enumerator.Key;
-			AppSettings.type = AppSettings.conv.ToInt32(null);
+			AppSettings.number = AppSettings.conv.ToInt32(null);
 			streamWriter.WriteLine("");
 			// Keys are written with ToString("X") to match the HexNumber parse in LoadFromFile.
-			streamWriter.Write(AppSettings.type.ToString("X"));
+			streamWriter.Write(AppSettings.number.ToString("X"));
 			streamWriter.Write("=");
 			AppSettings.conv = (IConvertible)enumerator.Value;
 			switch (Type.GetTypeCode(enumerator.Value.GetType()))
 			{
 			case TypeCode.Boolean:
 				streamWriter.Write("03=");
-				AppSettings.boo = AppSettings.conv.ToBoolean(null);
+				AppSettings.boolValue = AppSettings.conv.ToBoolean(null);
 				// Boolean.GetHashCode gives 1 for true and 0 for false. The loader reads this as
 				// decimal and treats any nonzero value as true.
-				AppSettings.type = AppSettings.boo.GetHashCode();
-				streamWriter.Write(AppSettings.type.ToString());
+				AppSettings.number = AppSettings.boolValue.GetHashCode();
+				streamWriter.Write(AppSettings.number.ToString());
 				break;
 			case TypeCode.Int32:
 				streamWriter.Write("09=");
-				AppSettings.type = AppSettings.conv.ToInt32(null);
-				streamWriter.Write(AppSettings.type.ToString("X"));
+				AppSettings.number = AppSettings.conv.ToInt32(null);
+				streamWriter.Write(AppSettings.number.ToString("X"));
 				break;
 			case TypeCode.String:
 				streamWriter.Write("12=");

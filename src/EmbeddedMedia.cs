@@ -2,8 +2,8 @@ using System;
 
 public partial struct EmbeddedMedia
 {
-	static string[] WMaFStart;
-	static string[] WMaFEnd; 
+	static string[] soundNames;
+	static string[] frameImages; 
 	
 	public byte length;
 	public byte[] data;
@@ -14,11 +14,11 @@ public partial struct EmbeddedMedia
 		System.IO.Stream tempStream;
 		System.Drawing.Bitmap secondbitmap;
 
-		string part1 = @"{\pict\wmetafile8\picwgoal900\pichgoal900 0100090000035315000000003915000000000400000003010800050000000c02c4ff3c00050000000b020000000039150000410b2000cc003c003c0000000000c4ff3c0000000000";
-		string part2;
+		string pictureHeader = @"{\pict\wmetafile8\picwgoal900\pichgoal900 0100090000035315000000003915000000000400000003010800050000000c02c4ff3c00050000000b020000000039150000410b2000cc003c003c0000000000c4ff3c0000000000";
+		string soundPicture;
 
 		System.Drawing.Imaging.ImageCodecInfo[] codecs = System.Drawing.Imaging.ImageCodecInfo.GetImageEncoders();
-		WMaFEnd = new string[15];
+		frameImages = new string[15];
 			int g = 0;
 			while (g<15) 
 			{	
@@ -28,30 +28,30 @@ public partial struct EmbeddedMedia
 				// Each frame is saved into a stream of its own, so its hex holds that frame alone.
 				tempStream = new System.IO.MemoryStream();
 				secondbitmap.Save(tempStream, codecs[0], null );
-				WMaFEnd[g] = part1+PduCodec.StreamToHexString(tempStream)+"020000000000}";
+				frameImages[g] = pictureHeader+PduCodec.StreamToHexString(tempStream)+"020000000000}";
 				secondbitmap.Dispose();
 				g++;
 			}
 
-			part1 =@"{\pict\wmetafile8\picwgoal240\pichgoal240 010009000003bb0100000000a101000000000400000003010800050000000c02f0ff1000050000000b0200000000a1010000410b2000cc001000100000000000f0ff100000000000";
+			pictureHeader =@"{\pict\wmetafile8\picwgoal240\pichgoal240 010009000003bb0100000000a101000000000400000003010800050000000c02f0ff1000050000000b0200000000a1010000410b2000cc001000100000000000f0ff100000000000";
 			firstbitmap.Dispose();
 			firstbitmap = new System.Drawing.Bitmap( AppResources.ResourceAssembly.GetManifestResourceStream("3D73C1E7"));
 
 			tempStream = new System.IO.MemoryStream();
 			firstbitmap.Save(tempStream, codecs[0], null );
-			part2 = part1+PduCodec.StreamToHexString(tempStream)+"030000000000} ";
+			soundPicture = pictureHeader+PduCodec.StreamToHexString(tempStream)+"030000000000} ";
 			firstbitmap.Dispose();
 
-			WMaFStart = new string[] { "(" + part2 + "- Chimes high)",
-										   "(" + part2 + "- Chimes low)",
-										   "(" + part2 + "- Ding)",
-										   "(" + part2 + "- TaDa)",
-										   "(" + part2 + "- Notify)",
-										   "(" + part2 + "- Drum)",
-										   "(" + part2 + "- Claps)",
-										   "(" + part2 + "- FanFar)",
-										   "(" + part2 + "- Chord high)",
-										   "(" + part2 + "- Chord low)"};
+			soundNames = new string[] { "(" + soundPicture + "- Chimes high)",
+										   "(" + soundPicture + "- Chimes low)",
+										   "(" + soundPicture + "- Ding)",
+										   "(" + soundPicture + "- TaDa)",
+										   "(" + soundPicture + "- Notify)",
+										   "(" + soundPicture + "- Drum)",
+										   "(" + soundPicture + "- Claps)",
+										   "(" + soundPicture + "- FanFar)",
+										   "(" + soundPicture + "- Chord high)",
+										   "(" + soundPicture + "- Chord low)"};
 	}
 
 	public void Read(System.IO.BinaryReader binaryReader) //load from file...
@@ -64,7 +64,7 @@ public partial struct EmbeddedMedia
 	{
 	}
 
-	public bool TryReadEntry(int Index, ref ClipEntry ev)
+	public bool TryReadEntry(int Index, ref ClipEntry entry)
 	{
 		int i = 0;
 		if (Index > 0)
@@ -79,25 +79,25 @@ public partial struct EmbeddedMedia
 		// copy still throws when the stated length runs past the end.
 		if ((i + 2) < data.Length)
 		{
-			ev.Type = data[i];
+			entry.Type = data[i];
 			i++;
-			ev.Length = data[i];
+			entry.Length = data[i];
 			i++;
-			ev.Value = new byte[ev.Length];
-			Array.Copy(data, i, ev.Value, 0, ev.Length);
+			entry.Value = new byte[entry.Length];
+			Array.Copy(data, i, entry.Value, 0, entry.Length);
 			return true;
 		}
 		return false;
 	}
 
 	/// <summary>
-	/// Finds the first header element of the given type (IEI) and reads it into ev.
+	/// Finds the first header element of the given type (IEI) and reads it into entry.
 	/// </summary>
-	public bool FindEntry(int Type, ref ClipEntry ev)
+	public bool FindEntry(int Type, ref ClipEntry entry)
 	{
-		for (int q = 0; TryReadEntry(q, ref ev); q++)
+		for (int index = 0; TryReadEntry(index, ref entry); index++)
 		{
-			if (ev.Type == Type)
+			if (entry.Type == Type)
 				return true;
 		}
 		return false;
@@ -106,12 +106,12 @@ public partial struct EmbeddedMedia
 	public string GetSoundName(int Index)
 	{
 		// There are 10 sound names, so Index must be from 0 to 9.
-		return WMaFStart[Index];
+		return soundNames[Index];
 	}
 
 	public string GetFrameImage(int Index)
 	{
 		// There are 15 frames, so Index must be from 0 to 14.
-		return WMaFEnd[Index];
+		return frameImages[Index];
 	}
 }

@@ -96,9 +96,9 @@ public partial class MessageListReader
         rights = rights.ToLower();
 
         // Read replaces the starting zero, while Delete and Write are OR-ed in. For example, "RW"
-        // gives Read2|Write = 3.
+        // gives Read|Write = 3.
         if (rights.IndexOf("r") != -1)
-            result = AccessRights.Read2;
+            result = AccessRights.Read;
         if (rights.IndexOf("d") != -1)
             result |= AccessRights.Delete;
         if (rights.IndexOf("w") != -1)
@@ -110,7 +110,7 @@ public partial class MessageListReader
     [System.Flags ()]
     public enum AccessRights
     {
-            Read2 = 1,
+            Read = 1,
             Write = 2,
             Delete = 4
     }

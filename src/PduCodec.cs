@@ -6,8 +6,8 @@ public class PduCodec
 {
 	public static DateTime DecodeBcdDateTime(byte[] data)
 	{
-		int yearLocalized;
-		int monthLocalized;
+		int year;
+		int month;
 		if (data == null)
 		{
 			return DateTime.MinValue;
@@ -22,37 +22,37 @@ public class PduCodec
 		{
 			return DateTime.MinValue;
 		}
-		PduCodec.scratchValue = (int)data[0];
+		PduCodec.scratchValue = data[0];
 		// Each byte holds two decimal digits with the low nibble first, so swapping nibbles gives
 		// readable BCD: 0x42 becomes 0x24, which is 24.
-		yearLocalized = (PduCodec.scratchValue << 4 | PduCodec.scratchValue >> 4) & byte.MaxValue;
-		yearLocalized = (yearLocalized >> 4) * 10 + (yearLocalized & 15);
+		year = (PduCodec.scratchValue << 4 | PduCodec.scratchValue >> 4) & byte.MaxValue;
+		year = (year >> 4) * 10 + (year & 15);
 		// Two-digit years below 80 fall in 2000 to 2079 and the rest in 1980 to 1999.
-		if (yearLocalized < 80)
+		if (year < 80)
 		{
-			yearLocalized += 2000;
+			year += 2000;
 		}
 		else
 		{
-			yearLocalized += 1900;
+			year += 1900;
 		}
-		PduCodec.scratchValue = (int)data[1];
-		monthLocalized = (PduCodec.scratchValue << 4 | PduCodec.scratchValue >> 4) & byte.MaxValue;
-		monthLocalized = (monthLocalized >> 4) * 10 + (monthLocalized & 15);
-		PduCodec.scratchValue = (int)data[2];
-		int dayLocalized = (PduCodec.scratchValue << 4 | PduCodec.scratchValue >> 4) & byte.MaxValue;
-		dayLocalized = (dayLocalized >> 4) * 10 + (dayLocalized & 15);
-		PduCodec.scratchValue = (int)data[3];
-		int hourLocalized = (PduCodec.scratchValue << 4 | PduCodec.scratchValue >> 4) & byte.MaxValue;
-		hourLocalized = (hourLocalized >> 4) * 10 + (hourLocalized & 15);
-		PduCodec.scratchValue = (int)data[4];
-		int minuteLocalized = (PduCodec.scratchValue << 4 | PduCodec.scratchValue >> 4) & byte.MaxValue;
-		minuteLocalized = (minuteLocalized >> 4) * 10 + (minuteLocalized & 15);
-		PduCodec.scratchValue = (int)data[5];
-		int secondLocalized = (PduCodec.scratchValue << 4 | PduCodec.scratchValue >> 4) & byte.MaxValue;
-		secondLocalized = (secondLocalized >> 4) * 10 + (secondLocalized & 15);
+		PduCodec.scratchValue = data[1];
+		month = (PduCodec.scratchValue << 4 | PduCodec.scratchValue >> 4) & byte.MaxValue;
+		month = (month >> 4) * 10 + (month & 15);
+		PduCodec.scratchValue = data[2];
+		int day = (PduCodec.scratchValue << 4 | PduCodec.scratchValue >> 4) & byte.MaxValue;
+		day = (day >> 4) * 10 + (day & 15);
+		PduCodec.scratchValue = data[3];
+		int hour = (PduCodec.scratchValue << 4 | PduCodec.scratchValue >> 4) & byte.MaxValue;
+		hour = (hour >> 4) * 10 + (hour & 15);
+		PduCodec.scratchValue = data[4];
+		int minute = (PduCodec.scratchValue << 4 | PduCodec.scratchValue >> 4) & byte.MaxValue;
+		minute = (minute >> 4) * 10 + (minute & 15);
+		PduCodec.scratchValue = data[5];
+		int second = (PduCodec.scratchValue << 4 | PduCodec.scratchValue >> 4) & byte.MaxValue;
+		second = (second >> 4) * 10 + (second & 15);
 		// Digits that are not real dates, such as month 13, make the DateTime constructor throw.
-		return new DateTime(yearLocalized, monthLocalized, dayLocalized, hourLocalized, minuteLocalized, secondLocalized);
+		return new DateTime(year, month, day, hour, minute, second);
 	}
 
 	public static DateTime ParseCompactDateTime(string text)

@@ -751,7 +751,7 @@ internal partial class SmsMainForm : Form
     private void SelectCurrentFolder()
     {
         suppressTreeSelect = true;
-        if ((int)session.SizeClass < 55 && folderTree.SelectedNode.Parent.Index > 0)
+        if (session.SizeClass < ModemSession.MessageSizeClass.Series55 && folderTree.SelectedNode.Parent.Index > 0)
         {
             // The tree's own handler is held off here, so the index leaves the archive itself.
             folderTree.SelectedNode = folderTree.Nodes[0].Nodes[folderIndex >> 1];
@@ -893,7 +893,7 @@ internal partial class SmsMainForm : Form
     {
         int savedFolder = folderIndex;
         bool phoneDone = (flags & 1) == 0;
-        bool archivesDone = (flags & 16) == 0 || (int)session.SizeClass < 55;
+        bool archivesDone = (flags & 16) == 0 || session.SizeClass < ModemSession.MessageSizeClass.Series55;
         bool reload = (flags & 256) == 0;
         bool result = false;
 
@@ -1099,7 +1099,7 @@ internal partial class SmsMainForm : Form
         }
 
         TreeNode parent = e.Node.Parent;
-        if (session.IsConnected && (int)session.SizeClass < 55 && parent.Index > 0)
+        if (session.IsConnected && session.SizeClass < ModemSession.MessageSizeClass.Series55 && parent.Index > 0)
         {
             e.Cancel = true;
             return;

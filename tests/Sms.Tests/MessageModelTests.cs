@@ -136,7 +136,7 @@ public class MessageModelTests
         Assert.Equal("a.smo", entries.GetSecondaryAt(0).Name);
         Assert.Equal(356, entries.GetSecondaryAt(0).Size);
         Assert.Equal(new DateTime(2024, 3, 6, 9, 0, 0), entries.GetSecondaryAt(1).ModificationTime);
-        Assert.Equal(MessageListReader.AccessRights.Read2 | MessageListReader.AccessRights.Write | MessageListReader.AccessRights.Delete, entries.GetSecondaryAt(1).UserRights);
+        Assert.Equal(MessageListReader.AccessRights.Read | MessageListReader.AccessRights.Write | MessageListReader.AccessRights.Delete, entries.GetSecondaryAt(1).UserRights);
         Assert.True(entries.ContainsKey("b.SMI"));
     }
 
@@ -146,7 +146,7 @@ public class MessageModelTests
         AppSettings.SaveToFile();
         // A later save in the same run writes the file again.
         AppSettings.SaveToFile();
-        string[] lines = File.ReadAllLines(AppResources.po + "6B0D75C0", Encoding.Unicode);
+        string[] lines = File.ReadAllLines(AppResources.SettingsFolder + "6B0D75C0", Encoding.Unicode);
         Assert.Contains((1935735189).ToString("X") + "=09=" + AppSettings.GetInt(1935735189).ToString("X"), lines);
         Assert.Contains((-1589315514).ToString("X") + "=03=" + (AppSettings.GetBool(-1589315514) ? "1" : "0"), lines);
         Assert.Contains((1824490370).ToString("X") + "=12=" + PduCodec.BytesToHexString(Encoding.UTF8.GetBytes(AppSettings.GetString(1824490370))), lines);
