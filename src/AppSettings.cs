@@ -71,10 +71,9 @@ public class AppSettings
 		AppSettings.settings.Add(1056589954, false);
 		AppSettings.settings.Add(1092482997, false);
 		StringBuilder stringBuilder = new StringBuilder(260);
-		CultureInfo currentUICulture = CultureInfo.CurrentUICulture;
 		stringBuilder.Append(Environment.GetFolderPath(Environment.SpecialFolder.Personal));
 		// Russian UI cultures get a localized default archive folder under Personal.
-		if (!(currentUICulture.TwoLetterISOLanguageName == "ru"))
+		if (!(CultureInfo.CurrentUICulture.TwoLetterISOLanguageName == "ru"))
 		{
 			stringBuilder.Append("\\My Mobile\\SMS Archive");
 		}

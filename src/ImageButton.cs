@@ -95,9 +95,9 @@ public class ImageButton : System.Windows.Forms.Control
         NativeMethods.OverlayRecord* record = (NativeMethods.OverlayRecord*) m.LParam;
 
         // State bit 0x0004 marks the button disabled and bit 0x0001 marks it pressed.
-        int state = record->Index;
+        int state = record->ItemState;
         System.Drawing.Rectangle bounds = base.ClientRectangle;
-        GraphicsBuffer buffer = new GraphicsBuffer(record->Target, bounds);
+        GraphicsBuffer buffer = new GraphicsBuffer(record->Hdc, bounds);
         // The parent background is drawn first, so areas the image leaves unpainted show the
         // parent through the button.
         PaintParentBackground(buffer.GetHdc());

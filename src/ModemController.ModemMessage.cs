@@ -116,7 +116,7 @@ internal sealed partial class ModemController
 			// UTF-16BE bytes plus 3 header bytes plus a 2-byte null terminator. "ab" gives 4+5=9.
 			AddBigEndian((Int16)(l_RawData.Length+5));	//length in bytes
 			AddBytes(l_RawData);
-			AddShort((Int16)0);
+			AddShort(0);
 		}
 
 		public void WriteBytes(byte[] Buffer)

@@ -58,8 +58,8 @@ internal sealed partial class ModemController
 			return false;
 
 		m_Packet.WriteHeader(ModemMessage.FrameKind.Connect);
-		m_Packet.AddByte((byte)0x10);		//OBEX version 1.0
-		m_Packet.AddByte((byte)0);			//flags
+		m_Packet.AddByte(0x10);		//OBEX version 1.0
+		m_Packet.AddByte(0);			//flags
 		m_Packet.AddBigEndian((short)m_MaxPacketSize);
 		m_Packet.WritePayload(ModemMessage.CommandCode.Target,s_FolderBrowsing);
 		if(SendPacket()!=ModemMessage.ResponseCode.Success)
@@ -230,14 +230,14 @@ internal sealed partial class ModemController
 				// by one more frame that carries zero bytes as PutFinal.
 				if(l_PreambleSize<=l_BodyMaxSize)
 				{
-					l_RawData=new byte[l_PreambleSize-1+1];
+					l_RawData=new byte[l_PreambleSize];
 				}
 				else
 				{
 					// Kind is switched before the payload goes in, because only the frame's first
 					// byte changes and the headers already written stay in place.
 					m_Packet.Kind=ModemMessage.FrameKind.PutFinal;
-					l_RawData=new byte[l_BodyMaxSize-1+1];
+					l_RawData=new byte[l_BodyMaxSize];
 				}
 				Files[l_FileCounter].Read(l_RawData,0,l_RawData.Length);
 				l_FileWrittenBytes+=l_RawData.Length;
@@ -364,7 +364,7 @@ internal sealed partial class ModemController
 		// SetPath carries a flags byte and a constants byte, zero here, before any headers. A null
 		// directory sends no name.
 		m_Packet.AddByte((byte)Flags);
-		m_Packet.AddByte((byte)0);
+		m_Packet.AddByte(0);
 		if(NewDirectory!=null)
 			m_Packet.WriteString(ModemMessage.CommandCode.Name,NewDirectory);
 		return SendPacket()==ModemMessage.ResponseCode.Success;

@@ -202,9 +202,9 @@ internal class NativeMethods
         public int Count;
         public int Offset;
         public int Length;
-        public int Index;
+        public int ItemState;
         public IntPtr Source;
-        public IntPtr Target;
+        public IntPtr Hdc;
         public NativeMethods.NativeRect Area;
         public IntPtr Tag;
     }

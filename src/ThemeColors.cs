@@ -303,12 +303,6 @@ internal class ThemeColors
 
     public static Color BlendColors(Color first, Color second)
     {
-        int firstRed = first.R;
-        int firstGreen = first.G;
-        int firstBlue = first.B;
-        int secondRed = second.R;
-        int secondGreen = second.G;
-        int secondBlue = second.B;
-        return Color.FromArgb((firstRed + secondRed) / 2, (firstGreen + secondGreen) / 2, (firstBlue + secondBlue) / 2);
+        return Color.FromArgb((first.R + second.R) / 2, (first.G + second.G) / 2, (first.B + second.B) / 2);
     }
 }
